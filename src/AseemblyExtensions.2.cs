@@ -1,0 +1,18 @@
+using System.Reflection;
+
+namespace Telsalin.CoreBridge
+{
+    internal static class AseemblyExtensions
+    {
+        /// <summary>
+        /// Resolve location of assembly.
+        /// </summary>
+        public static string LocalCodeBase(this Assembly assembly)
+        {
+            // Empty for assemblies loaded from memory rather than a file.
+            string codebase = assembly.Location;
+
+            return codebase;
+        }
+    }
+}

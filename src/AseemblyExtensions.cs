@@ -1,0 +1,15 @@
+/*
+ * Gives the file path an assembly was loaded from, as reported by Assembly.Location.
+ */
+using System.Reflection;
+namespace Telsalin.CoreBridge
+{
+    static class AseemblyExtensions
+    {
+        public static string LocalCodeBase(this Assembly assembly)
+        {
+            string result = assembly.Location;
+            return result;
+        }
+    }
+}

@@ -1,0 +1,19 @@
+/*
+ * Defines a class attribute whose constructor stores a workspace as raw bytes.
+ */
+using System;
+using System.Reflection.Emit;
+
+namespace Telsalin.CoreBridge.Export
+{
+  [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+  public class WorkspaceAttribute : Attribute
+  {
+    public byte[] _ws;
+
+    public WorkspaceAttribute(byte[] ws)
+    {
+      _ws = ws;
+    }
+  }
+}
