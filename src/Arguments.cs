@@ -14,7 +14,7 @@ using System.Reflection.Emit;
 using Telsalin.CoreBridge.SyncStructs;
 namespace Telsalin.CoreBridge
 {
-    static class Arguments
+    static partial class Arguments
     {
         /// <summary>
         /// Sums the weights of the individual arguments, and any argument weighted NONE rejects the

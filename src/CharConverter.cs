@@ -96,7 +96,7 @@ namespace Telsalin.CoreBridge
       while (*p++ != 0) i++;
       return i;
     }
-    static public string PtrToStringUTF8(IntPtr ptr, int len)
+    static public string PtrToStringUTF8(this IntPtr ptr, int len)
     {
       string result = null;
       // A null pointer gives a null string rather than an empty one.
@@ -113,7 +113,7 @@ namespace Telsalin.CoreBridge
       return PtrToStringUTF8(ptr, IntPtr_strlen(ptr));
     }
 
-    public static IntPtr StringToCoTaskMemUTF8(string s)
+    public static IntPtr StringToCoTaskMemUTF8(this string s)
     {
       var ptr = Marshal.StringToCoTaskMemUTF8(s);
 

@@ -134,8 +134,13 @@ namespace Telsalin.CoreBridge
             var thandle = GCHANDLE.GetObjectAndType(handle, type);
             var lp = new LOCALP(workspace, plp);
 
-            return doToString(workspace, thandle.obj, thandle.t, lp);
+            return doToString(workspace, thandle.o, thandle.t, lp);
 
+        }
+
+        internal static void doGetVersion(Workspace workspace, nint plp)
+        {
+            new LOCALP(workspace, plp).stringtopock(workspace.VersionString);
         }
 
         // router for loading assemblies occurs here

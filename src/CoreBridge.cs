@@ -106,6 +106,12 @@ namespace Telsalin.CoreBridge
         /// </summary>
         EXTERNCUTBACKERROR  = 0x8006,
         EXTERNRESETERROR = 0x8007,
+        /// <summary>
+        /// The interpreter's codes for a .NET NotImplementedException and NotSupportedException,
+        /// after the extern codes.
+        /// </summary>
+        NET_NOT_IMPLEMENTED_EXCEPTION = 0x8008,
+        NET_NOT_SUPPORTED_EXCEPTION = 0x8009,
     }
 
     /// <summary>
@@ -178,7 +184,21 @@ namespace Telsalin.CoreBridge
         GENERIC = 4,
         CAST_TO_DELEGATE = 3,
         IMPLICIT = 2,
-        NONE = -1
+        NONE = -1,
+        /// <summary>
+        /// An object for an object parameter is exact, yet a parameter of its own type wins.
+        /// </summary>
+        EXACT_BUT_GENERIC_OBJECT = EXACT - 1,
+        /// <summary>
+        /// A null handle ranks as Converters.IsObject ranks null for a nullable type.
+        /// </summary>
+        HANDLE_NULL = CAST,
+        /// <summary>
+        /// A function converts to a delegate as a cast does, above object's GENERIC; a derived
+        /// function ranks just below a named one.
+        /// </summary>
+        FUN = CAST,
+        DER = CAST - 1,
     }
 
     /// <summary>
@@ -373,6 +393,7 @@ namespace Telsalin.CoreBridge.ExportStructs
     [Flags]
     internal enum TypeFlags : uint
     {
+        DOTNET_NONE = 0u,
         DOTNET_ISINTERFACE = 1u,
         DOTNET_ISSEALED = 2u,
         DOTNET_ISGENERIC = 4u,

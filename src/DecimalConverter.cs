@@ -16,11 +16,12 @@ namespace Telsalin.CoreBridge
 
             if (p.isarray && p.rank == rank) {
                 switch (p.eltype) {
-                    case ELTYPE.APLINT:
+                    case ELTYPE.APLLONG:
+                    case ELTYPE.APLINTG:
                     case ELTYPE.APLBOOL:
-                    case ELTYPE.APLSMLINT:
-                    case ELTYPE.APLREAL:
-                    case ELTYPE.APLCHAR:
+                    case ELTYPE.APLSINT:
+                    case ELTYPE.APLDOUB:
+                    case ELTYPE.APLWCHAR8:
                         weight = WEIGHT.CAST;
                         break;
                     // Only the decimal element type is an exact match; ints, booleans, reals and

@@ -111,7 +111,7 @@ namespace Telsalin.CoreBridge
             var p = POCKET.getarray(this.workspace, eltype, shape);
             return this.install(p, index);
         }
-        public POCKET mkarray(ELTYPE eltype, int bound, int[] index)
+        public POCKET mkarray(ELTYPE eltype, int bound, params int[] index)
         {
             return this.mkarray(eltype, new int[] { bound }, index);
         }
@@ -232,7 +232,7 @@ namespace Telsalin.CoreBridge
         {
             this.install(POCKET.getarray<T>(this.workspace, val, totype, fmtype), index);
         }
-        public void objtopock(object obj, Type t, int[] index)
+        public void objtopock(object obj, Type t, params int[] index)
         {
             Converters.ConvertToPocket(this, index, t, obj);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Linq;
+using Telsalin.CoreBridge.SyncStructs;
 
 namespace Telsalin.CoreBridge
 {
@@ -9,6 +10,7 @@ namespace Telsalin.CoreBridge
         internal Type[] pTypes;
         internal MethodBase fn;
         internal bool extension;
+        internal MethodFlags methodFlags;
         internal Type ResultType;
         public delegate Type get_ResultType_delegate(MemberInfo m);
         /// <summary>
@@ -19,6 +21,12 @@ namespace Telsalin.CoreBridge
             this.fn = fn_;
             this.extension = extension_;
             this.pTypes = fn.GetParameters().Select(x => x.ParameterType).ToArray();
+        }
+
+        internal MethodBaseCache(MethodBase fn_, MethodFlags methodFlags_)
+            : this(fn_, methodFlags_.HasFlag(MethodFlags.SYNC_METHOD_EXTENSION))
+        {
+            this.methodFlags = methodFlags_;
         }
     }
 }

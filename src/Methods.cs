@@ -15,8 +15,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Telsalin.CoreBridge.Exceptions;
-using static Telsalin.CoreBridge.MethodStructs;
-using static Telsalin.CoreBridge.SyncStructs;
+using Telsalin.CoreBridge.MethodStructs;
+using Telsalin.CoreBridge.SyncStructs;
 
 namespace Telsalin.CoreBridge
 {

@@ -137,6 +137,18 @@ namespace Telsalin.CoreBridge
             return rslt;
         }
 
+        /// <summary>
+        /// Asks the interpreter for the interface this pocket names, as seen from the namespace
+        /// being built; null when there is none.
+        /// </summary>
+        internal Type GetSavedInterface(Export.NamespaceBuilder ns)
+        {
+            nint h = GCHANDLE.Create(ns);
+            var t = (Type)GCHANDLE.GetSavedObject(workspace_.doGetSavedInterface(h, ptr_));
+            GCHANDLE.Destroy(h);
+            return t;
+        }
+
         internal Object GetObject()
         {
             Object rslt = GetInnerObject();

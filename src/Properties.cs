@@ -1,7 +1,7 @@
 using Telsalin.CoreBridge.Exceptions;
 using System;
 using System.Reflection;
-using static Telsalin.CoreBridge.MethodStructs;
+using Telsalin.CoreBridge.MethodStructs;
 
 namespace Telsalin.CoreBridge
 {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Diagnostics.Contracts;
 
-using Telsalin.Interop;
 using Telsalin.CoreBridge;
 
 
@@ -197,14 +196,14 @@ namespace Telsalin.CoreBridge
     internal void set_fn(string s)
     {
       // The host receives a native wide-char copy of the name, and _fn keeps the managed string.
-      IntPtr ptr = Telsalin.Interop.wchar_t.FromString(s);
+      IntPtr ptr = Interop.wchar_t.FromString(s);
       this._fn = s;
       ThreadMapSetFN(_ptr, ptr);
 
     }
     internal void set_PropName(string s)
     {
-      IntPtr ptr = Telsalin.Interop.wchar_t.FromString(s);
+      IntPtr ptr = Interop.wchar_t.FromString(s);
       ThreadMapSetPROP(_ptr, ptr);
 
     }

@@ -72,7 +72,7 @@ namespace Telsalin.CoreBridge
 
 					object irslt;
 					args.error=(int)Methods.InvokeMatch(workspace,method,
-						args.id,iargs,byrefs,out irslt); 
+						args.id,iargs,byrefs,args.baseref!=0,out irslt); 
 					args.irslt=irslt;
 
 					post.done=(int)1;
@@ -98,7 +98,7 @@ namespace Telsalin.CoreBridge
 
 					object irslt;
 					args.error=(int)Methods.InvokeMatch(workspace,method,
-						args.id,iargs,null,out irslt); 
+						args.id,iargs,null,false,out irslt); 
 					args.irslt=irslt;
 
 					post.done=(int)1;
@@ -216,8 +216,8 @@ namespace Telsalin.CoreBridge
 					MethodStructs.AccessFieldArgs args=new
 						MethodStructs.AccessFieldArgs(post.param_ptr);
 
-					LOCALP rslt=args.value(workspace);
-					post.err=(int)Telsalin.CoreBridge.Fields.GetField(workspace,args.obj,args.field,rslt);
+					LOCALP value=args.value(workspace);
+					post.err=(int)Telsalin.CoreBridge.Fields.GetField(workspace,args.obj,args.field,value);
 					map.Restart(SyncState.SYNC_DONE_GETFIELD);
 					break;
 				}

@@ -24,7 +24,7 @@ namespace Telsalin.CoreBridge
         /// the field count, for example 3 items for a three-field tuple, scores TUPLE only when
         /// every item is convertible to its field's type, else NONE.
         /// </summary>
-        internal override bool CanConvertToType(LOCALP args,int[] index,Type t,out Telsalin.CoreBridge.ExportStructs.WEIGHT match)
+        internal override bool CanConvertToType(LOCALP args,int[] index,Type t,out WEIGHT match)
 	{
 	    POCKET pocket=args.get_p_at(index);
 	    match=WEIGHT.NONE;

@@ -10,7 +10,6 @@ using System.Text;
 using Telsalin.CoreBridge.Exceptions;
 using Telsalin.CoreBridge.ExportStructs;
 using Telsalin.CoreBridge.SyncStructs;
-using Telsalin.CoreBridge.ReferenceHolders;
 
 using static Telsalin.CoreBridge.Interop;
 
@@ -126,6 +125,9 @@ namespace Telsalin.CoreBridge
 
         [DllImport("Host", CharSet = CharSet.Unicode)]
         private static extern IntPtr doFindTypeBuilder(IntPtr sdyalog, int idx, string name);
+
+        [DllImport("Host", CharSet = CharSet.Unicode)]
+        static extern nint doGetSavedInterface(nint sdyalog, IntPtr ns, IntPtr nsr);
 
         #endregion
 
@@ -467,6 +469,12 @@ namespace Telsalin.CoreBridge
             return doGetObject(this.sdyalog, addr);
         }
 
+        internal IntPtr doGetSavedInterface(IntPtr ns, IntPtr addr)
+        {
+            var ret = doGetSavedInterface(sdyalog, ns, addr);
+            return ret;
+        }
+
         // Create a pock to an instance. target is a object
         internal Int32 CreateInstance(APLValue thunks, Int32 idx_class, Object target)
         {
@@ -495,7 +503,7 @@ namespace Telsalin.CoreBridge
             CheckSyserror();
             // This can always be called, returning an object-index if
             // the requested version matches =]
-            var map2 = AddRequest(SyncState.SYNC_GETTEMPLATE,
+            var map2 = AddRequest(SyncState.SYNC_DO_GETTEMPLATE,
                                     new ThreadMap(this, null, null,
                                     thunks, 0, 0, false, null, null, null, null, 0));
 

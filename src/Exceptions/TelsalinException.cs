@@ -35,7 +35,7 @@ namespace Telsalin.CoreBridge.Exceptions
 
 		public static System.Exception CreateException(Workspace workspace, LOCALP lp)
 		{
-			string message = (string)lp.p_at;
+			string message = (string)lp.p;
 
 			return new System.Exception(message);
 		}
@@ -46,7 +46,7 @@ namespace Telsalin.CoreBridge.Exceptions
 			DisplayException(workspace, e, false);
 		}
 
-		internal static System.Exception GetInnerException(System.Exception e)
+		internal static System.Exception GetInnerException(this System.Exception e)
 		{
 			if (e is System.Reflection.TargetInvocationException)
 			{

@@ -15,7 +15,7 @@ using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
-using static Telsalin.CoreBridge.ExportStructs;
+using Telsalin.CoreBridge.ExportStructs;
 
 
 namespace Telsalin.CoreBridge.Export
@@ -908,8 +908,8 @@ namespace Telsalin.CoreBridge.Export
               {//regular property name qualifier should not be used for interface property definitions, their class is not in the interpreter tree unless it implements another interface function
                 PropertyBuilder pb = nsBuilder.GetProperty(
                                                             name: PropName,
-                                                            type: ResultType,
-                                                            argTypes: ArgTypes);
+                                                            Rslt: ResultType,
+                                                            Args: ArgTypes);
                 string DefFnName;
                 if (getter_)
                 {

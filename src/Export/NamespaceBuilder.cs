@@ -14,6 +14,7 @@ namespace Telsalin.CoreBridge.Export
   using System.Reflection.Emit;
   using System.Collections.Generic;
   using System.Linq;
+  using System.IO;
 
   /// <summary>
   /// One instance exists per exported namespace. The constructor registers its TypeBuilder with the

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using Interop;
 
 namespace Telsalin.CoreBridge.ExportStructs
 {

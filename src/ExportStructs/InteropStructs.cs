@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using CallFlags = Telsalin.CoreBridge.ExportStructs.CALLFLAGS;
 
 namespace Telsalin.CoreBridge.ExportStructs
 {
@@ -61,6 +62,14 @@ namespace Telsalin.CoreBridge.ExportStructs
 		static extern nint NAMESPACEINFO_get_file(nint ptr);
 		[DllImport("Host", CharSet = CharSet.Unicode)]
 		static extern void NAMESPACEINFO_set_file(nint ptr, nint value);
+		[DllImport("Host", CharSet = CharSet.Unicode)]
+		static extern nint NAMESPACEINFO_get_basetype(nint ptr);
+		[DllImport("Host", CharSet = CharSet.Unicode)]
+		static extern void NAMESPACEINFO_set_basetype(nint ptr, nint value);
+		[DllImport("Host", CharSet = CharSet.Unicode)]
+		static extern nint NAMESPACEINFO_get_genericTypeParameters(nint ptr);
+		[DllImport("Host", CharSet = CharSet.Unicode)]
+		static extern void NAMESPACEINFO_set_genericTypeParameters(nint ptr, nint value);
 		private nint _ptr;
 		private bool _allocated;
 		/// <summary>
@@ -148,6 +157,14 @@ namespace Telsalin.CoreBridge.ExportStructs
 		internal string file{
 			get { return Interop.wchar_t.ToString(NAMESPACEINFO_get_file(_ptr)); }
 			set { NAMESPACEINFO_set_file(_ptr, Interop.wchar_t.FromString(value)); }
+		}
+		internal Type basetype{
+			get { return GCHANDLE.Object <Type>(NAMESPACEINFO_get_basetype(_ptr)); }
+			set { NAMESPACEINFO_set_basetype(_ptr, GCHANDLE.Create(value)); }
+		}
+		internal string genericTypeParameters{
+			get { return Interop.wchar_t.ToString(NAMESPACEINFO_get_genericTypeParameters(_ptr)); }
+			set { NAMESPACEINFO_set_genericTypeParameters(_ptr, Interop.wchar_t.FromString(value)); }
 		}
 	}
 	/// <summary>

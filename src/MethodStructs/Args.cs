@@ -1,6 +1,6 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Marshal = Telsalin.CoreBridge.MarshalOverride;
+using System;
 
 namespace Telsalin.CoreBridge.MethodStructs;
 
@@ -229,6 +229,12 @@ internal class ExecuteMethodArgs
     [DllImport("Host")]
     private static extern void ExecuteMethodArgs_set_error(nint ptr, int value);
 
+    [DllImport("Host")]
+    private static extern int ExecuteMethodArgs_get_generics_error(nint ptr);
+
+    [DllImport("Host")]
+    private static extern void ExecuteMethodArgs_set_generics_error(nint ptr, int value);
+
     /// <summary>
     /// Gets the args pointer of the ExecuteMethodArgs structure.
     /// </summary>
@@ -437,6 +443,15 @@ internal class ExecuteMethodArgs
     {
         get { return ExecuteMethodArgs_get_error(_ptr); }
         set { ExecuteMethodArgs_set_error(_ptr, value); }
+    }
+
+    /// <summary>
+    /// Why a generic method could not be closed when no overload matched; 0 otherwise.
+    /// </summary>
+    internal int generics_error
+    {
+        get { return ExecuteMethodArgs_get_generics_error(_ptr); }
+        set { ExecuteMethodArgs_set_generics_error(_ptr, value); }
     }
 
     /// <summary>
