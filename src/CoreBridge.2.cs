@@ -300,6 +300,16 @@ namespace Telsalin.CoreBridge
                 thunks.CreateException = CoreBridge.SaveDelegate(new Delegates.CreateException_delegate(Delegates.CreateException));
                 thunks.GetTypeOf = CoreBridge.SaveDelegate(new Delegates.GetTypeOf_delegate(Delegates.GetTypeOf));
                 thunks.Cast = CoreBridge.SaveDelegate(new Delegates.Cast_delegate(Delegates.doCast));
+                thunks.OutputDebugText = CoreBridge.SaveDelegate(new Delegates.OutputDebugText_delegate(Delegates.OutputDebugText));
+                thunks.doGetVersion = CoreBridge.SaveDelegate(new Delegates.doGetVersion_delegate(Delegates.doGetVersion));
+                thunks.GetGenericParameters = CoreBridge.SaveDelegate(new Delegates.GetGenericParameters_delegate(Delegates.GetGenericParameters));
+                thunks.GetGenericArgument = CoreBridge.SaveDelegate(new Delegates.GetGenericArgument_delegate(Delegates.GetGenericArgument));
+                thunks.GetGenericParameter = CoreBridge.SaveDelegate(new Delegates.GetGenericParameter_delegate(Delegates.GetGenericParameter));
+                thunks.ConstructType = CoreBridge.SaveDelegate(new Delegates.ConstructType_delegate(Delegates.ConstructType));
+                thunks.UpdateBaseType = CoreBridge.SaveDelegate(new Delegates.UpdateBaseType_delegate(Delegates.UpdateBaseType));
+                thunks.UpdateInterfaces = CoreBridge.SaveDelegate(new Delegates.UpdateInterfaces_delegate(Delegates.UpdateInterfaces));
+                thunks.MakeGenericFunction = CoreBridge.SaveDelegate(new Delegates.MakeGenericFunction_delegate(Delegates.MakeGenericFunction));
+                thunks.GetOverloadTypes = CoreBridge.SaveDelegate(new Delegates.GetOverloadTypes_delegate(Delegates.GetOverloadTypes));
                 // Set last, after every pointer is filled, so the host sees a complete table.
                 thunks.is_valid = 1;
 
