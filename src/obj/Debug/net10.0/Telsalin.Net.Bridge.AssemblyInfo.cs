@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Telsalin.Net.Bridge")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+5958aa6bcb00a4732aecabae72ff434e18f72d83")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f4819db18de77344a76386761d272c81d9227255")]
 [assembly: System.Reflection.AssemblyProductAttribute("Telsalin.Net.Bridge")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Telsalin.Net.Bridge")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
