@@ -81,7 +81,7 @@ namespace Telsalin.CoreBridge
                 args.args = Args;
                 args.prop = overload;
             }
-            return Error.EDOMAIN;
+            return rslt;
         }
 
 
