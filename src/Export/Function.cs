@@ -139,7 +139,7 @@ namespace Telsalin.CoreBridge.Export
 
       POCKET localpocket = new LOCALP(namespace_.workspace_, info).p;
 
-      LNS lns = new LNS(namespace_.workspace_, localpocket.ptr_);
+      LNS lns = new LNS(localpocket);
 
       Using_ = Using;
       Assemblies_ = Assemblies;
@@ -608,7 +608,7 @@ namespace Telsalin.CoreBridge.Export
 
         if (nsBuilder.workspace_builder_.ptrs_ != IntPtr.Zero)
         {
-          Type[] staticToTelsalinConstructorParams = new[] { typeof(ulong), typeof(ulong), typeof(int), typeof(bool), typeof(WeakReferences) };
+          Type[] staticToTelsalinConstructorParams = new[] { typeof(IntPtr), typeof(IntPtr), typeof(int), typeof(bool), typeof(WeakReferences) };
           cSelf = tSelf.GetConstructor(staticToTelsalinConstructorParams);
 
           IL.Emit(OpCodes.Ldc_I8, nsBuilder.workspace_builder_.workspace_.sdyalog.ToInt64());

@@ -1512,7 +1512,10 @@ EXPORT int32_t foo(void) { return 0; }
  * Test support, with no C# caller: the real interpreter makes function and LNS pockets itself,
  * so these two let a test that plays the interpreter make them. doMakeFunction also lists the
  * name in the workspace; doMakeLNS takes over the caller's references to link and pockets.
+ * ThreadMapSetSYSERROR lets a test give a request the syserror a crashed interpreter reports.
  */
+EXPORT void ThreadMapSetSYSERROR(MAP *m, int32_t syserror) { m->syserror = syserror; }
+
 EXPORT POCKET *doMakeFunction(SDY sdy, const char *utf8, int32_t idx, int32_t idx_class)
 {
     POCKET *p = newpock(TYPEDEFUNCT, 0, 0, 3 * sizeof(intptr_t));

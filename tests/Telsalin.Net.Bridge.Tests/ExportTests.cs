@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Telsalin.CoreBridge;
+using Xunit;
+using Assert = Xunit.Assert;
+
+namespace Telsalin.Net.Bridge.Tests
+{
+    /// <summary>A .NET base class for exported classes; it has no parameterless constructor.</summary>
+    public class Shape
+    {
+        public string Name;
+        public int Sides;
+        public Shape(string name, int sides) { Name = name; Sides = sides; }
+    }
+
+    public interface ITagged { }
+
+    /// <summary>
+    /// Plays the interpreter's part in exporting its classes: fills the native blocks and the LNS
+    /// arrays that describe namespaces, functions and fields, and calls the export entries.
+    /// </summary>
+    sealed class Exporter
+    {
+        public const uint PUBLIC = 1, CTOR = 2, SHARED = 0x40, PROTECTED = 0x80;
+        readonly Interp I;
+        public readonly nint Info, Wsb;
+        public nint Nsb;
+
+        public Exporter(Interp i, string sexe = null, string stmpws = null)
+        {
+            I = i;
+            var binfo = Interp.Alloc("BOUNDINFO");
+            Interp.Set(binfo, "BOUNDINFO", "sexe", I.W(sexe));
+            Interp.Set(binfo, "BOUNDINFO", "stmpws", I.W(stmpws));
+            Info = Interp.Alloc("WORKSPACEINFO");
+            Interp.Set(Info, "WORKSPACEINFO", "bInfo", binfo);
+            Wsb = I.Call(Slot.NewWorkspace, Info, I.Thunks);
+        }
+
+        public nint Namespace(string name, int idx = 1, string baseclass = null, string generics = "",
+            string assemblies = "System.Runtime", string usings = "System")
+        {
+            const string S = "NAMESPACEINFO";
+            var info = Interp.Alloc(S);
+            Interp.Set(info, S, "name", I.W(name));
+            Interp.Set(info, S, "baseclass", I.W(baseclass));
+            Interp.Set(info, S, "genericTypeParameters", I.W(generics));
+            Interp.Set(info, S, "idx", idx);
+            Interp.Set(info, S, "ass", I.Assemblies(assemblies));
+            Put(Interp.Get(info, S, "qusing"), I.Nest(usings.Split(' ').Select(I.Str).ToArray()));
+            return Nsb = I.Call(Slot.NewNamespace, Wsb, info);
+        }
+
+        void Put(nint slot, nint p) => Host.set_pp(I.Sdy, slot, new int[0], 0, p, 0);
+
+        nint Lns(nint[] pockets, params nint[] values) =>
+            Host.doMakeLNS(I.Sdy, 0, pockets.Length, pockets, values.Length, values);
+
+        /// <summary>Emits a function of one overload; parameters are "type name" pairs.</summary>
+        public int Function(string name, uint flags, string result, params string[] parameters)
+        {
+            var names = new List<nint>();
+            foreach (var p in parameters.Select(p => p.Split(' ')))
+                names.AddRange(new[] { I.Str(p[1]), I.Str(p[0]) });
+            var args = Lns(names.ToArray(), new nint[parameters.Length]);
+            var rslt = result == null ? 0 : Lns(new[] { 0, I.Str(result) }, 0);
+            var overload = Lns(new[] { rslt, args, 0, 0 });
+            var fn = Lns(new[] { 0, overload, 0, 0, 0 }, 0, (nint)flags);
+            return I.CallInt(Slot.EmitFunction, Wsb, Nsb, I.W(name), I.Local(fn));
+        }
+
+        public int Field(string name, string type, nint value, uint flags = PUBLIC)
+        {
+            const string S = "NETFIELDINFO";
+            var info = Interp.Alloc(S);
+            Interp.Set(info, S, "name", I.W(name));
+            Interp.Set(info, S, "flags", (nint)flags);
+            if (type != null) Put(Interp.Get(info, S, "type"), I.Str(type));
+            if (value != 0) Put(Interp.Get(info, S, "value"), value);
+            return I.CallInt(Slot.EmitField, Wsb, Nsb, info);
+        }
+
+        public Assembly Finish()
+        {
+            Assert.Equal(0, I.CallInt(Slot.FinalizeNamespace, Nsb, 0));
+            return (Assembly)Interp.Obj(I.Call(Slot.FinalizeWorkspace, Wsb, 0));
+        }
+    }
+
+    public class ExportTests
+    {
+        [Fact]
+        public void AnExportedClassHasItsTypedMethodAndItsFieldsInitialValue()
+        {
+            using var I = new Interp();
+            var x = new Exporter(I);
+            Assert.Equal(0, I.CallInt(Slot.NewCoreExe, x.Info, 0));
+            x.Namespace("Demo.Calc");
+            Assert.Equal(1, x.Function("Scale", Exporter.PUBLIC, "Double", "Int32 count", "Double factor"));
+            Assert.Equal(1, x.Field("Count", "Int32", I.Num(42)));
+            var a = x.Finish();
+            Assert.Equal("TelsalinActiveWorkspace", a.GetName().Name);
+
+            var t = a.GetType("Demo.Calc");
+            var m = t.GetMethod("Scale");
+            Assert.Equal(typeof(double), m.ReturnType);
+            Assert.Equal(new[] { typeof(int), typeof(double) }, m.GetParameters().Select(p => p.ParameterType));
+            Assert.Equal(42, t.GetField("Count").GetValue(Activator.CreateInstance(t)));
+        }
+
+        /// <summary>Exports Demo.Saved (method Echo) into dir/Demo.dll, with a workspace listing Echo.</summary>
+        static Assembly ExportSaved(Interp I, string dir)
+        {
+            var ws = Path.Combine(dir, "demo.dws");
+            File.WriteAllText(ws, "Echo\n");
+            var x = new Exporter(I, Path.Combine(dir, "Demo.dll"), ws);
+            x.Namespace("Demo.Saved");
+            x.Function("Echo", Exporter.PUBLIC, "Int32", "Int32 value");
+            return x.Finish();
+        }
+
+        [Fact]
+        public void FinalizeWorkspaceSavesTheAssemblyAndItsProjectInclude()
+        {
+            using var I = new Interp();
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            ExportSaved(I, dir);
+
+            var saved = File.ReadAllText(Path.Combine(dir, "Demo.dll"));
+            Assert.Contains("type Demo.Saved : System.Object", saved);
+            Assert.Contains("method System.Int32 Echo(System.Int32 value)", saved);
+            var include = File.ReadAllText(Path.Combine(dir, "Demo.dll.csproj"));
+            Assert.Contains("<AssemblyDir>" + dir + "</AssemblyDir>", include);
+            Assert.Contains("HintPath=\"$(AssemblyDir)/Demo.dll\"", include);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void ToTelsalinLoadsTheWorkspaceTheAssemblyCarries()
+        {
+            using var I = new Interp();
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var t = ExportSaved(I, dir).GetType("Demo.Saved");
+            Directory.Delete(dir, true);
+
+            var interpreter = new TelsalinInterpreter(Path.Combine(AppContext.BaseDirectory, "telsalin190_64_unicode.so"));
+            var telsalin = new ToTelsalin("Demo", "Saved", false, t, null, null, interpreter);
+            Assert.Equal(5, telsalin.Call("Echo", null, 0, 1, 5, typeof(int), false));
+            Assert.True(interpreter.Unload());
+        }
+
+        [Fact]
+        public void TheGeneratedMethodCallsTheInterpreterFromAnyThread()
+        {
+            using var I = new Interp("Echo");
+            var x = new Exporter(I);
+            x.Namespace("Demo.Echoer");
+            x.Function("Echo", Exporter.PUBLIC, "Int32", "Int32 value");
+            x.Function("Unlisted", Exporter.PUBLIC, "Int32", "Int32 value");
+            var t = x.Finish().GetType("Demo.Echoer");
+            var o = Activator.CreateInstance(t);
+            int Call(string name, int v) =>
+                (int)t.GetMethod(name).Invoke(o, BindingFlags.DoNotWrapExceptions, null, new object[] { v }, null);
+
+            Assert.Equal(7, Call("Echo", 7));
+            int other = 0;
+            var thread = new Thread(() => other = Call("Echo", 8));
+            thread.Start();
+            thread.Join();
+            Assert.Equal(8, other);
+            Assert.Throws<MissingMethodException>(() => Call("Unlisted", 1));
+        }
+
+        [Fact]
+        public void AnExportedClassRunsTheConstructorOfItsNetBase()
+        {
+            using var I = new Interp();
+            var x = new Exporter(I);
+            var nsb = x.Namespace("Demo.Square");
+            Assert.Equal(0, I.CallInt(Slot.UpdateBaseType, nsb, I.Handle(typeof(Shape))));
+            Assert.Equal(0, I.CallInt(Slot.UpdateInterfaces, nsb, I.Handle(typeof(ITagged))));
+            var t = x.Finish().GetType("Demo.Square");
+            var square = (Shape)Activator.CreateInstance(t);
+            Assert.IsAssignableFrom<ITagged>(square);
+
+            const string E = "ExecuteMethodArgs";
+            var args = Interp.Alloc(E);
+            Interp.Set(args, E, "type", I.Handle(t));
+            Interp.Set(args, E, "id", I.Handle(square));
+            var from = Interp.Alloc("NET_FROM_APL");
+            Interp.Set(from, "NET_FROM_APL", "param_ptr", args);
+            void Args() => Host.set_pp(I.Sdy, Interp.Get(args, E, "args"), new int[0], 0, I.Nest(I.Str("square"), I.Num(4)), 0);
+            Args();
+            Assert.Equal(0, I.CallInt(Slot.FindBaseConstructorMatch, from));
+            Assert.Equal(typeof(Shape).GetConstructors()[0], ((MethodBaseCache)Interp.Obj(Interp.Get(args, E, "method"))).fn);
+            Args();
+            Assert.Equal(0, I.CallInt(Slot.CallBaseConstructor, args));
+            Assert.Equal(("square", 4), (square.Name, square.Sides));
+        }
+    }
+}
