@@ -43,10 +43,11 @@ namespace Telsalin.Net.Bridge.Tests
         }
 
         public nint Namespace(string name, int idx = 1, string baseclass = null, string generics = "",
-            string assemblies = "System.Runtime", string usings = "System")
+            string assemblies = "System.Runtime", string usings = "System", nint parent = 0)
         {
             const string S = "NAMESPACEINFO";
             var info = Interp.Alloc(S);
+            Interp.Set(info, S, "ns", parent);
             Interp.Set(info, S, "name", I.W(name));
             Interp.Set(info, S, "baseclass", I.W(baseclass));
             Interp.Set(info, S, "genericTypeParameters", I.W(generics));
@@ -174,6 +175,11 @@ namespace Telsalin.Net.Bridge.Tests
             thread.Join();
             Assert.Equal(8, other);
             Assert.Throws<MissingMethodException>(() => Call("Unlisted", 1));
+
+            var telsalin = (ToTelsalin)t.GetField("$ToTelsalinStatic", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(1, telsalin.interpreter_.InstanceCount);
+            ((IDisposable)o).Dispose();
+            Assert.Equal(0, telsalin.interpreter_.InstanceCount);
         }
 
         [Fact]
@@ -201,6 +207,66 @@ namespace Telsalin.Net.Bridge.Tests
             Args();
             Assert.Equal(0, I.CallInt(Slot.CallBaseConstructor, args));
             Assert.Equal(("square", 4), (square.Name, square.Sides));
+        }
+
+        [Fact]
+        public void ATypeNameThatDoesNotResolveFailsEmitFunctionAndFieldsFollowTheirFlags()
+        {
+            using var I = new Interp();
+            var x = new Exporter(I);
+            x.Namespace("Demo.Broken");
+            Assert.Equal(0, x.Function("Bad", Exporter.PUBLIC, "Int32", "NoSuchType value"));
+            x.Namespace("Demo.Fields", 2);
+            Assert.Equal(1, x.Field("Untyped", null, 0));
+            Assert.Equal(1, x.Field("Shared", "String", 0, Exporter.PUBLIC | Exporter.SHARED));
+            Assert.Equal(1, x.Field("Guarded", "Int32", 0, Exporter.PROTECTED | Exporter.PUBLIC));
+            Assert.Equal(1, x.Field("Hidden", "Int32", I.Str("not a number"), 0));
+            var t = x.Finish().GetType("Demo.Fields");
+
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            FieldAttributes Access(string name) => t.GetField(name, all).Attributes & (FieldAttributes.FieldAccessMask | FieldAttributes.Static);
+            Assert.Equal(typeof(object), t.GetField("Untyped").FieldType);
+            Assert.Equal(FieldAttributes.Public | FieldAttributes.Static, Access("Shared"));
+            Assert.Equal(FieldAttributes.Family, Access("Guarded"));
+            Assert.Equal(FieldAttributes.Private, Access("Hidden"));
+            Assert.Equal(0, t.GetField("Hidden", all).GetValue(Activator.CreateInstance(t)));
+        }
+
+        [Fact]
+        public void GenericParametersResolveByNameAndANestedClassAddsItsOwn()
+        {
+            using var I = new Interp("Echo");
+            var x = new Exporter(I);
+            var box = x.Namespace("Demo.Box", generics: "T");
+            var T = (Type)Interp.Obj(I.Call(Slot.GetGenericParameter, box, I.W("T")));
+            Assert.Equal(("T", true), (T.Name, T.IsGenericParameter));
+            Assert.Equal(0, I.Call(Slot.GetGenericParameter, box, I.W("U")));
+            Assert.Equal(1, x.Function("Echo", Exporter.PUBLIC, "T", "T value"));
+            Assert.Equal(0, I.CallInt(Slot.FinalizeNamespace, box, 0));
+            var inner = x.Namespace("Demo.Pair", 2, generics: "U", parent: box);
+            Assert.NotEqual(0, I.Call(Slot.GetGenericParameter, inner, I.W("T")));
+            var a = x.Finish();
+            Assert.Equal(new[] { "T", "U" }, a.GetType("Demo.Pair").GetGenericArguments().Select(g => g.Name));
+
+            var t = a.GetType("Demo.Box");
+            Assert.Equal(t.GetGenericArguments()[0], t.GetMethod("Echo").ReturnType);
+            var ints = t.MakeGenericType(typeof(int));
+            Assert.Equal(9, ints.GetMethod("Echo").Invoke(Activator.CreateInstance(ints), new object[] { 9 }));
+        }
+
+        [Fact]
+        public void AnExportedConstructorRunsTheInterpretersFunctionOfItsName()
+        {
+            using var I = new Interp("Make");
+            var x = new Exporter(I);
+            x.Namespace("Demo.Made");
+            Assert.Equal(1, x.Function("Make", Exporter.CTOR | Exporter.PUBLIC, null, "Int32 size"));
+            Assert.Equal(1, x.Function("Other", Exporter.CTOR | Exporter.PUBLIC, null, "String name"));
+            var t = x.Finish().GetType("Demo.Made");
+            Assert.Null(t.GetConstructor(Type.EmptyTypes));
+            Assert.NotNull(Activator.CreateInstance(t, 3));
+            var e = Assert.Throws<TargetInvocationException>(() => Activator.CreateInstance(t, "x"));
+            Assert.IsType<MissingMethodException>(e.InnerException);
         }
     }
 }
