@@ -225,7 +225,7 @@ namespace Telsalin.CoreBridge
                 if (byref != null)
                 {
                     if (ByRefs == null) ByRefs = new ByRef[method_types.Length];
-                    ByRefs[i] = byref;
+                    ByRefs[i + offset] = byref;
                 }
             }
             return Args;

@@ -95,7 +95,7 @@ namespace Telsalin.CoreBridge
                     }
                 }
                 else if (t.IsInstanceOfType(o)) {
-                    weight = WEIGHT.EXACT;
+                    weight = t == typeof(object) ? WEIGHT.EXACT_BUT_GENERIC_OBJECT : WEIGHT.EXACT;
                 }
                 else if (Cast.CanOpImplicit(t, p)) {
                     weight = WEIGHT.CAST;

@@ -34,8 +34,8 @@ namespace Telsalin.CoreBridge
         internal override bool ConvertToType(LOCALP args, int[] index, Type t, out object obj)
         {
             POCKET s = args.get_p_at(index);
-            // putarray fills a one-element buffer, and its single value is returned.
-            Int64[] rslt = new Int64[1];
+            // putarray fills a buffer as long as the pocket, and its first value is returned.
+            Int64[] rslt = new Int64[s.bound];
             s.putarray(rslt);
             obj = rslt[0];
             return true;

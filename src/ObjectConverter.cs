@@ -213,7 +213,7 @@ namespace Telsalin.CoreBridge
             {
                 // An empty array still needs a prototype, so the element type is stored at index
                 // 0.
-                args.objtopock(t.GetElementType(), null, new int[] { 0 });
+                args.objtopock(t.GetElementType(), null, index_);
             }
             else
             {

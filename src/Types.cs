@@ -293,7 +293,8 @@ namespace Telsalin.CoreBridge
 
         /// <summary>
         /// Searches only when a handle is given, and then only public instance events. The result
-        /// is 1 when MemberCache.Find returns an entry.
+        /// is 1 when MemberCache.Find returns an event entry; the cache key is the one IsMember
+        /// uses, so a field or method cached under the name is no event.
         /// </summary>
         internal static int NameIsEvent (Workspace workspace, IntPtr handle, IntPtr type, string event_name)
         {
@@ -304,7 +305,7 @@ namespace Telsalin.CoreBridge
                         t.FindMembers(MemberTypes.Event, BindingFlags.Instance | BindingFlags.Public, Type.FilterName, n)
                 );
             }
-            return (null != mm ? 1 : 0);
+            return (null != mm && null != mm.events ? 1 : 0);
         }
 
        internal static int GetClassTree (Workspace workspace, IntPtr obj, IntPtr type, IntPtr plp)
