@@ -56,9 +56,9 @@ namespace Telsalin.CoreBridge
                 System.Type[] genericTypes = new Type[generics.Length];
                 for (long i = 0; i < m_bound; i++)
                 {
-                    if (m.pTypes[i].IsGenericMethodParameter)
+                    if (m.pTypes[i + skip].IsGenericMethodParameter)
                     {
-                        long pos = System.Array.IndexOf(generics, m.pTypes[i]);
+                        long pos = System.Array.IndexOf(generics, m.pTypes[i + skip]);
                         if (pos >= 0 && genericTypes[pos] == null) // not already inferred
                         {
                             System.Type candidate;
