@@ -23,7 +23,7 @@ namespace Telsalin.CoreBridge
     * this deals with the variety of ways one can make an invocation (
     *  System.RuntimeMethodInfo.Invoke/ System.RuntimeMethodInfo.InvokeNonEmitWithConstraints
     *  ,System.RuntimeFieldInfo.InternalGetValue, System.RuntimeFieldInfo.GetValue
-    *  ,System.RuntimeMethodHandle.InvokeMethod
+    *  ,System.RuntimeMethodHandle.InvokeMethod; on .NET 10 System.Reflection.MethodBaseInvoker.* or InvokeStub_*
     */
     public static int GetNthStackSection(Workspace workspace,LOCALP lp,int nth)
     {
@@ -33,8 +33,8 @@ namespace Telsalin.CoreBridge
         string[] frames = System.Environment.StackTrace.Split(newline, StringSplitOptions.None);
         int first = 0, last = -1; 
         const string ToTelsalinCallFrame = "   at Telsalin.CoreBridge.ToTelsalin.Call(";
-        const string RuntimeMethodInvokeFrame = "   at System.RuntimeMethodHandle.InvokeMethod(";
-        const string RuntimeFieldInvokeFrame = "   at System.Reflection.RuntimeMethodInfo.Invoke(";
+        const string RuntimeMethodInvokeFrame = "   at System.Reflection.MethodBaseInvoker.";
+        const string RuntimeFieldInvokeFrame = "   at InvokeStub_";
         int i , count = nth + 1;
         for (i = 0; i < frames.Length; i++)
         {

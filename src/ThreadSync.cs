@@ -182,9 +182,7 @@ namespace Telsalin.CoreBridge
 						workspace,
 						args.rslt(workspace),
 						args.depth);
-					// Sets the state directly rather than calling Restart, unlike the other
-					// requests.
-					map.state=SyncState.SYNC_DONE_GETSTACK;
+					map.Restart(SyncState.SYNC_DONE_GETSTACK);
 				}
 				break;
 			case SyncState.SYNC_DO_ENUMERATORGETALL:
@@ -334,7 +332,7 @@ namespace Telsalin.CoreBridge
 	}
 
 	/// <summary>
-	/// Builds the map and its worker thread and stores the thread on the map; any exception is
+	/// Wraps the interpreter's map, builds its worker thread and stores the thread on the map; any exception is
 	/// turned into an Error for the caller instead of propagating.
 	/// </summary>
 	internal static Error CreateNetThread(Workspace workspace, AddressesType vp)
@@ -342,7 +340,7 @@ namespace Telsalin.CoreBridge
 	    Error err=Error.ENONE;
 	    try
 	    {
-		var map=new ThreadMap(workspace,vp);
+		var map=new ThreadMap(workspace,vp,null);
 		var thread=new ThreadSync(workspace,map);
 		map.threads_netobject=thread;
 	    }
