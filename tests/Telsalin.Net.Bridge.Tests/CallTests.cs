@@ -59,23 +59,18 @@ namespace Telsalin.Net.Bridge.Tests
         /// <summary>The member list IsMember finds for name on obj (or on the type's statics).</summary>
         static nint Member(Interp I, nint obj, nint type, string name, int expectedClass = 0)
         {
-            nint fsyn = I.Out(), list = I.Out();
-            int cls = I.CallInt(Slot.IsMember, obj, type, I.W(name), fsyn, list, 0);
+            nint list = I.Member(obj, type, name, out int cls);
             if (expectedClass != 0) Assert.Equal(expectedClass, cls);
-            return Marshal.ReadIntPtr(list);
+            return list;
         }
 
         /// <summary>Calls ExecuteMethod on the overloads in methods; the result is read from the args slot.</summary>
         static int Exec(Interp I, nint methods, nint id, out object result, params nint[] args)
         {
-            var a = Interp.Alloc(E);
-            Interp.Set(a, E, "methods", methods);
-            Interp.Set(a, E, "id", id);
-            nint slot = Interp.Get(a, E, "args");
-            if (args.Length > 0) Host.set_pp(I.Sdy, slot, new int[0], 0, I.Nest(args), 0);
+            var a = I.ExecuteArgs(methods, id, args.Length > 0 ? I.Nest(args) : 0);
             int rc = I.CallInt(Slot.ExecuteMethod, a);
             Assert.Equal(rc, (int)Interp.Get(a, E, "error"));
-            result = I.ReadAt(slot);
+            result = I.ReadAt(Interp.Get(a, E, "args"));
             return rc;
         }
 

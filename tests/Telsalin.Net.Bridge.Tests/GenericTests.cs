@@ -40,19 +40,15 @@ namespace Telsalin.Net.Bridge.Tests
         /// <summary>The member cache that IsMember hands back for a static method of GenMethods.</summary>
         static nint Method(Interp I, string name)
         {
-            nint fsyn = I.Out(), list = I.Out();
-            Assert.Equal(3, I.CallInt(Slot.IsMember, 0, I.Handle(typeof(GenMethods)), I.W(name), fsyn, list, 0));
-            return Marshal.ReadIntPtr(list);
+            nint list = I.Member(0, I.Handle(typeof(GenMethods)), name, out int cls);
+            Assert.Equal(3, cls);
+            return list;
         }
 
         /// <summary>Runs ExecuteMethod on methods with the given arguments; types, when given, are explicit.</summary>
         static (int rc, nint args) Execute(Interp I, nint methods, nint args, nint types = 0, object id = null)
         {
-            var a = Interp.Alloc(E);
-            Interp.Set(a, E, "id", I.Handle(id));
-            Interp.Set(a, E, "methods", methods);
-            Interp.Set(a, E, "types", types);
-            Host.set_pp(I.Sdy, Interp.Get(a, E, "args"), new int[0], 0, args, 0);
+            var a = I.ExecuteArgs(methods, I.Handle(id), args, types);
             return (I.CallInt(Slot.ExecuteMethod, a), a);
         }
 
@@ -142,9 +138,9 @@ namespace Telsalin.Net.Bridge.Tests
             // An extension method infers from the argument after its hidden target.
             I.Assemblies("Telsalin.Net.Bridge.Tests");
             var box = new GenBox();
-            nint fsyn = I.Out(), list = I.Out();
-            Assert.Equal(3, I.CallInt(Slot.IsMember, I.Handle(box), 0, I.W("Tagged"), fsyn, list, 0));
-            (rc, a) = Execute(I, Marshal.ReadIntPtr(list), I.Nest(I.Object(new StringBuilder())), id: box);
+            nint list = I.Member(I.Handle(box), 0, "Tagged", out int cls);
+            Assert.Equal(3, cls);
+            (rc, a) = Execute(I, list, I.Nest(I.Object(new StringBuilder())), id: box);
             Assert.Equal(0, rc);
             Assert.Equal("StringBuilder", I.ReadAt(Interp.Get(a, E, "args")));
         }

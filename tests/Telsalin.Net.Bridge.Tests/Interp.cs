@@ -214,6 +214,30 @@ namespace Telsalin.Net.Bridge.Tests
             return Marshal.ReadIntPtr(h);
         }
 
+        /// <summary>The member list that IsMember finds for name on obj (or on the type's statics).</summary>
+        public nint Member(nint obj, nint type, string name, out int memberClass)
+        {
+            nint fsyn = Out(), list = Out();
+            memberClass = CallInt(Slot.IsMember, obj, type, W(name), fsyn, list, 0);
+            return Marshal.ReadIntPtr(list);
+        }
+
+        public nint Member(nint obj, nint type, string name) => Member(obj, type, name, out _);
+
+        /// <summary>
+        /// An ExecuteMethodArgs block for a call of methods on id with the args pocket (0 for none) and
+        /// explicit types (0 for none); the result comes back in its args slot.
+        /// </summary>
+        public nint ExecuteArgs(nint methods, nint id, nint args, nint types = 0)
+        {
+            var block = Alloc("ExecuteMethodArgs");
+            Set(block, "ExecuteMethodArgs", "methods", methods);
+            Set(block, "ExecuteMethodArgs", "id", id);
+            Set(block, "ExecuteMethodArgs", "types", types);
+            if (args != 0) Host.set_pp(Sdy, Get(block, "ExecuteMethodArgs", "args"), new int[0], 0, args, 0);
+            return block;
+        }
+
         // ---- reading arrays back ----
 
         public static int Zones(nint p, int shift) => (int)(Marshal.ReadInt64(p, 2 * 8) >> shift) & 0xF;

@@ -105,23 +105,12 @@ namespace Telsalin.Net.Bridge.Tests
 
         const int EEXCEPTION = 90, EDOMAIN = 11, ELENGTH = 5;
 
-        static nint MemberList(Interp I, nint obj, nint type, string name)
-        {
-            nint fsyn = I.Out(), list = I.Out();
-            I.CallInt(Slot.IsMember, obj, type, I.W(name), fsyn, list, 0);
-            return Marshal.ReadIntPtr(list);
-        }
-
         /// <summary>ExecuteMethod on the named method with the given arguments; returns the error and the result slot.</summary>
         static (int, nint) Execute(Interp I, object target, Type type, string name, params nint[] args)
         {
-            var block = Interp.Alloc("ExecuteMethodArgs");
             nint id = I.Handle(target);
-            Interp.Set(block, "ExecuteMethodArgs", "id", id);
-            Interp.Set(block, "ExecuteMethodArgs", "methods", MemberList(I, id, I.Handle(type), name));
-            nint slot = Interp.Get(block, "ExecuteMethodArgs", "args");
-            if (args.Length > 0) Host.set_pp(I.Sdy, slot, new int[0], 0, I.Nest(args), 0);
-            return (I.CallInt(Slot.ExecuteMethod, block), slot);
+            var block = I.ExecuteArgs(I.Member(id, I.Handle(type), name), id, args.Length > 0 ? I.Nest(args) : 0);
+            return (I.CallInt(Slot.ExecuteMethod, block), Interp.Get(block, "ExecuteMethodArgs", "args"));
         }
 
         static nint SetHandler(Interp I, object o, string ev, string fn, Dictionary<string, Delegate> d = null) =>
@@ -247,7 +236,7 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal(new object[] { "Read", "Reading", "ReferenceEquals", "Reset" }, I.ReadAt(lp));
 
             var form = Interp.Alloc("GetMethodDisplayFormArgs");
-            Interp.Set(form, "GetMethodDisplayFormArgs", "methods", MemberList(I, gauge, 0, "Scale"));
+            Interp.Set(form, "GetMethodDisplayFormArgs", "methods", I.Member(gauge, 0, "Scale"));
             Assert.Equal(1, I.CallInt(Slot.GetMethodDisplayForm, form));
             Assert.Equal(new object[] { "Int32 Scale(Int32)", "Double Scale(Double)" }, I.ReadAt(Interp.Get(form, "GetMethodDisplayFormArgs", "rslt")));
 

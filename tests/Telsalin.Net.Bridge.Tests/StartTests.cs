@@ -20,16 +20,12 @@ namespace Telsalin.Net.Bridge.Tests
         {
             using var I = new Interp();
             var math = I.Type("System.Math");
-            nint fsyn = I.Out(), list = I.Out();
-            Assert.Equal(3, I.CallInt(Slot.IsMember, 0, math, I.W("Max"), fsyn, list, 0));
+            nint list = I.Member(0, math, "Max", out int memberClass);
+            Assert.Equal(3, memberClass);
 
-            var args = Interp.Alloc("ExecuteMethodArgs");
-            Interp.Set(args, "ExecuteMethodArgs", "methods", Marshal.ReadIntPtr(list));
-            nint slot = Interp.Get(args, "ExecuteMethodArgs", "args");
-            Host.set_pp(I.Sdy, slot, new int[0], 0, I.Nest(I.Num(3), I.Dbl(7.5)), 0);
-
+            var args = I.ExecuteArgs(list, 0, I.Nest(I.Num(3), I.Dbl(7.5)));
             Assert.Equal(0, I.CallInt(Slot.ExecuteMethod, args));
-            Assert.Equal(7.5, I.ReadAt(slot));
+            Assert.Equal(7.5, I.ReadAt(Interp.Get(args, "ExecuteMethodArgs", "args")));
         }
 
         [Fact]
