@@ -7,9 +7,8 @@ namespace Telsalin.CoreBridge
         internal override bool CanConvertToType(LOCALP args, int[] index, Type t, out WEIGHT weight)
         {
             NumericConverter.CanConvertToNumber(args, index, ELTYPE.APLINTG, t, out weight);
-            // EXACT and INTS need no range check; casts of wider integers do, because a byte holds
-            // only 0 to 255.
-            if (weight != WEIGHT.NONE && weight != WEIGHT.INTS) // could be bad values
+            // Every match needs a range check, because a byte holds only 0 to 255.
+            if (weight != WEIGHT.NONE) // could be bad values
             {
                 switch ((Error)args.get_p_at(index).MinMax(out int Min, out int Max))
                 {

@@ -113,7 +113,7 @@ namespace Telsalin.CoreBridge
         {
             object o = p.GetObject();
 
-            if (!t.IsInstanceOfType(o)) {
+            if (o != null && !t.IsInstanceOfType(o)) {
                 object o1 = Cast.CallOpImplicit(t, p);
                 if (o1 != null) {
                     o = o1;

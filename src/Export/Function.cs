@@ -543,7 +543,7 @@ namespace Telsalin.CoreBridge.Export
 
         if (and_interpreter)
         {
-          ParameterBuilder pb = cbuilder.DefineParameter(Parameters_.Length, ParameterAttributes.In, "$Interpreter");
+          ParameterBuilder pb = cbuilder.DefineParameter(Parameters_.Length + 1, ParameterAttributes.In, "$Interpreter");
         }
 
         return cbuilder;

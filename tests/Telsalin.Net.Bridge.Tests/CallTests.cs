@@ -151,6 +151,8 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal("int[]", Exec(I, pick, 0, I.Ints(1, 2)));
             Assert.Equal("double[]", Exec(I, pick, 0, I.Dbls(1.5, 2)));
             Assert.Equal("string", Exec(I, pick, 0, I.Str("ab")));
+            var bits = (string)Exec(I, Member(I, 0, I.Handle(typeof(Convert)), "ToString", 3), 0, I.Num(-2), I.Num(2));
+            Assert.Equal(Convert.ToString(-2, 2).Substring(32 - bits.Length), bits);
             var s = new CallTarget { Count = 1 };
             nint obj = I.Handle(s);
             Assert.Equal(5, Exec(I, Member(I, obj, 0, "Add", 3), obj, I.Num(4)));
@@ -219,7 +221,7 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal(0, I.CallInt(Slot.delObjectToPock, lp, I.Handle(value), 1));
             Assert.Equal(array, I.ReadAt(lp));
             if (value is int[,]) Assert.Equal(new[] { 2, 3 }, Interp.Shape(I.At(lp)));
-            var back = I.Call(Slot.delPockToType, lp, I.Handle((value ?? "").GetType()), 0);
+            var back = I.Call(Slot.delPockToType, lp, I.Handle(value?.GetType() ?? typeof(DateTime?)), 0);
             Assert.Equal(value, Interp.Obj(back));
         }
 

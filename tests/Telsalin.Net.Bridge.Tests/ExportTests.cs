@@ -31,10 +31,11 @@ namespace Telsalin.Net.Bridge.Tests
         public readonly nint Info, Wsb;
         public nint Nsb;
 
-        public Exporter(Interp i, string sexe = null, string stmpws = null)
+        public Exporter(Interp i, string sexe = null, string stmpws = null, uint flags = 0)
         {
             I = i;
             var binfo = Interp.Alloc("BOUNDINFO");
+            Interp.Set(binfo, "BOUNDINFO", "flags", (nint)flags);
             Interp.Set(binfo, "BOUNDINFO", "sexe", I.W(sexe));
             Interp.Set(binfo, "BOUNDINFO", "stmpws", I.W(stmpws));
             Info = Interp.Alloc("WORKSPACEINFO");
@@ -267,6 +268,12 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.NotNull(Activator.CreateInstance(t, 3));
             var e = Assert.Throws<TargetInvocationException>(() => Activator.CreateInstance(t, "x"));
             Assert.IsType<MissingMethodException>(e.InnerException);
+
+            var m = new Exporter(I, flags: (uint)Telsalin.CoreBridge.ExportStructs.EngineFlags.ENGINE_F_MULTIHOST);
+            m.Namespace("Demo.Hosted");
+            Assert.Equal(1, m.Function("Make", Exporter.CTOR | Exporter.PUBLIC, null, "Int32 size"));
+            var hosted = m.Finish().GetType("Demo.Hosted").GetConstructor(new[] { typeof(int), typeof(Interpreter) });
+            Assert.Equal(new[] { "size", "$Interpreter" }, hosted.GetParameters().Select(p => p.Name));
         }
     }
 }
