@@ -10,6 +10,8 @@
  * pocket goes back through thunk 69 (delPockToType) as the requested result type. Calling a name
  * that is not listed answers SYNC_ERROR with error -1 ("method not found"); on a thread other than
  * the one that loaded the interpreter, where the C# reads no error code, it raises an exception.
+ * A function record's saved interface is an object pocket of the interface's Type, kept as any
+ * .NET object is; doGetSavedInterface answers a new GC handle of it.
  *
  * SDY (the workspace handle, "sdyalog") is the address of a workspace made by load_Interpreter or
  * doInitForTesting. Any other value, 0 included, names one default workspace that always exists.
@@ -139,7 +141,6 @@ typedef struct {
 } HBLOCK;
 #define HB_IN_PLACE 0x100   /* built in a caller's block: Destroy does not free it */
 
-static long g_live_handles;
 static intptr_t *g_thunks;  /* the last thunk table seen anywhere; used when a workspace has none */
 
 static void note_thunks(void *t)
@@ -155,7 +156,6 @@ EXPORT HGC CreateGCHANDLE(void *p_gchandle, int32_t hash, intptr_t gch, const wc
     *h = (HBLOCK){ gch, hash, p_gchandle ? HB_IN_PLACE : 0, stack ? wcsdup(stack) : NULL,
                    str ? wcsdup(str) : NULL, type ? wcsdup(type) : NULL, thunks };
     note_thunks(thunks);
-    __atomic_add_fetch(&g_live_handles, 1, __ATOMIC_RELAXED);
     return (HGC)h;
 }
 
@@ -168,12 +168,8 @@ EXPORT intptr_t DestroyGCHANDLE(HGC handle)
     free(h->str);
     free(h->type);
     if (!(h->flags & HB_IN_PLACE)) free(h);
-    __atomic_sub_fetch(&g_live_handles, 1, __ATOMIC_RELAXED);
     return gch;
 }
-
-EXPORT intptr_t GetStack(HGC handle) { return handle ? (intptr_t)((HBLOCK *)handle)->stack : 0; }
-EXPORT int32_t AllocationCount(HGC handle) { return (int32_t)__atomic_load_n(&g_live_handles, __ATOMIC_RELAXED); }
 
 /* Releases a handle the Host owns: thunk Destroy frees both the GCHandle and the block. */
 static void destroy_handle(HGC handle)
@@ -443,7 +439,7 @@ static POCKET *constant(int eltype, int rank, int n, const char *bytes)
 /* ------------------------------------------------------------------------------------------------
  * Workspaces and the local reference stack.
  */
-typedef struct LOCAL {          /* one registered slot; lp is &own unless registered with regp */
+typedef struct LOCAL {          /* one registered slot; slot is &own */
     POCKET *own;
     POCKET **slot;
     pthread_t owner;
@@ -511,11 +507,11 @@ static void unlink_local(WS *ws, LOCAL *x)
     else ws->top = x->prev;
 }
 
-static LOCAL *push_local(WS *ws, POCKET **slot)
+static LOCAL *push_local(WS *ws)
 {
     LOCAL *x = calloc(1, sizeof *x);
     if (!x) return NULL;
-    x->slot = slot ? slot : &x->own;
+    x->slot = &x->own;
     x->owner = pthread_self();
     LOCK();
     x->prev = ws->top;
@@ -544,19 +540,17 @@ static void drop_locals(SDY sdy, POCKET **lp, int cut)
     while (gone) {
         y = gone;
         gone = y->next;
-        if (cut && y->slot == &y->own) unref(y->own);
+        if (cut) unref(y->own);
         free(y);
     }
 }
 
 EXPORT POCKET **regp_alloc(SDY sdy)
 {
-    LOCAL *x = push_local(ws_of(sdy), NULL);
+    LOCAL *x = push_local(ws_of(sdy));
     return x ? x->slot : &g_nowhere;
 }
 
-EXPORT void regp(SDY sdy, POCKET **lp) { if (lp) push_local(ws_of(sdy), lp); }
-EXPORT void gerp(SDY sdy, POCKET **lp) { drop_locals(sdy, lp, 0); }
 EXPORT void remp_free(SDY sdy, POCKET **lp) { drop_locals(sdy, lp, 0); }
 EXPORT void cutp(SDY sdy, POCKET **lp) { drop_locals(sdy, lp, 1); }
 
@@ -1018,15 +1012,6 @@ FAMILY(CallToStringArgs)
 FAMILY(GetStackArgs)
 FAMILY(NET_FROM_APL)
 
-/* The n-th interface of the class in slot cls: here, item n of a nested vector of type objects. */
-EXPORT HGC NAMESPACEINFO_get_nth_interface_handle(SDY sdy, POCKET **cls, int32_t n)
-{
-    POCKET *c = cls ? *cls : NULL, *e;
-    if (!c || TYPE(c) != TYPEGEN || n < 0 || n >= bound(c)) return 0;
-    e = ELEMS(c)[n];
-    return e && TYPE(e) == TYPESTACK ? e->w[0] : 0;
-}
-
 /* ------------------------------------------------------------------------------------------------
  * Requests (ThreadMap). The C# never frees a map, so the Host keeps them all and frees a
  * workspace's maps when it unloads the workspace.
@@ -1103,7 +1088,6 @@ MAPGET(EXCEPTION, HGC, exception)
 MAPGET(SYSERROR, int32_t, syserror)
 MAPGET(RETN, int32_t, retn)
 MAPGET(APL_tid, int32_t, apl_tid)
-EXPORT HGC ThreadMapGetRSLT(MAP *m) { return 0; }
 EXPORT POCKET **ThreadMapGetRSLT_lp(MAP *m) { return &m->rslt; }
 EXPORT NET_FROM_APL *ThreadMapGetNET_FROM_APL(MAP *m) { return &m->from_apl; }
 
@@ -1403,15 +1387,6 @@ EXPORT int32_t unload_Interpreter(void *hDll, int32_t force)
 /* .NET runs a workspace's latent expression: the stand-in reports the number of arguments. */
 EXPORT int32_t doRunLX(SDY sdy, const wchar_t **argv, int32_t argc) { return argc; }
 
-EXPORT int32_t doCreateInstance(SDY sdy, void *thunks, int32_t idx_class, HGC handle)
-{
-    WS *ws = ws_of(sdy);
-    LOCK();
-    int32_t idx = ++ws->ninstances;
-    UNLOCK();
-    return idx;
-}
-
 EXPORT void doGetVersion(SDY sdy, uint32_t *v1, uint32_t *v2, uint32_t *v3)
 {
     *v1 = 19;
@@ -1505,8 +1480,13 @@ EXPORT HGC doFindTypeBuilder(SDY sdy, int32_t idx, const uint16_t *name)
     return found;
 }
 
-EXPORT intptr_t doGetSavedInterface(SDY sdy, void *ns, void *nsr) { return 0; }
-EXPORT int32_t foo(void) { return 0; }
+/* A saved interface is an object pocket of the interface's Type: the answer is a new handle block
+ * for that object, which the bridge reads and does not free. */
+EXPORT HGC doGetSavedInterface(SDY sdy, void *ns, POCKET *nsr)
+{
+    HBLOCK *h = (HBLOCK *)doGetObject(sdy, nsr);
+    return h ? CreateGCHANDLE(NULL, h->hash, h->gch, NULL, NULL, NULL, h->thunks) : 0;
+}
 
 /* ------------------------------------------------------------------------------------------------
  * Test support, with no C# caller: the real interpreter makes function and LNS pockets itself,

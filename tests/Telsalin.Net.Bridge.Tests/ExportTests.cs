@@ -20,16 +20,20 @@ namespace Telsalin.Net.Bridge.Tests
 
     public interface ITagged { }
 
+    public interface IEcho<T> { T Echo(T value); }
+
     /// <summary>
     /// Plays the interpreter's part in exporting its classes: fills the native blocks and the LNS
     /// arrays that describe namespaces, functions and fields, and calls the export entries.
     /// </summary>
     sealed class Exporter
     {
-        public const uint PUBLIC = 1, CTOR = 2, SHARED = 0x40, PROTECTED = 0x80;
+        public const uint PUBLIC = 1, CTOR = 2, SHARED = 0x40, PROTECTED = 0x80, INTERFACEFN = 0x200000;
         readonly Interp I;
         public readonly nint Info, Wsb;
         public nint Nsb;
+        /// <summary>The object array of the interface that the next function's record saves, or 0.</summary>
+        public nint SavedInterface;
 
         public Exporter(Interp i, string sexe = null, string stmpws = null, uint flags = 0)
         {
@@ -72,7 +76,7 @@ namespace Telsalin.Net.Bridge.Tests
             var args = Lns(names.ToArray(), new nint[parameters.Length]);
             var rslt = result == null ? 0 : Lns(new[] { 0, I.Str(result) }, 0);
             var overload = Lns(new[] { rslt, args, 0, 0 });
-            var fn = Lns(new[] { 0, overload, 0, 0, 0 }, 0, (nint)flags);
+            var fn = Lns(new[] { 0, overload, 0, 0, SavedInterface }, 0, (nint)flags);
             return I.CallInt(Slot.EmitFunction, Wsb, Nsb, I.W(name), I.Local(fn));
         }
 
@@ -231,6 +235,26 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal(FieldAttributes.Family, Access("Guarded"));
             Assert.Equal(FieldAttributes.Private, Access("Hidden"));
             Assert.Equal(0, t.GetField("Hidden", all).GetValue(Activator.CreateInstance(t)));
+        }
+
+        /// <summary>
+        /// A record's saved interface binds the function to that interface, which its name's
+        /// qualifier (IEcho, not IEcho`1) would not find; an interface the class does not list fails.
+        /// </summary>
+        [Fact]
+        public void AFunctionImplementsTheInterfaceItsRecordSaves()
+        {
+            using var I = new Interp();
+            var x = new Exporter(I);
+            var nsb = x.Namespace("Demo.Echoer");
+            Assert.Equal(0, I.CallInt(Slot.UpdateInterfaces, nsb, I.Handle(typeof(IEcho<int>))));
+            x.SavedInterface = I.Object(typeof(IEcho<int>));
+            Assert.Equal(1, x.Function("IEcho.Echo", Exporter.PUBLIC | Exporter.INTERFACEFN, "Int32", "Int32 value"));
+            x.SavedInterface = I.Object(typeof(IDisposable));
+            var said = Interp.Messages(() => Assert.Equal(0, x.Function("Dispose", Exporter.PUBLIC, null)));
+            Assert.Contains("Method's interface is not one of the interfaces this class implements", said);
+            var t = x.Finish().GetType("Demo.Echoer");
+            Assert.Equal("IEcho.Echo", t.GetInterfaceMap(typeof(IEcho<int>)).TargetMethods[0].Name);
         }
 
         [Fact]

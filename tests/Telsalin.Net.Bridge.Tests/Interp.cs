@@ -195,6 +195,26 @@ namespace Telsalin.Net.Bridge.Tests
         public static void Set(nint p, string block, string field, nint value) =>
             ((delegate* unmanaged<nint, nint, void>)Export(block + "_set_" + field))(p, value);
 
+        [DllImport("libc")] static extern int dup(int fd);
+        [DllImport("libc")] static extern int dup2(int fd, int to);
+        [DllImport("libc")] static extern int close(int fd);
+
+        /// <summary>Runs a while fd 2, where the stand-in writes the bridge's messages, goes to a file; returns the text.</summary>
+        public static string Messages(Action a)
+        {
+            var path = Path.GetTempFileName();
+            using (var f = File.OpenWrite(path))
+            {
+                int saved = dup(2);
+                dup2((int)f.SafeFileHandle.DangerousGetHandle(), 2);
+                try { a(); }
+                finally { dup2(saved, 2); close(saved); }
+            }
+            var text = File.ReadAllText(path);
+            File.Delete(path);
+            return text;
+        }
+
         // ---- handles ----
 
         public nint Handle(object o) =>
