@@ -439,9 +439,8 @@ static POCKET *constant(int eltype, int rank, int n, const char *bytes)
 /* ------------------------------------------------------------------------------------------------
  * Workspaces and the local reference stack.
  */
-typedef struct LOCAL {          /* one registered slot; slot is &own */
+typedef struct LOCAL {          /* one registered slot: the caller holds &own */
     POCKET *own;
-    POCKET **slot;
     pthread_t owner;
     struct LOCAL *prev, *next;
 } LOCAL;
@@ -496,7 +495,7 @@ static intptr_t thunk(WS *ws, int slot)
 static LOCAL *find_local(WS *ws, POCKET **lp)
 {
     LOCAL *x;
-    for (x = ws->top; x && x->slot != lp; x = x->prev) {}
+    for (x = ws->top; x && &x->own != lp; x = x->prev) {}
     return x;
 }
 
@@ -511,7 +510,6 @@ static LOCAL *push_local(WS *ws)
 {
     LOCAL *x = calloc(1, sizeof *x);
     if (!x) return NULL;
-    x->slot = &x->own;
     x->owner = pthread_self();
     LOCK();
     x->prev = ws->top;
@@ -548,7 +546,7 @@ static void drop_locals(SDY sdy, POCKET **lp, int cut)
 EXPORT POCKET **regp_alloc(SDY sdy)
 {
     LOCAL *x = push_local(ws_of(sdy));
-    return x ? x->slot : &g_nowhere;
+    return x ? &x->own : &g_nowhere;
 }
 
 EXPORT void remp_free(SDY sdy, POCKET **lp) { drop_locals(sdy, lp, 0); }
@@ -1366,7 +1364,7 @@ EXPORT int32_t unload_Interpreter(void *hDll, int32_t force)
     while (ws->top) {
         LOCAL *x = ws->top;
         ws->top = x->prev;
-        if (x->slot == &x->own) unref(x->own);
+        unref(x->own);
         free(x);
     }
     for (int i = 0; i < ws->nfns; i++) free(ws->fns[i]);
