@@ -280,7 +280,11 @@ namespace Telsalin.CoreBridge
                         // otherwise they are attached beside the existing fns.
                         if (rslt == null)
                             rslt = MemberCacheForMethods(fns.ToArray(), MethodFlags.SYNC_METHOD_EXTENSION);
-                        else rslt.extension_fns = MethodCache.new_cache(fns.ToArray(), MethodFlags.SYNC_METHOD_EXTENSION, GetMemberResultType);
+                        else
+                        {
+                            rslt.extension_fns = MethodCache.new_cache(fns.ToArray(), MethodFlags.SYNC_METHOD_EXTENSION, GetMemberResultType);
+                            rslt.MemberSyntax |= rslt.extension_fns.MemberSyntax;
+                        }
                     }
                     if (rslt != null)
                         rslt.searched = true;
@@ -382,7 +386,7 @@ namespace Telsalin.CoreBridge
             Exception e = null;
             List<MemberInfo> li = new();
             rslt = null;
-            foreach (var f in fns.fns)
+            foreach (var f in (fns ?? extension_fns).fns)
             {
                 var mi = (MethodInfo)f.fn;
                 try
@@ -654,7 +658,8 @@ namespace Telsalin.CoreBridge
         }
 
         /// <summary>
-        /// Closes the ordinary overloads of cache over types through FilterByGenerics.
+        /// Closes the ordinary overloads of cache over types through FilterByGenerics, or its
+        /// extension methods when it has no ordinary ones.
         /// </summary>
         public static Error MakeGenericFunction(nint sdyalog, MemberCache cache, Type[] types, out MemberCache rslt)
         {

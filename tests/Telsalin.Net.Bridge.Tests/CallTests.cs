@@ -32,12 +32,14 @@ namespace Telsalin.Net.Bridge.Tests
         public static string Fail() => throw new InvalidOperationException("no");
         public int Add(int n) => Count += n;
         public void Clear() { Count = 0; Changed?.Invoke(this, EventArgs.Empty); }
+        public void Reset() { Count = 0; }
         public class Inner { }
     }
 
     public static class CallTargetExtensions
     {
         public static bool Half(this CallTarget s, int n, out int half) { half = n / 2; return true; }
+        public static void Reset(this CallTarget s, int n) { s.Count = n; }
     }
 
     public class CastMeters
@@ -127,6 +129,11 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal(1, I.CallInt(Slot.NameIsEvent, obj, 0, I.W("Changed")));
             Assert.Equal(0, I.CallInt(Slot.NameIsEvent, obj, 0, I.W("Count")));
             Member(I, obj, 0, "Changed", 8);
+            // An extension that takes arguments adds its syntax to an own method that takes none.
+            I.Assemblies(Self);
+            nint fsyn = I.Out();
+            Assert.Equal(3, I.CallInt(Slot.IsMember, obj, 0, I.W("Reset"), fsyn, I.Out(), 0));
+            Assert.Equal(4, Marshal.ReadInt32(fsyn));
             Assert.Equal(1, I.CallInt(Slot.IsInterfaceMethod, I.Handle(typeof(IDisposable)), I.W("Dispose")));
             Assert.Equal(0, I.CallInt(Slot.IsInterfaceMethod, I.Handle(typeof(System.Collections.ICollection)), I.W("Count")));
             Assert.Equal(1 | 8, I.CallInt(Slot.GetTypeFlags, I.Handle(typeof(IDisposable))));

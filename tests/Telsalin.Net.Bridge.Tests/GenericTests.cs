@@ -85,6 +85,13 @@ namespace Telsalin.Net.Bridge.Tests
             var (rc, a) = Execute(I, Marshal.ReadIntPtr(rslt), I.Nest(I.Num(3), I.Num(4)));
             Assert.Equal(0, rc);
             Assert.Equal(new[] { 3, 4 }, I.ReadAt(Interp.Get(a, E, "args")));
+            // An entry of extension methods alone closes them.
+            I.Assemblies("Telsalin.Net.Bridge.Tests");
+            var box = new GenBox();
+            Assert.Equal(0, I.CallInt(Slot.MakeGenericFunction, I.Member(I.Handle(box), 0, "Tagged"), Types(I, typeof(int)), rslt));
+            (rc, a) = Execute(I, Marshal.ReadIntPtr(rslt), I.Nest(I.Num(3)), id: box);
+            Assert.Equal(0, rc);
+            Assert.Equal("Int32", I.ReadAt(Interp.Get(a, E, "args")));
         }
 
         [Fact]
