@@ -376,10 +376,10 @@ namespace Telsalin.CoreBridge
     public static nint GetTypeOf(nint pThis, nint sdyalog, nint ac, 
         [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(Interop.wchar_t.Marshaler))] string name)
     {
-      // Type.GetType(string) returns null rather than throwing for a name it cannot resolve.
-      // Without an assembly-qualified name, it searches only the calling assembly and the core
-      // library.
-      var type = Type.GetType(name);
+      // The assemblies in ac are searched first. Type.GetType(string) returns null rather than
+      // throwing for a name it cannot resolve. Without an assembly-qualified name, it searches
+      // only the calling assembly and the core library.
+      var type = Types.GetTypeOf(ac, name) ?? Type.GetType(name);
       return GCHANDLE.Create(type);
     }
 

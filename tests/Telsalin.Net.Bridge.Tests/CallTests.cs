@@ -113,6 +113,7 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal(0, I.CallInt(Slot.IsNamespace, asm, I.W("Telsalin.Net.Brid")));
             Assert.Same(typeof(CallTarget.Inner), Interp.Obj(I.Call(Slot.GetMyType, Marshal.ReadIntPtr(h), asm, I.W("Inner"))));
             Assert.Same(typeof(Version), Interp.Obj(I.Call(Slot.GetTypeOf, asm, I.W("System.Version"))));
+            Assert.Same(typeof(CallTarget), Interp.Obj(I.Call(Slot.GetTypeOf, asm, I.W("Telsalin.Net.Bridge.Tests.CallTarget"))));
         }
 
         [Fact]
