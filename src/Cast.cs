@@ -36,12 +36,18 @@ internal class Cast
       pkt.mkarray(ELTYPE.APLPNTR, 1);
       pkt.install(p, new int[1], true);
       var match = Arguments.FindMatch(cache.fns, pkt, out var error);
-      if (match != null)
+      try
       {
-        var iargs = Arguments.Convert(match, null, null, pkt, out var br);
-        rslt = match.fn.Invoke(null, iargs);
+        if (match != null)
+        {
+          var iargs = Arguments.Convert(match, null, null, pkt, out var br);
+          rslt = match.fn.Invoke(null, iargs);
+        }
       }
-      pkt.release();
+      finally
+      {
+        pkt.release();
+      }
     }
     return rslt;
   }

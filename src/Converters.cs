@@ -267,9 +267,8 @@ namespace Telsalin.CoreBridge
             byref = null;
             if (Converters.IsObject(args.get_p_at(index), t, out WEIGHT weight, out byref)) {
                 obj = Converters.ConvertToObject(args.get_p_at(index), t);
-                // && binds tighter than ||, so any by-ref target type enters this block even
-                // without a ByRef wrapper.
-                if ((byref != null) && (obj != null) && t.IsArray || t.IsByRef) {
+                // Only a ByRef wrapper holding a value enters this block.
+                if ((byref != null) && (obj != null) && (t.IsArray || t.IsByRef)) {
                     if (t.IsArray) {
                         obj = CopyArray((Array)obj, t.GetElementType());
                     }

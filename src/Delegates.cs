@@ -55,8 +55,8 @@ namespace Telsalin.CoreBridge
     /// Converts the interpreter value at lp to the Type held by the trslt handle and returns a new
     /// handle to the result, passing an empty int array as the second argument of ConvertToType.
     /// Any exception leaves h_rslt at IntPtr.Zero, whether it comes from resolving the handle, the
-    /// cast to Type or the conversion itself. A zero return is therefore the only sign of failure
-    /// the caller gets.
+    /// cast to Type or the conversion itself; with raise set, the exception is also saved in the
+    /// workspace.
     /// </summary>
     public static nint delPockToType(nint pThis, nint sdyalog, nint lp, nint trslt, int raise)
     {
@@ -68,7 +68,7 @@ namespace Telsalin.CoreBridge
         var rslt = Converters.ConvertToType(pock, new int[] { }, type);
         h_rslt = GCHANDLE.Create(rslt);
       }
-      catch { };
+      catch (Exception e) { if (raise != 0) Telsalin.CoreBridge.Exceptions.Utils.SetException(new Workspace(sdyalog), e); };
       return h_rslt;
     }
 

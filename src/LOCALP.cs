@@ -140,19 +140,25 @@ namespace Telsalin.CoreBridge
             }
             Assert.IsTrue(() => { return totype != ELTYPE.NONE; });
             var h = GCHandle.Alloc(array, GCHandleType.Pinned);
-            var p = h.AddrOfPinnedObject().ToPointer();
-            var np = POCKET.getarray(this.workspace, totype, shape, new IntPtr(p), Dtype);
-            h.Free();
+            POCKET np;
+            try
+            {
+                var p = h.AddrOfPinnedObject().ToPointer();
+                np = POCKET.getarray(this.workspace, totype, shape, new IntPtr(p), Dtype);
+            }
+            finally
+            {
+                h.Free();
+            }
             this.install(np, index);
         }
         /// <summary>
-        /// The pocket is made and installed before the NaN check, so a NaN leaves an uninitialised
-        /// scalar in place.
+        /// A NaN is refused before the pocket is made, so the slot keeps its previous value.
         /// </summary>
         public void doubletopock(double val, int[] index)
         {
-            var p = this.mkarray(ELTYPE.APLDOUB, new int[] { }, index);
             if (Double.IsNaN(val)) throw new TelsalinErrorException(Error.EDOMAIN);
+            var p = this.mkarray(ELTYPE.APLDOUB, new int[] { }, index);
             Marshal.Copy(new double[] { val }, 0, p.data, 1);
         }
         public void decimaltopock(Decimal val, int[] index)

@@ -365,8 +365,14 @@ namespace Telsalin.CoreBridge
                     var localp = new LOCALP(p);
                     // A nested pocket is converted as if it were requested as Object, and its
                     // temporary local is cut afterwards.
-                    rslt = Converters.ConvertToType(localp, new int[] { }, typeof(Object));
-                    localp.Cutp();
+                    try
+                    {
+                        rslt = Converters.ConvertToType(localp, new int[] { }, typeof(Object));
+                    }
+                    finally
+                    {
+                        localp.Cutp();
+                    }
                     break;
                 default:
                     throw new NotSupportedException();

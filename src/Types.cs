@@ -116,7 +116,8 @@ namespace Telsalin.CoreBridge
         /// <summary>
         /// Bit 8 of classes selects methods, bit 4 selects fields and properties, and bit 256
         /// selects events. Public statics, including inherited ones, are always searched; instance
-        /// members are searched only when an object is present.
+        /// members are searched only when an object is present, non-public ones only with NonPublic
+        /// set.
         /// </summary>
         public static int GetMembers(Workspace workspace, IntPtr handle, IntPtr type, IntPtr lp, int classes, int NonPublic, string sp)
         {
@@ -128,6 +129,8 @@ namespace Telsalin.CoreBridge
             if (0 != (classes & 256)) classes2 |= MemberTypes.Event;
             if (null != ot.Item1)
                 flags |= BindingFlags.Instance;
+            if (0 != NonPublic)
+                flags |= BindingFlags.NonPublic;
             var res = ot.Item2
                 .FindMembers(classes2, flags, Type.FilterName, sp + "*")
                 .Where(m => IsValidMember(m, sp))
