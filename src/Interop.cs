@@ -185,6 +185,9 @@ namespace Telsalin.CoreBridge
 
                 void System.Runtime.InteropServices.ICustomMarshaler.CleanUpNativeData(IntPtr pNativeData)
                 {
+                    // Frees each string up to the terminating null entry, then the array.
+                    for (int i = 0; pNativeData.NonZero() && pNativeData.ReadIntPtr(i).NonZero(); i++)
+                        Interop.Free(pNativeData.ReadIntPtr(i));
                     Interop.Free(pNativeData);
                 }
 
@@ -195,8 +198,9 @@ namespace Telsalin.CoreBridge
                 }
 
                 /// <summary>
-                /// An empty array gives a null pointer. The array holds no count and no terminating
-                /// entry, so the native side must get the length some other way.
+                /// An empty array gives a null pointer. The array holds no count; a null entry ends it so
+                /// that CleanUpNativeData can free each string. The native side must get the length some
+                /// other way.
                 /// </summary>
                 IntPtr System.Runtime.InteropServices.ICustomMarshaler.MarshalManagedToNative(object managedObj)
                 {
@@ -205,12 +209,13 @@ namespace Telsalin.CoreBridge
                     
                     if (strs.Length != 0)
                     {
-                        ptr = Interop.Allocate(System.Runtime.InteropServices.Marshal.SizeOf(typeof(IntPtr)) * strs.Length);
+                        ptr = Interop.Allocate(System.Runtime.InteropServices.Marshal.SizeOf(typeof(IntPtr)) * (strs.Length + 1));
                         
                         for (int i = 0; i < strs.Length; i++)
                         {
                            ptr.WriteIntPtr(Interop.wchar_t.FromString(strs[i]), i);
                         }
+                        ptr.WriteIntPtr(IntPtr.Zero, strs.Length);
                     }
 
                     return ptr;

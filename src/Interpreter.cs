@@ -86,7 +86,7 @@ namespace Telsalin.CoreBridge
                 if (and_stack && e.StackTrace != null)
                 {
                     tabs += 1;
-                    this.OutputErrorString(tabs, "(" + s + ")");
+                    this.OutputErrorString(tabs, "(" + e.StackTrace + ")");
                 }
                 e = e.InnerException; tabs++;
             }
@@ -362,7 +362,6 @@ namespace Telsalin.CoreBridge
         /// </summary>
         private nint Load(Assembly launcher, bool debug, ref string err)
         {
-            this.hDll_ = IntPtr.Zero;
             if (this.hDll_ == IntPtr.Zero)
             {
                 // Always added, so the engine can tell it is hosted by this bridge.
@@ -430,12 +429,11 @@ namespace Telsalin.CoreBridge
         {
             bool unloaded = false;
             Monitor.Enter(this);
-            // Dereferences workspace_, so this throws if no workspace was ever created.
-            if (this.workspace_.syserror_ == 0 || force)
+            if (this.workspace_ == null || this.workspace_.syserror_ == 0 || force)
             {
                 if (hDll_ != IntPtr.Zero)
                 {
-                    unload_Interpreter(hDll_, force ? 1 : 1);
+                    unload_Interpreter(hDll_, force ? 1 : 0);
                     hDll_ = IntPtr.Zero;
                     try
                     {

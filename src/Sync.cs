@@ -39,10 +39,10 @@ namespace Telsalin.CoreBridge
     internal static void Wait(Workspace workspace, ThreadMap map)
     {
       bool processed = false;
-      // processed is never set, so this loop only ends if map.Wait throws.
+      // Waits again until the host hands control back normally (return code 0).
       while (!processed)
       {
-        map.Wait();
+        processed = map.Wait() == 0;
 
       }
     }

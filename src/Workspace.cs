@@ -481,7 +481,7 @@ namespace Telsalin.CoreBridge
             CheckSyserror();
             var user_map = new ThreadMap(this, null,
                     target,
-                    null,
+                    thunks,
                     0, idx_class, false, null, null, null, null, 0);
 
             var map2 = AddRequest(SyncState.SYNC_DO_GETINSTANCE, user_map);

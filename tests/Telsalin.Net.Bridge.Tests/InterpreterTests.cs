@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Telsalin.CoreBridge;
 using Telsalin.CoreBridge.Exceptions;
 using Xunit;
@@ -19,10 +20,12 @@ namespace Telsalin.Net.Bridge.Tests
         public void InstancesKeepTheInterpreterLoadedAndTheLastOneUnloadsIt()
         {
             var interpreter = new TelsalinInterpreter();
-            Assert.NotEqual(0, interpreter.Load(null));
+            var handle = interpreter.Load(null);
+            Assert.NotEqual(0, handle);
             var copy = interpreter.DllPath;
             Assert.NotEqual(Shipped, copy);
             Assert.True(File.Exists(copy));
+            Assert.Equal(handle, interpreter.Load(null));
 
             var telsalin = new ToTelsalin(interpreter);
             var first = telsalin.CreateInstance(new object());
@@ -90,6 +93,7 @@ namespace Telsalin.Net.Bridge.Tests
             interpreter.Load(null);
             var ws = interpreter.workspace_;
             var map = new ThreadMap(ws);
+            Assert.True(Task.Run(() => Sync.Wait(ws, map)).Wait(5000));
             ThreadMapSetSYSERROR(map.get_ptr(), 7);
             Assert.IsType<TelsalinSyserrorException>(ws.CheckErrors(map, "Echo"));
             Assert.Same(ws.SyserrorException, interpreter.SyserrorException);
@@ -102,6 +106,7 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.True(interpreter.IsLoaded());
             Assert.True(interpreter.Unload());
             Assert.False(interpreter.IsLoaded());
+            Assert.True(new TelsalinInterpreter(Shipped).Unload());
         }
     }
 }
