@@ -551,7 +551,7 @@ internal static class Delegates
     [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(Interop.wchar_t.Marshaler))]
     string name)
   {
-    var ty = Type.GetType(name);
+    var ty = Types.GetTypeOf(ac, name) ?? Type.GetType(name);
     return GCHANDLE.Create(ty);
   }
 

@@ -480,7 +480,7 @@ namespace Telsalin.CoreBridge
         internal Int32 CreateInstance(IntPtr thunks, Int32 idx_class, object target)
         {
             CheckSyserror();
-            var map = new ThreadMap(this, null, target, null, 0, idx_class, false, null, null, null, null, 0);
+            var map = new ThreadMap(this, null, target, thunks, 0, idx_class, false, null, null, null, null, 0);
             var result = AddRequest(SyncState.SYNC_DO_GETINSTANCE, map);
             while (result.state != SyncState.SYNC_DONE_GETINSTANCE)
                 result.Wait();
