@@ -230,6 +230,7 @@ namespace Telsalin.CoreBridge
                             // Instance members keep fns, and the extensions go alongside in
                             // extension_fns rather than replacing them.
                             cache.extension_fns = MethodCache.new_cache(extensions = temp.ToArray(), true, GetMemberResultType);
+                            cache.MemberSyntax |= cache.extension_fns.MemberSyntax;
                         }
                     }
                     if (cache != null) cache.searched = true; // stop searching for extensions
