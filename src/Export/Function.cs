@@ -299,11 +299,11 @@ namespace Telsalin.CoreBridge.Export
           attributes = MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig;
         }
 
-        // Members of an interface type have no body, so they must be abstract and take their own
-        // slot.
+        // Members of an interface type have no body, so they must be abstract and virtual and take
+        // their own slot.
         if (nsBuilder.typeBuilder_.IsInterface)
         {
-          attributes |= MethodAttributes.NewSlot | MethodAttributes.Abstract;
+          attributes |= MethodAttributes.NewSlot | MethodAttributes.Abstract | MethodAttributes.Virtual;
         }
 
         // Interface implementations are sealed and take a new slot; OverrideInterfaceMethod in
@@ -690,6 +690,8 @@ namespace Telsalin.CoreBridge.Export
           IL.Emit(OpCodes.Ret);
 
           IL = CProtected.GetILGenerator();
+          if (!nsBuilder.is_value_type_)
+            EmitBaseConstructor(nsBuilder.typeBuilder_, IL);
           EmitConstructorBody (nsBuilder, IL, G0 + 1);
         }
         else
@@ -698,6 +700,8 @@ namespace Telsalin.CoreBridge.Export
 
           IL = CPublic.GetILGenerator();
 
+          if (!nsBuilder.is_value_type_)
+            EmitBaseConstructor(nsBuilder.typeBuilder_, IL);
           EmitConstructorBody(nsBuilder, IL, -1);
         }
         return IL;
@@ -759,7 +763,7 @@ namespace Telsalin.CoreBridge.Export
         if (baseCtor != null)
         {
           IL.Emit(OpCodes.Ldarg_0);                        // push "this"
-          IL.Emit(OpCodes.Callvirt, baseCtor);
+          IL.Emit(OpCodes.Call, baseCtor);
         }
         return baseCtor != null;
       }

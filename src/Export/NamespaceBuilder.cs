@@ -215,13 +215,22 @@ namespace Telsalin.CoreBridge.Export
       else
       {
         // The array or by-ref suffix is cut off before looking among types still being built, so
-        // "Point[]" and "Point&" are both looked up as "Point".
+        // "Point[]" and "Point&" are both looked up as "Point", and then put back on the type found.
         string stripped = name.Split(new[] { '[', '&' })[0];
         t = workspace_builder_.workspace_.FindTypeBuilder(namespaceinfo_.idx, stripped);
         // The full, uncut name goes to the general resolver only when no workspace type matched.
         if (t == null)
         {
           (_, t) = Types.ResolveType(workspace_builder_.reporter_, Assemblies_, Using_, name);
+        }
+        else
+        {
+          // "[]" makes an array, "[,]" an array of rank 2 and "&" a by-ref type, left to right.
+          foreach (string suffix in name.Substring(stripped.Length).Split(']'))
+          {
+            t = suffix == "&" ? t.MakeByRefType() : suffix == "[" ? t.MakeArrayType() :
+                suffix.Trim(',') == "[" ? t.MakeArrayType(suffix.Length) : t;
+          }
         }
       }
 
@@ -347,10 +356,13 @@ namespace Telsalin.CoreBridge.Export
 
       TypeAttributes typeAttributes = TypeAttributes.Public;
 
-      // A base type of void marks a struct, which is made sealed with sequential layout.
+      // A base type of void marks a struct, which derives from ValueType and is made sealed with
+      // sequential layout.
       if (basetype_ != null && this.basetype_.Equals(typeof(void)))
       {
         /* A structure */
+        this.basetype_ = typeof(ValueType);
+        this.is_value_type_ = true;
         typeAttributes |= TypeAttributes.Sealed;
         typeAttributes |= TypeAttributes.SequentialLayout;
       }
@@ -686,9 +698,10 @@ namespace Telsalin.CoreBridge.Export
     {
       /* Standard Dispose/Finalize */
       MethodBuilder Dispose_ = IDisposable_Dispose_;
-      // Nothing is emitted when an exported Dispose was already bound to IDisposable_Dispose_.
-      // That includes the Finalize method below.
-      if (null == (Dispose_))
+      // Nothing is emitted when an exported Dispose was already bound to IDisposable_Dispose_, or
+      // for an interface, which has no instance fields to dispose. That includes the Finalize
+      // method below.
+      if (null == (Dispose_) && !is_interface_)
       {
         // FamANDAssem (2) ORed with Family (4) gives 6, the Public access value, so the default
         // Dispose is a public, virtual, hide-by-sig method.
@@ -911,14 +924,15 @@ namespace Telsalin.CoreBridge.Export
           fa = FieldAttributes.Private;
         }
 
-        // When no type name is given, the field is typed as object. Otherwise the name is resolved
-        // through ResolveType, so workspace types and generic parameters are found.
+        // When no type name is given, the field is typed as object. Otherwise the name is looked up
+        // among the generic parameters, then resolved through ResolveType, so workspace types and
+        // generic parameters are found.
         LOCALP t = fld.type(workspace_);
         Type fieldType = typeof(object);
         if (t.get_p_at() != null)
         {
           string type = Converters.ConvertToString(t);
-          fieldType = ResolveType(type).Item2;
+          fieldType = GetGenericParameter(type) ?? ResolveType(type).Item2;
         }
         FieldBuilder builder_ = this.typeBuilder_.DefineField(fld.name, fieldType, fa);
 

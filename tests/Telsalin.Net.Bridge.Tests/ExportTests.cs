@@ -18,6 +18,12 @@ namespace Telsalin.Net.Bridge.Tests
         public Shape(string name, int sides) { Name = name; Sides = sides; }
     }
 
+    /// <summary>A .NET base class whose parameterless constructor sets a field.</summary>
+    public class Tally
+    {
+        public int Count = 1;
+    }
+
     public interface ITagged { }
 
     public interface IEcho<T> { T Echo(T value); }
@@ -48,13 +54,16 @@ namespace Telsalin.Net.Bridge.Tests
         }
 
         public nint Namespace(string name, int idx = 1, string baseclass = null, string generics = "",
-            string assemblies = "System.Runtime", string usings = "System", nint parent = 0)
+            string assemblies = "System.Runtime", string usings = "System", nint parent = 0,
+            Type basetype = null, bool iface = false)
         {
             const string S = "NAMESPACEINFO";
             var info = Interp.Alloc(S);
             Interp.Set(info, S, "ns", parent);
             Interp.Set(info, S, "name", I.W(name));
             Interp.Set(info, S, "baseclass", I.W(baseclass));
+            Interp.Set(info, S, "basetype", I.Handle(basetype));
+            Interp.Set(info, S, "is_interface", iface ? 1 : 0);
             Interp.Set(info, S, "genericTypeParameters", I.W(generics));
             Interp.Set(info, S, "idx", idx);
             Interp.Set(info, S, "ass", I.Assemblies(assemblies));
@@ -212,6 +221,10 @@ namespace Telsalin.Net.Bridge.Tests
             Args();
             Assert.Equal(0, I.CallInt(Slot.CallBaseConstructor, args));
             Assert.Equal(("square", 4), (square.Name, square.Sides));
+
+            var point = new Exporter(I);
+            point.Namespace("Demo.Point", basetype: typeof(void));
+            Assert.True(point.Finish().GetType("Demo.Point").IsValueType);
         }
 
         [Fact]
@@ -226,6 +239,8 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal(1, x.Field("Shared", "String", 0, Exporter.PUBLIC | Exporter.SHARED));
             Assert.Equal(1, x.Field("Guarded", "Int32", 0, Exporter.PROTECTED | Exporter.PUBLIC));
             Assert.Equal(1, x.Field("Hidden", "Int32", I.Str("not a number"), 0));
+            Assert.Equal(1, x.Field("Many", "Fields[]", 0));
+            Assert.Equal(1, x.Function("Swap", Exporter.PUBLIC, null, "Fields& other"));
             var t = x.Finish().GetType("Demo.Fields");
 
             const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
@@ -235,6 +250,8 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal(FieldAttributes.Family, Access("Guarded"));
             Assert.Equal(FieldAttributes.Private, Access("Hidden"));
             Assert.Equal(0, t.GetField("Hidden", all).GetValue(Activator.CreateInstance(t)));
+            Assert.Equal(t.MakeArrayType(), t.GetField("Many").FieldType);
+            Assert.Equal(t.MakeByRefType(), t.GetMethod("Swap").GetParameters()[0].ParameterType);
         }
 
         /// <summary>
@@ -246,6 +263,9 @@ namespace Telsalin.Net.Bridge.Tests
         {
             using var I = new Interp();
             var x = new Exporter(I);
+            var shape = x.Namespace("Demo.IShape", 2, iface: true);
+            Assert.Equal(1, x.Function("Area", Exporter.PUBLIC, "Double"));
+            Assert.Equal(0, I.CallInt(Slot.FinalizeNamespace, shape, 0));
             var nsb = x.Namespace("Demo.Echoer");
             Assert.Equal(0, I.CallInt(Slot.UpdateInterfaces, nsb, I.Handle(typeof(IEcho<int>))));
             x.SavedInterface = I.Object(typeof(IEcho<int>));
@@ -253,8 +273,10 @@ namespace Telsalin.Net.Bridge.Tests
             x.SavedInterface = I.Object(typeof(IDisposable));
             var said = Interp.Messages(() => Assert.Equal(0, x.Function("Dispose", Exporter.PUBLIC, null)));
             Assert.Contains("Method's interface is not one of the interfaces this class implements", said);
-            var t = x.Finish().GetType("Demo.Echoer");
+            var a = x.Finish();
+            var t = a.GetType("Demo.Echoer");
             Assert.Equal("IEcho.Echo", t.GetInterfaceMap(typeof(IEcho<int>)).TargetMethods[0].Name);
+            Assert.True(a.GetType("Demo.IShape").GetMethod("Area").IsAbstract);
         }
 
         [Fact]
@@ -267,6 +289,7 @@ namespace Telsalin.Net.Bridge.Tests
             Assert.Equal(("T", true), (T.Name, T.IsGenericParameter));
             Assert.Equal(0, I.Call(Slot.GetGenericParameter, box, I.W("U")));
             Assert.Equal(1, x.Function("Echo", Exporter.PUBLIC, "T", "T value"));
+            Assert.Equal(1, x.Field("Value", "T", 0));
             Assert.Equal(0, I.CallInt(Slot.FinalizeNamespace, box, 0));
             var inner = x.Namespace("Demo.Pair", 2, generics: "U", parent: box);
             Assert.NotEqual(0, I.Call(Slot.GetGenericParameter, inner, I.W("T")));
@@ -275,6 +298,7 @@ namespace Telsalin.Net.Bridge.Tests
 
             var t = a.GetType("Demo.Box");
             Assert.Equal(t.GetGenericArguments()[0], t.GetMethod("Echo").ReturnType);
+            Assert.Equal(t.GetGenericArguments()[0], t.GetField("Value").FieldType);
             var ints = t.MakeGenericType(typeof(int));
             Assert.Equal(9, ints.GetMethod("Echo").Invoke(Activator.CreateInstance(ints), new object[] { 9 }));
         }
@@ -284,12 +308,13 @@ namespace Telsalin.Net.Bridge.Tests
         {
             using var I = new Interp("Make");
             var x = new Exporter(I);
-            x.Namespace("Demo.Made");
+            var made = x.Namespace("Demo.Made");
+            Assert.Equal(0, I.CallInt(Slot.UpdateBaseType, made, I.Handle(typeof(Tally))));
             Assert.Equal(1, x.Function("Make", Exporter.CTOR | Exporter.PUBLIC, null, "Int32 size"));
             Assert.Equal(1, x.Function("Other", Exporter.CTOR | Exporter.PUBLIC, null, "String name"));
             var t = x.Finish().GetType("Demo.Made");
             Assert.Null(t.GetConstructor(Type.EmptyTypes));
-            Assert.NotNull(Activator.CreateInstance(t, 3));
+            Assert.Equal(1, ((Tally)Activator.CreateInstance(t, 3)).Count);
             var e = Assert.Throws<TargetInvocationException>(() => Activator.CreateInstance(t, "x"));
             Assert.IsType<MissingMethodException>(e.InnerException);
 
