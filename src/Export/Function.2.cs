@@ -600,7 +600,7 @@ namespace Telsalin.CoreBridge.Export
                 if (baseConstructor != null)
                 {
                     IL.Emit(OpCodes.Ldarg_0);               // push this
-                    IL.Emit(OpCodes.Callvirt, baseConstructor);
+                    IL.Emit(OpCodes.Call, baseConstructor);
                 }
                 return (null != baseConstructor);
             }

@@ -126,8 +126,8 @@ internal class NamespaceBuilder
     }
     else
     {
-      // Array and by-ref suffixes are cut off only for the workspace lookup; the fallback resolver
-      // gets the full name.
+      // Array and by-ref suffixes are cut off only for the workspace lookup, and put back on the
+      // workspace type found; the fallback resolver gets the full name.
       var typename = name.Split (new char[] { '[', '&' })[0];
 
       type = workspace_builder_.workspace_.FindTypeBuilder(namespaceinfo_.idx, typename);
@@ -135,6 +135,15 @@ internal class NamespaceBuilder
       if (null == type)
       {
         type = Types.ResolveType(workspace_builder_.reporter_, Assemblies_ , Using_ , name).Item2;
+      }
+      else
+      {
+        // "[]" makes an array, "[,]" an array of rank 2 and "&" a by-ref type, left to right.
+        foreach (var suffix in name.Substring (typename.Length).Split (']'))
+        {
+          type = suffix == "&" ? type.MakeByRefType () : suffix == "[" ? type.MakeArrayType () :
+                 suffix.Trim (',') == "[" ? type.MakeArrayType (suffix.Length) : type;
+        }
       }
     }
 

@@ -1,12 +1,12 @@
 /*
- * Defines a class attribute whose constructor stores a workspace as raw bytes.
+ * Defines an assembly attribute whose constructor stores a workspace as raw bytes.
  */
 using System;
 using System.Reflection.Emit;
 
 namespace Telsalin.CoreBridge.Export
 {
-  [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+  [AttributeUsage(AttributeTargets.Assembly, Inherited = false)]
   public class WorkspaceAttribute : Attribute
   {
     public byte[] _ws;
