@@ -559,6 +559,8 @@ namespace Telsalin.CoreBridge.Export
 
                     // now fill in the body of the interpreter ctor with our common code
                     IL = interpreterCtor.GetILGenerator();
+                    if (!nsBuilder.is_value_type_)
+                        EmitBaseConstructor(nsBuilder.typeBuilder_, IL);
                     EmitConstructorBody(nsBuilder, IL, argnum + 1);
 
                     return IL;      // caller adds initialization
@@ -567,6 +569,8 @@ namespace Telsalin.CoreBridge.Export
                 {
                     ConstructorBuilder nonInterpreterCtor = DefineSingleConstructor(nsBuilder, ArgTypes, false);
                     var IL = nonInterpreterCtor.GetILGenerator();
+                    if (!nsBuilder.is_value_type_)
+                        EmitBaseConstructor(nsBuilder.typeBuilder_, IL);
                     EmitConstructorBody(nsBuilder, IL, -1);
                     return IL;      // caller adds initialization
                 }

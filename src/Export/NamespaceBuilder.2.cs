@@ -192,10 +192,12 @@ internal class NamespaceBuilder
 
     TypeAttributes ta = TypeAttributes.Public;
 
-    // A void base class is taken to mean a value-like type, so it is sealed with sequential
-    // layout.
+    // A void base class is taken to mean a value-like type, so it derives from ValueType and is
+    // sealed with sequential layout.
     if (null != basetype && basetype.Equals(typeof(void)))
     {
+      basetype = typeof(ValueType);
+      is_value_type_ = true;
       ta|=TypeAttributes.Sealed;
       ta|=TypeAttributes.SequentialLayout;
     };
@@ -462,11 +464,12 @@ internal class NamespaceBuilder
   }
 
   /// <summary>
-  /// Does nothing when a Dispose method has already been emitted for this type.
+  /// Does nothing when a Dispose method has already been emitted for this type, or for an
+  /// interface.
   /// </summary>
   void DefineFinalizers ()
   {
-    if (null == IDisposable_Dispose_)
+    if (null == IDisposable_Dispose_ && !is_interface_)
     {
       ILGenerator IL;
       MethodAttributes mattrs;
@@ -691,8 +694,8 @@ internal class NamespaceBuilder
     {
       var args = new NETFIELDINFO(um_args);
 
-      // Protected wins over public; shared adds Static. Public shared maps to FamORAssem, not
-      // Public.
+      // Protected wins over public; shared adds Static. Public shared maps to FamANDAssem | Family,
+      // which is 6, the value of Public.
       FieldAttributes attributes = FieldAttributes.PrivateScope;
 
       if (args.flags.HasFlag(CallFlags.OOF_PROTECTED))
