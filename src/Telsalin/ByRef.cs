@@ -31,7 +31,7 @@ namespace Telsalin
             if (t.IsByRef)
                 t = t.GetElementType();
 
-            var obj = (object)args.GetInnerObject(index);
+            var obj = args.GetInnerObject(index);
 
             if (obj is ByRef)
                 weight = WEIGHT.EXACT;
@@ -96,8 +96,7 @@ namespace Telsalin
                 {
                     try
                     {
-                        Object o = System.Convert.ChangeType(value, type_);
-                        this.value_ = o;
+                        this.value_ = System.Convert.ChangeType(value, type_);
                     }
                     catch (Exception ex)
                     {
@@ -149,26 +148,26 @@ namespace Telsalin
         /// </summary>
         public static ByRef[] Save(LOCALP args)
         {
-            ByRef[] bytes = null;
+            ByRef[] byrefs = null;
             bool found = false;
             // Only a nested (pointer) argument list is scanned; a simple scalar or vector yields
             // null.
             if (args.p != null && args.p.eltype == ELTYPE.APLPNTR)
             {
                 long count = args.p.bound;
-                bytes = new ByRef[count];
+                byrefs = new ByRef[count];
                 for (long i = 0; i < count; i++)
                 {
                     POCKET index_pocket = args.get_p_at(i);
                     if (index_pocket.isobject)
                     {
-                        bytes[i] = Convert(index_pocket.GetInnerObject());
-                        found |= bytes[i] != null;
+                        byrefs[i] = Convert(index_pocket.GetInnerObject());
+                        found |= byrefs[i] != null;
                     }
                 }
             }
 
-            return found ? bytes : null;
+            return found ? byrefs : null;
         }
 
         /// <summary>

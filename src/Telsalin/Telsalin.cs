@@ -72,8 +72,7 @@ namespace Telsalin
                 {
                     try
                     {
-                        Object v = System.Convert.ChangeType(value, type_);
-                        value_ = v;
+                        value_ = System.Convert.ChangeType(value, type_);
                     }
                     catch (Exception e) { throw new ByRefException(e); }
                 }
