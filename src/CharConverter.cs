@@ -29,8 +29,7 @@ namespace Telsalin.CoreBridge
       rank = t.IsArray ? t.GetArrayRank() : 0;
       if (p.isarray && p.rank == rank)
       {
-        ELTYPE eltype = p.eltype;
-        switch (eltype)
+        switch (p.eltype)
         {
           case ELTYPE.APLWCHAR8:
           case ELTYPE.APLWCHAR16: // UnicodeString16
@@ -115,9 +114,7 @@ namespace Telsalin.CoreBridge
 
     public static IntPtr StringToCoTaskMemUTF8(this string s)
     {
-      var ptr = Marshal.StringToCoTaskMemUTF8(s);
-
-      return ptr;
+      return Marshal.StringToCoTaskMemUTF8(s);
     }
   }
 }

@@ -86,8 +86,7 @@ namespace Telsalin.CoreBridge
     {
       if (t.IsArray)
       {
-        System.Array arr = (System.Array)obj;
-        args.stringstopock(arr, index);
+        args.stringstopock((System.Array)obj, index);
       }
       else
       {
