@@ -26,7 +26,7 @@ namespace Telsalin.CoreBridge
 
       if (p.isarray)
       {         // Array - but must be char array
-        ELTYPE l2eltype = p.eltype;
+        ELTYPE eltype = p.eltype;
         if (t.IsArray)
         { // if we're looking for an array of string
           // A nested array matches a string array only when its rank equals the target array rank.
@@ -51,7 +51,7 @@ namespace Telsalin.CoreBridge
         {          // Must be a vector                                               
           // Only character vectors or scalars of 8, 16 or 32-bit width convert exactly to a
           // string.
-          if (l2eltype == ELTYPE.APLWCHAR8 || l2eltype == ELTYPE.APLWCHAR16 || l2eltype == ELTYPE.APLWCHAR32)
+          if (eltype == ELTYPE.APLWCHAR8 || eltype == ELTYPE.APLWCHAR16 || eltype == ELTYPE.APLWCHAR32)
           {
             weight = WEIGHT.EXACT;
           }

@@ -8,9 +8,9 @@ namespace Telsalin.CoreBridge
     static class TupleExtensions
     {
 
-	public static bool isTuple(this Type tuple)
+	public static bool isTuple(this Type t)
 	{
-		return typeof(ITuple).IsAssignableFrom(tuple);
+		return typeof(ITuple).IsAssignableFrom(t);
     }
     }
     internal class TupleConverter : WorkspaceConverter<Object>
