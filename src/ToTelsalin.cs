@@ -247,7 +247,7 @@ namespace Telsalin.CoreBridge
 
 		ToTelsalin telsalin=new ToTelsalin(interpreter,IntPtr.Zero,0,false,null);
 		var argsList=new System.Collections.Generic.List<string>(args);
-		argsList.Insert(0,(AseemblyExtensions.LocalCodeBase(type.Assembly)));
+		argsList.Insert(0,(AssemblyExtensions.LocalCodeBase(type.Assembly)));
 
 		return telsalin.RunLX(argsList.ToArray());
 

@@ -4,7 +4,7 @@
 using System.Reflection;
 namespace Telsalin.CoreBridge
 {
-    static class AseemblyExtensions
+    static class AssemblyExtensions
     {
         public static string LocalCodeBase(this Assembly assembly)
         {

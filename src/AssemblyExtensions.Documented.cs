@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace Telsalin.CoreBridge
 {
-    internal static class AseemblyExtensions
+    internal static class AssemblyExtensions
     {
         /// <summary>
         /// Resolve location of assembly.
