@@ -10,9 +10,7 @@ namespace Telsalin.CoreBridge
         public static string LocalCodeBase(this Assembly assembly)
         {
             // Empty for assemblies loaded from memory rather than a file.
-            string codebase = assembly.Location;
-
-            return codebase;
+            return assembly.Location;
         }
     }
 }

@@ -8,8 +8,7 @@ namespace Telsalin.CoreBridge
     {
         public static string LocalCodeBase(this Assembly assembly)
         {
-            string result = assembly.Location;
-            return result;
+            return assembly.Location;
         }
     }
 }
