@@ -38,7 +38,7 @@ typedef intptr_t SDY;   /* workspace handle */
 typedef intptr_t HGC;   /* GC handle block: word 0 holds a .NET GCHandle */
 typedef int32_t BOOL32;
 
-/* Element types (ELTYPE in CoreBridge.cs). QUAD and NET_BYTE only describe C# source/target data. */
+/* Element types (ELTYPE in EnumsAndThunks.cs). QUAD and NET_BYTE only describe C# source/target data. */
 enum { NONE = -1, APLBOOL = 1, APLSINT, APLINTG, APLLONG, APLDOUB, APLPNTR, APLWCHAR8, APLWCHAR16,
        APLWCHAR32, APLQUAD = 13, APLDECF = 14, NET_BYTE = 101 };
 enum { ENONE = 0, EWSFULL = 1, ELENGTH = 5, EDOMAIN = 11, ENONCE = 16 };
@@ -48,7 +48,7 @@ enum { SYNC_NEW = 0, SYNC_RUNMETHOD = 1, SYNC_RUNNINGMETHOD = 2, SYNC_DONE_RUNME
        SYNC_DO_GETINSTANCE = 5, SYNC_DONE_GETINSTANCE = 6, SYNC_DO_GETTEMPLATE = 7,
        SYNC_DONE_GETTEMPLATE = 8, SYNC_ERROR = 29, SYNC_DO_ENDTHREAD = 71 };
 enum { SYNC_ERROR_METHODNOTFOUND = -1, SYNC_ERROR_GENERIC = -6 };
-/* Thunk slots: 0-based field positions in the Thunks struct of CoreBridge.cs. */
+/* Thunk slots: 0-based field positions in the Thunks struct of EnumsAndThunks.cs. */
 enum { TH_DESTROY = 10, TH_CREATE_EXCEPTION = 31, TH_TOSTRING = 51, TH_OBJECT_TO_POCK = 65,
        TH_POCK_TO_TYPE = 69 };
 
@@ -1525,7 +1525,7 @@ EXPORT POCKET *doMakeLNS(SDY sdy, POCKET *link, int32_t pcount, POCKET *const *p
 }
 
 /* ------------------------------------------------------------------------------------------------
- * The named constants (NC_* in CoreBridge.cs), made when the library loads.
+ * The named constants (NC_* in EnumsAndThunks.cs), made when the library loads.
  */
 __attribute__((constructor)) static void make_constants(void)
 {

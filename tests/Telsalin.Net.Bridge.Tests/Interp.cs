@@ -12,7 +12,7 @@ using Telsalin.CoreBridge;
 
 namespace Telsalin.Net.Bridge.Tests
 {
-    /// <summary>Slot numbers: the 0-based positions in CoreBridge.cs's Thunks.</summary>
+    /// <summary>Slot numbers: the 0-based positions in EnumsAndThunks.cs's Thunks.</summary>
     static class Slot
     {
         public const int NameIsEvent = 5, GetTypeFlags = 6, IsMember = 8, IsInterfaceMethod = 9, Destroy = 10,
