@@ -51,7 +51,7 @@ namespace Telsalin.CoreBridge
             AssemblyResolver.Detach();
         }
 
-        internal static void AtemptToUnloadEmittedLibraries()
+        internal static void AttemptToUnloadEmittedLibraries()
         {
             // Actively force the GC into running
             GC.Collect();
@@ -224,7 +224,7 @@ namespace Telsalin.CoreBridge
             // from this one.
             thunks = (nint)t.GetMethod("InitCoreBridge").Invoke(null, null);
 
-            AtemptToUnloadEmittedLibraries();
+            AttemptToUnloadEmittedLibraries();
 
             AppContext.SetSwitch("Lokad.ILPack.AssemblyGenerator.ReplaceCoreLibWithNetStandard", true);
             return thunks;

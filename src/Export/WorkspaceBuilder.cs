@@ -345,7 +345,7 @@ namespace Telsalin.CoreBridge.Export
 		/// </summary>
 		public static nint NewWorkspace(Workspace workspace, nint um_args, nint ptrs)
 		{
-			CoreBridge.AtemptToUnloadEmittedLibraries();
+			CoreBridge.AttemptToUnloadEmittedLibraries();
 
 			nint returnvalue = IntPtr.Zero;
 
