@@ -24,10 +24,7 @@ internal class Base
     Error error;
     try
     {
-      var ar = args;
-      // ar is a copy of args, so this assignment updates the original only if ExecuteMethodArgs is
-      // a reference type or writes through to native memory.
-      ar.methods = MemberCache.MemberCacheForConstructors(
+      args.methods = MemberCache.MemberCacheForConstructors(
         GetBaseConstructors(args.type));
       error = Methods.ExecuteMethod(workspace, args);
       // The constructor cache handle is released only on success; if ExecuteMethod throws, this

@@ -107,7 +107,6 @@ namespace Telsalin.CoreBridge
         /// </summary>
         internal static Error doToString(Workspace workspace, object obj, Type type, LOCALP lp)
         {
-            Error rc = Error.ENONE;
             string s;
 
             // Due to the fact that ToString is always callable, we don't want to throw an exception.
@@ -126,7 +125,7 @@ namespace Telsalin.CoreBridge
 
             lp.stringtopock(s);
 
-            return rc;
+            return Error.ENONE;
         }
 
         internal static Error doToString(Workspace workspace, nint handle, nint type, nint plp)

@@ -83,8 +83,7 @@ namespace Telsalin.CoreBridge
     {
       // Returns 1 when a debugger is attached and 0 otherwise. The other two overloads differ only
       // in the newline flag they pass.
-      bool env_enabled = Debugger.IsAttached;
-      return (env_enabled ? 1 :0);
+      return Debugger.IsAttached ? 1 : 0;
     }
 
     [ExcludeFromCodeCoverage]

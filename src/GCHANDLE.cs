@@ -57,14 +57,9 @@ namespace Telsalin.CoreBridge
 
         public static object Object(nint handle)
         {
-            object result;
-
             nint h = GCHANDLE.Handle(handle);
 
-            result = IntPtr.Zero == h ? null : ((GCHandle)h).Target;
-
-
-            return result;
+            return IntPtr.Zero == h ? null : ((GCHandle)h).Target;
         }
 
         public static T Object<T>(nint handle)

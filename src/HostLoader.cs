@@ -214,9 +214,7 @@ namespace Telsalin.CoreBridge
             get
             {
                 // combine Location with HostName
-                string? absPath = System.IO.Path.Join(Location(),TelsalinHostName);
-
-                return absPath;
+                return System.IO.Path.Join(Location(),TelsalinHostName);
             }
         }
         #endregion
