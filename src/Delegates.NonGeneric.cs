@@ -68,15 +68,12 @@ internal static class Delegates
     IntPtr trslt,
     int raise)
   {
-    // The initial zero is always overwritten; a failing conversion escapes as an exception instead
-    // of returning zero.
-    var handle = IntPtr.Zero;
+    // A failing conversion escapes as an exception instead of returning zero.
     var ty = (Type)GCHANDLE.Object(trslt);
     var pkt = new LOCALP(new Workspace(sdyalog), lp);
     // An empty index list is passed, so the whole pocket is converted.
     var obj = Converters.ConvertToType(pkt, Array.Empty<int>(), ty);
-    handle = GCHANDLE.Create(obj);
-    return handle;
+    return GCHANDLE.Create(obj);
   }
 
   public static int doToString(IntPtr pThis, IntPtr sdyalog, IntPtr handle, IntPtr type, IntPtr plp) =>
@@ -136,8 +133,7 @@ internal static class Delegates
     IntPtr handle)
   {
     var e = Enumerators.Create(new(sdyalog), handle);
-    var h = GCHANDLE.Create(e);
-    return h;
+    return GCHANDLE.Create(e);
   }
 
   public static int EnumeratorGetNext(
@@ -255,22 +251,19 @@ internal static class Delegates
   public static IntPtr NewNamespace(IntPtr pThis, IntPtr sdyalog, IntPtr ws, IntPtr um_args)
   {
     var builder = (Export.WorkspaceBuilder)(GCHANDLE.GetSavedObject(ws));
-    var inst = builder.NewNamespace(um_args);
-    return inst;
+    return builder.NewNamespace(um_args);
   }
 
   public static IntPtr NewWorkspace(IntPtr pThis, IntPtr sdyalog, IntPtr um_args, IntPtr ptrs)
   {
-    var wss = Export.WorkspaceBuilder.NewWorkspace(
+    return Export.WorkspaceBuilder.NewWorkspace(
       new Workspace(sdyalog), um_args, ptrs);
-    return wss;
   }
 
   public static int NewCoreExe(IntPtr pThis, IntPtr sdyalog, IntPtr um_args, IntPtr ptrs)
   {
-    var wss = Export.WorkspaceBuilder.NewCoreExe(
+    return Export.WorkspaceBuilder.NewCoreExe(
       new Workspace(sdyalog), um_args, ptrs);
-    return wss;
   }
 
   public static int FinalizeNamespace(IntPtr pThis, IntPtr sdyalog, IntPtr obj, IntPtr um_args)
