@@ -19,7 +19,7 @@ namespace Telsalin.CoreBridge
             string[] names = all_names.Split(',');
 
             // Add namespace representing the active workspace
-            if (active_workspace != (nint)0)
+            if (active_workspace != 0)
                 Assemblies.Add((Assembly)GCHANDLE.Object(active_workspace));
 
             // Add bridge assemblies as well.

@@ -143,11 +143,11 @@ namespace Telsalin.CoreBridge.Exceptions
 					// surrogate pairs are not combined.
 					for (int i = 0; i < ncopy; i++)
 					{
-						Marshal.WriteInt32(cp, (int)message[i]);
+						Marshal.WriteInt32(cp, message[i]);
 						cp += elsize;
 					}
 
-					Marshal.WriteInt32(cp, (int)0);
+					Marshal.WriteInt32(cp, 0);
 
 					break;
 
