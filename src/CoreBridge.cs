@@ -198,8 +198,6 @@ namespace Telsalin.CoreBridge
         /// <returns></returns>
         public static nint InitCoreBridge()
         {
-            AssemblyLoadContext hostedLoadContext2 = AssemblyLoadContext.GetLoadContext(Assembly.GetExecutingAssembly());
-
             AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
 
             return CoreBridge.GetThunks();
@@ -212,7 +210,6 @@ namespace Telsalin.CoreBridge
         public static nint LoadInDefaultContext()
         {
             nint thunks;
-            AssemblyLoadContext MyLoadContext = AssemblyLoadContext.GetLoadContext(Assembly.GetExecutingAssembly());
 
             hostedLoadContext_ = AssemblyLoadContext.Default;
 

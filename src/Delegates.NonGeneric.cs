@@ -86,9 +86,6 @@ internal static class Delegates
   [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
   public static int OutputDebugText(string text, bool newline)
   {
-    if (System.Diagnostics.Debugger.IsAttached)
-    {
-    }
     return System.Diagnostics.Debugger.IsAttached ? 1 : 0;
   }
 
