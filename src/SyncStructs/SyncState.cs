@@ -104,7 +104,7 @@ namespace Telsalin.CoreBridge.SyncStructs
         SYNC_DO_FREEWEAKREFERENCES,
         SYNC_DONE_FREEWEAKREFERENCES,
         /// <summary>
-        /// This implicit run ends at 77, which is why the explicit values resume at 78; a member
+        /// This implicit run ends at 75, and the explicit values resume at 78; a member
         /// added above must move these numbers or collide with them.
         /// </summary>
         SYNC_DONE_SYNC_0,
