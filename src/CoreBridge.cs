@@ -1,626 +1,321 @@
-/*
- * Declares the numeric vocabulary shared by both sides of the interpreter link. It has plain enums
- * whose members are fixed codes, [Flags] enums whose members are bits to be OR-ed together, and
- * one struct of pointer-sized slots. There are no methods here, and other code reads and writes
- * these values by number, so each member's integer value, not its name, is what both sides agree
- * on. Renumbering or reordering a member, or a Thunks field, silently changes what the other side
- * receives.
- */
 using System;
-using System.Collections.Concurrent;
-using System.Dynamic;
-using System.Runtime;
-using System.Runtime.CompilerServices;
+using System.Linq;
+using System.Reflection;                  // runtime access to verious type
+using System.IO;
+using System.Runtime.InteropServices;     // Marshal objects
+using System.Collections.Generic;
 using System.Runtime.Loader;
-using System.Security.Cryptography;
-using Telsalin.CoreBridge;
-
-using Telsalin.CoreBridge.ExportStructs;        // bridge ABI (def/ used by both directions)
-
+using System.Diagnostics.CodeAnalysis;
+using Telsalin.CoreBridge.Exceptions;
 
 namespace Telsalin.CoreBridge
 {
     /// <summary>
-    /// Each member is one bit, so they combine, e.g. IN | OUT | OPTIONAL is 0b01011 = 11. The bit
-    /// values match ArgFlags one for one, so a cast between the two keeps the meaning.
+    /// Entry points used by the native host: start-up, test start-up, thunk table and fatal error
+    /// reporting.
     /// </summary>
-    [Flags]
-    internal enum ARG_TYPES
+    public class CoreBridge
     {
-        IN = 0b00001,
-        OUT = 0b00010,
-        MODIFY = 0b00100,
-        OPTIONAL = 0b01000,
-        ALLOW_VOID = 0b10000
-    }
-
-    /// <summary>
-    /// Single bits 1, 2, 4, 8 and 16 that may be combined; IS_MEMBER_EXTENSION is 16, the fifth
-    /// bit, written with one more binary digit than the rest.
-    /// </summary>
-    [Flags]
-    internal enum IS_MEMBER_TYPE
-    {
-        IS_MEMBER_BASE = 0b0001,
-        IS_MEMBER_NEWED = 0b0010,
-        IS_MEMBER_SERVER = 0b0100,
-        IS_MEMBER_INTERFACE = 0b1000,
-        IS_MEMBER_EXTENSION = 0b10000
-    }
-
-    /// Represents all data types supported by Telsalin APL.
-    /// See help for more information about each type
-    public enum ELTYPE
-    {
-        /// <summary>
-        /// NONE is -1, outside the run that starts at 0, so default(ELTYPE) is APLNCHAR, not NONE.
-        /// </summary>
-        NONE = -1,
-        APLNCHAR = 0,
-        APLBOOL = 1,
-        /// <summary>
-        /// Members without an initializer take the previous value plus one, so APLSINT is 2 and
-        /// APLDECF_BID is 14; inserting a member here shifts every later code.
-        /// </summary>
-        APLSINT,
-        APLINTG,
-        APLLONG,
-        APLDOUB,
-        APLPNTR,
-        APLWCHAR8,
-        APLWCHAR16,
-        APLWCHAR32,
-        APLCMPX,
-        APLRATS,
-        APLDECF_DPD,
-        APLQUAD,
-        APLDECF_BID,
-        /// <summary>
-        /// An alias, not a new code: APLDECF and APLDECF_BID are both 14, so converting 14 back to
-        /// a name may give either one.
-        /// </summary>
-        APLDECF = APLDECF_BID,
-        /// <summary>
-        /// Set explicitly to 101, so a member added between APLDECF and NET_BYTE would continue
-        /// from 15, and one added after NET_BYTE from 102.
-        /// </summary>
-        NET_BYTE = 101
-    }
-
-    /// Enumeration of Telsalin Errors
-    public enum Error
-    {
-        /// <summary>
-        /// Hex codes with gaps: ELENGTH is 5, EDOMAIN 11, ENONCE 16 and EEXCEPTION 90;
-        /// default(Error) is 0, which is ENONE.
-        /// </summary>
-        ENONE = 0x0,
-        EWSFULL = 0x1,
-        ESYNTAX = 0x2,
-        ELENGTH = 0x5,
-        EDOMAIN = 0xB,
-        ENONCE = 0x10,
-        EEXCEPTION = 0x5A,
-        /// <summary>
-        /// These two are 0x8006 and 0x8007 (32774 and 32775), far from the low codes above.
-        /// </summary>
-        EXTERNCUTBACKERROR  = 0x8006,
-        EXTERNRESETERROR = 0x8007,
-        /// <summary>
-        /// The interpreter's codes for a .NET NotImplementedException and NotSupportedException,
-        /// after the extern codes.
-        /// </summary>
-        NET_NOT_IMPLEMENTED_EXCEPTION = 0x8008,
-        NET_NOT_SUPPORTED_EXCEPTION = 0x8009,
-    }
-
-    /// <summary>
-    /// Enumeration of pocket constants
-    /// </summary>
-    public enum POCKET_CONSTANTS
-    {
-        /// <summary>
-        /// Only the first slot has an initializer and the rest count up by one, so NC_COMMA0 is 4,
-        /// NC_NULL 8 and NC_QUAD_D 14, giving 15 slots; inserting a name renumbers every slot after
-        /// it.
-        /// </summary>
-        NC_BOOL0 = 0
-    , NC_BOOL1
-    , NC_NZILDE
-    , NC_CZILDE
-    , NC_COMMA0
-    , NC_COMMA1
-    , NC_COMMA2
-    , NC_SBLANK
-    , NC_NULL
-    , NC_ENCLOSED_CZILDE
-    , NC_ENCLOSED_NZILDE
-    , NC_NEG1
-    , NC_TELSALIN
-    , NC_QUAD_A
-    , NC_QUAD_D
-    }
+        internal static AssemblyLoadContext hostedLoadContext_;
 
 
+        public delegate int InitForTesting_delegate(
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Telsalin.CoreBridge.Interop+wchar_t+Marshaler")]
+            string dws);
 
-    /// <summary>
-    /// Bits 4 and 32, combining to 36; zero has no name.
-    /// </summary>
-    [Flags]
-    internal enum fSYN
-    {
-        fsynRARG = 4,
-        fsynRSLT = 32,
-    }
 
-    /// <summary>
-    /// Not [Flags], yet the values overlap in bits: 7 (0b0111) and 15 (0b1111) contain every bit of
-    /// 3 (0b0011), so a mask test for TYPEDEFUNCT would also match TYPEGEN and TYPESIMPLE; compare
-    /// these by equality.
-    /// </summary>
-    public enum TYPE
-    {
-        TYPEDEFUNCT = 3,
-        TYPESTACK = 5,
-        TYPEGEN = 7,
-        TYPESIMPLE = 15,
-    }
+        public delegate void install_delegate(nint d);
 
-    /// <summary>
-    /// An enumeration denoting the syntactic weaights of an argument
-    /// </summary>
-    public enum WEIGHT : int
-    {
-        /// <summary>
-        /// Values fall strictly from LOCALP 300 to IMPLICIT 2, with NONE at -1 below them all;
-        /// default(WEIGHT) is 0, which matches no member.
-        /// </summary>
-        LOCALP = 300,
-        EXACT = 200,
-        INTS = 100,
-        ENUM = 75,
-        CAST = 50,
-        TUPLE = 20,
-        GENERIC = 4,
-        CAST_TO_DELEGATE = 3,
-        IMPLICIT = 2,
-        NONE = -1,
-        /// <summary>
-        /// An object for an object parameter is exact, yet a parameter of its own type wins.
-        /// </summary>
-        EXACT_BUT_GENERIC_OBJECT = EXACT - 1,
-        /// <summary>
-        /// A null handle ranks as Converters.IsObject ranks null for a nullable type.
-        /// </summary>
-        HANDLE_NULL = CAST,
-        /// <summary>
-        /// A function converts to a delegate as a cast does, above object's GENERIC; a derived
-        /// function ranks just below a named one.
-        /// </summary>
-        FUN = CAST,
-        DER = CAST - 1,
-    }
+        [DllImport("telsalin190_64_unicode.dll", CharSet = CharSet.Unicode)]
+        #pragma warning disable SYSLIB1054
 
-    /// <summary>
-    /// Field order is the layout: a C# struct is sequential by default and every field is an nint,
-    /// so field k sits at k times IntPtr.Size bytes. Load, the fifth field, is at offset 32 in a
-    /// 64-bit process, and the 111 fields take 888 bytes there (444 in 32-bit). Moving, adding or
-    /// removing a field shifts every offset after it.
-    /// </summary>
-    internal struct Thunks
-    {
-        internal nint is_valid;
-        internal nint domain_id;
-        internal nint debug_AppDomainName;
-        internal nint GetBridgeInfo;
-        internal nint Load;
-        internal nint NameIsEvent;
-        internal nint GetTypeFlags;
-        internal nint GetTypeBuilder;
-        internal nint IsMember;
-        internal nint IsInterfaceMethod;
-        internal nint Destroy;
-        internal nint GetDesc;
-        internal nint GetProperty;
-        internal nint SetProperty;
-        internal nint SetEventHandlerWeak;
-        internal nint GetEventHandler;
-        internal nint GetField;
-        internal nint SetField;
-        internal nint IsType;
-        internal nint IsNamespace;
-        internal nint IsTypeOrNamespace;
-        internal nint NewWorkspace;
-        internal nint NewCoreExe;
-        internal nint NewNamespace;
-        internal nint EmitFunction;
-        internal nint EmitField;
-        internal nint EmitEvent;
-        internal nint RaiseEvent;
-        internal nint GetEventArgs;
-        internal nint FinalizeNamespace;
-        internal nint FinalizeWorkspace;
-        internal nint CreateTelsalinException;
-        internal nint CreateException;
-        internal nint CallBaseConstructor;
-        internal nint GetMethodDisplayForm;
-        internal nint ExecuteMethod;
-        internal nint BridgeStop;
-        internal nint LoadAssembly;
-        internal nint LoadAssemblies;
-        internal nint Cast;
-        internal nint Compact;
-        internal nint ListAllMetaData;
-        internal nint InstallMetaDataForType;
-        internal nint InUse;
-        internal nint DisplayException;
-        internal nint GetExceptionMessage;
-        internal nint SameReference;
-        internal nint GetTypeOf;
-        internal nint ReadUnicodeFile;
-        internal nint DupHandle;
-        internal nint _Sync;
-        internal nint doToString;
-        internal nint InSysError;
-        internal nint Break;
-        internal nint GetConstructors;
-        internal nint SortRefArray;
-        internal nint EmitDestroy;
-        internal nint EnumeratorCreate;
-        internal nint EnumeratorGetNext;
-        internal nint EnumeratorGetAll;
-        internal nint RunOperator;
-        internal nint RunmOperator;
-        internal nint GetBaseImplementation;
-        internal nint ClearAppDomain;
-        internal nint GetNthStackSection;
-        internal nint delObjectToPock;
-        internal nint FindMethodMatch;
-        internal nint FindBaseConstructorMatch;
-        internal nint FindPropMatch;
-        internal nint delPockToType;
-        internal nint delPockToTypes;
-        internal nint CreateNetThread;
-        internal nint AbortNetThread;
-        internal nint SetThunks;
-        internal nint ExitApplication;
-        internal nint RemoveAllEvents;
-        internal nint GetControlHandle;
-        internal nint GetMembers;
-        internal nint GetDefaultProperty;
-        internal nint SetDefaultProperty;
-        internal nint FindNetDefaultProp;
-        internal nint GetMyType;
-        internal nint GetClassTree;
-        internal nint GetMemberFlags;
-        internal nint FindOverrideTargets;
-        internal nint CheckThreadAbort;
-        internal nint SetUnicodeTable;
-        internal nint ClassImplementsMember;
-        internal nint NetControlLoad;
-        internal nint NetControlGetIUnknown;
-        internal nint SetDataTableContents;
-        internal nint GetDataTableContents;
-        internal nint SenseSearch;
-        internal nint CreateTypedDelegate;
-        internal nint NewDataBoundHandler;
-        internal nint DataBoundSendChanged;
-        internal nint GetAppDomainHandle;
-        internal nint CallDispose;
-        internal nint DumpObjectsToPocket;
-        internal nint ReleaseSemaphore;
-        internal nint OutputDebugText;
-        internal nint SendOutput;
-        internal nint doGetVersion;
-        internal nint GetGenericParameters;
-        internal nint GetGenericArgument;
-        internal nint GetGenericParameter;
-        internal nint ConstructType;
-        internal nint UpdateBaseType;
-        internal nint UpdateInterfaces;
-        internal nint MakeGenericFunction;
-        /// <summary>
-        /// Last slot; a field added after it grows the struct without moving any earlier offset.
-        /// </summary>
-        internal nint GetOverloadTypes;
-    }
-}
+        private static extern nint doInitForTesting(string dws, nint fns, int count);
 
-namespace Telsalin.CoreBridge.ExportStructs
-{
-    // -------------------------------------------------------------------
-    // Bridge-side enums
-    // -------------------------------------------------------------------
+        #pragma warning restore
 
-    [Flags]
-    internal enum GCHANDLE_FLAGS : uint
-    {
-        /// <summary>
-        /// Zero means no bit is set, so test for it by equality: Enum.HasFlag(GCHANDLE_NORMAL) is
-        /// true for every value. The other members are single bits, e.g. GCHANDLE_WEAK |
-        /// GCHANDLE_VALUETYPE is 10.
-        /// </summary>
-        GCHANDLE_NORMAL = 0,
-        GCHANDLE_NO_SYNC = 1,
-        GCHANDLE_WEAK = 2,
-        GCHANDLE_FREED = 4,
-        GCHANDLE_VALUETYPE = 8,
-        GCHANDLE_SAVED = 16,
-    }
+        [DllImport("Host", CharSet = CharSet.Unicode)]
+        #pragma warning disable SYSLIB1054
+        private static extern void report_fatal_exeception(string msg, string stack);
 
-    [Flags]
-    internal enum EngineFlags : uint
-    {
-        /// <summary>
-        /// ENGINE_F_NONE is 0 and every other member is a single bit, so any set of options fits in
-        /// one uint.
-        /// </summary>
-        ENGINE_F_NONE = 0u,
-        ENGINE_F_NOMESSAGES = 1u,
-        ENGINE_F_CONSOLE = 2u,
-        ENGINE_F_USEDOTNET = 4u,
-        ENGINE_F_RUNTIME = 8u,
-        ENGINE_F_XPLOOK = 16u,
-        ENGINE_F_EXTERNAL_WS = 32u,
-        ENGINE_F_DESCALC = 64u,
-        ENGINE_F_DISABLE_IO = 128u,
-        ENGINE_F_LOAD_DWS_FROM_MEMORY = 256u,
-        ENGINE_F_LOAD_SCRIPT_FROM_MEMORY = 512u,
-        ENGINE_F_LOAD_DWS = 1024u,
-        ENGINE_F_LOAD_SCRIPT = 2048u,
-        ENGINE_F_EMBEDDED = 4096u,
-        ENGINE_F_AUTOOFF = 8192u,
-        ENGINE_F_ALLOWOFF = 16384u,
-        ENGINE_F_IN_DOTNET = 32768u,
-        ENGINE_F_DYALOGEXE = 65536u,
-        ENGINE_F_CHECKSTACK = 131072u,
-        ENGINE_F_NO_ENVIRONMENT = 262144u,
-        ENGINE_F_MULTIHOST = 524288u,
-        ENGINE_F_SIGN_ASSEMBLY = 1048576u,
-        ENGINE_F_SIGN_DELAY = 2097152u,
-        /// <summary>
-        /// The bits jump from bit 21 (ENGINE_F_SIGN_DELAY, 2097152) to bit 24 (16777216); 4194304
-        /// and 8388608 have no name here.
-        /// </summary>
-        ENGINE_F_DELETEONUNLOAD = 16777216u,
-        ENGINE_F_SINGLETHREADED = 33554432u,
-        ENGINE_F_UNLOADWHENEMPTY = 67108864u,
-    }
+        #pragma warning restore
 
-    /// <summary>
-    /// Bits combine, e.g. a value with DOTNET_ISINTERFACE and DOTNET_ISGENERIC set is 1 | 4 = 5.
-    /// </summary>
-    [Flags]
-    internal enum TypeFlags : uint
-    {
-        DOTNET_NONE = 0u,
-        DOTNET_ISINTERFACE = 1u,
-        DOTNET_ISSEALED = 2u,
-        DOTNET_ISGENERIC = 4u,
-        DOTNET_ISTYPEDEF = 8u,
-    }
+        /// <summary>
+        /// Runs when the load context unloads, dropping cached members and the resolver hook so
+        /// they do not hold the context.
+        /// </summary>
+        [SuppressMessage("Reliability", "CA2013:Do not use ReferenceEquals with value types", Justification = "We could reimplement this, but it isn't required")]
+        private static void CoreBridge_Unloading(AssemblyLoadContext context)
+        {
 
-    /// <summary>
-    /// Three single bits; a value with all of them set is 7.
-    /// </summary>
-    [Flags]
-    internal enum InterfaceFnFlags : uint
-    {
-        DOTNET_INTERFACE_FN_IS_FN = 1u,
-        DOTNET_INTERFACE_FN_ARGS = 2u,
-        DOTNET_INTERFACE_FN_RSLT = 4u,
-    }
+            MemberCache.Clear();
+            AssemblyResolver.Detach();
+        }
 
-    /// <summary>
-    /// There are thirty-two members, one for each bit of the uint, from OOF_PUBLIC (bit 0) to
-    /// OOF_CHANGED (bit 31), so this type has no free bit left.
-    /// </summary>
-    [Flags]
-    internal enum CALLFLAGS : uint
-    {
-        OOF_PUBLIC = 1u,
-        OOF_CTOR = 2u,
-        OOF_METHOD = 4u,
-        OOF_SETTER = 8u,
-        OOF_GETTER = 16u,
-        OOF_INSTANCE = 32u,
-        OOF_SHARED = 64u,
-        OOF_PROTECTED = 128u,
-        OOF_WEBMETHOD = 256u,
-        OOF_CCTOR = 512u,
-        OOF_FINAL = 1024u,
-        OOF_INDEXER = 2048u,
-        OOF_OVERRIDE = 4096u,
-        OOF_PRIVATE = 8192u,
-        OOF_READONLY = 16384u,
-        OOF_VIRTUAL = 32768u,
-        OOF_OPERATOR = 65536u,
-        OOF_DTOR = 131072u,
-        OOF_VALIDATOR = 262144u,
-        OOF_TRIGGER = 524288u,
-        OOF_SHAPER = 1048576u,
-        OOF_INTERFACEFN = 2097152u,
-        OOF_INITTER = 4194304u,
-        OOF_INTERFACEPROP = 8388608u,
-        OOF_P_KEYED = 16777216u,
-        OOF_P_NUMBERED = 33554432u,
-        OOF_P_SIMPLE = 67108864u,
-        OOF_P_DEFAULT = 134217728u,
-        OOF_IMPLICIT_REF = 268435456u,
-        OOF_P_DEPENDENCY = 536870912u,
-        OOF_COERCER = 1073741824u,
-        /// <summary>
-        /// 2147483648 is 2^31; the literal has no u suffix, but a decimal literal above
-        /// int.MaxValue is typed uint, so it fits the underlying type.
-        /// </summary>
-        OOF_CHANGED = 2147483648,
-    }
+        internal static void AttemptToUnloadEmittedLibraries()
+        {
+            // Actively force the GC into running
+            GC.Collect();
+        }
+        internal static string DomainName
+        {
+            get { return ""; }
+        }
 
-    /// <summary>
-    /// Despite [Flags], these are codes, not bits: ISOLATION_LOCAL (3) equals ISOLATION_APPLICATION
-    /// | ISOLATION_ASSEMBLY, and 101 also has bit 0 set, so compare these values by equality.
-    /// </summary>
-    [Flags]
-    internal enum ISOLATION : uint
-    {
-        ISOLATION_PROCESS = 0u,
-        ISOLATION_APPLICATION = 1u,
-        ISOLATION_ASSEMBLY = 2u,
-        ISOLATION_LOCAL = 3u,
-        ISOLATION_DATA = 100u,
-        ISOLATION_ASEXE = 101u,
-    }
+        /// <summary>
+        /// Relative paths are made absolute first; a bare file name is taken from this assembly's
+        /// directory.
+        /// </summary>
+        internal static Assembly LoadFrom(string file)
+        {
+            string p;
+            // NetCore doesn't deal very well with relative path names, so we have to turn them into full path names
+            if (string.IsNullOrEmpty(Path.GetDirectoryName(file)))
+            {
+                // if there is no directory specified, assume the APL one (the same as the CLR core)
+                p = Path.Join(Location, file);
+            }
+            else {
+                p = Path.GetFullPath(file);
+            }
 
-    [Flags]
-    internal enum ArgFlags : uint
-    {
-        /// <summary>
-        /// ARG_IS_IN | ARG_IS_MODIFY is 5, and all five bits together make 31.
-        /// </summary>
-        ARG_IS_IN = 1u,
-        ARG_IS_OUT = 2u,
-        ARG_IS_MODIFY = 4u,
-        ARG_IS_OPTIONAL = 8u,
-        ARG_ALLOW_VOID = 16u,
-    }
-}
+            return Assembly.LoadFrom(p);
+        }
 
-namespace Telsalin.CoreBridge.SyncStructs
-{
-    [Flags]
-    internal enum MethodFlags
-    {
-        /// <summary>
-        /// DEFAULT is 0 and the rest are single bits, so SAVE_AS_OBJECT | EXTENSION is 5, and
-        /// DEFAULT is the value left when none is set.
-        /// </summary>
-        SYNC_METHOD_DEFAULT = 0,
-        SYNC_METHOD_SAVE_AS_OBJECT = 1,
-        SYNC_METHOD_FORCE_RESULT = 2,
-        SYNC_METHOD_EXTENSION = 4,
-    }
+        internal static Assembly Load(string name)
+        {
+            return Assembly.Load(name);
+        } 
 
-    [Flags]
-    internal enum SyncError
-    {
-        /// <summary>
-        /// Each member is a distinct negative code; as two's-complement ints they share high bits,
-        /// so use equality rather than bit tests despite [Flags]. Zero has no name here.
-        /// </summary>
-        SYNC_ERROR_METHODNOTFOUND = -1,
-        SYNC_ERROR_OBJECTNOTFOUND = -2,
-        SYNC_ERROR_DATABOUND_GONE = -3,
-        SYNC_ERROR_DATABOUND_NO_CONV = -4,
-        SYNC_ERROR_DATABOUND_NO_NAME = -5,
-        SYNC_ERROR_GENERIC = -6,
-    }
+        private static AssemblyLoadContext AssemblyLoadContextForObject(object obj)
+        {
+            return AssemblyLoadContext.GetLoadContext(obj.GetType().Assembly);
+        }
 
-    /// <summary>
-    /// These are numbered states, not bits, despite [Flags]: SYNC_DONE_RUNMETHOD (3) has the same
-    /// bits as SYNC_RUNMETHOD | SYNC_RUNNINGMETHOD, so compare states by equality.
-    /// </summary>
-    [Flags]
-    internal enum SyncState : uint
-    {
+        private static AssemblyLoadContext AssemblyLoadContextForObject() 
+        {
+            return AssemblyLoadContext.GetLoadContext(Assembly.GetExecutingAssembly());
+        }
+
+        private static AssemblyLoadContext AssemblyLoadContextForObject(nint handle)
+        {
+            return AssemblyLoadContextForObject(GCHANDLE.Object(handle));
+        }
+
         /// <summary>
-        /// SYNC_NEW is 0, so a zeroed state reads as SYNC_NEW. Most requests come as a pair whose
-        /// DONE value is the DO value plus one, e.g. SYNC_DO_GETFIELD 13 and SYNC_DONE_GETFIELD 14.
+        /// Any exception from ToString is turned into its inner message and returned as the string,
+        /// so the result is always ENONE.
         /// </summary>
-        SYNC_NEW = 0u,
-        SYNC_RUNMETHOD = 1u,
-        SYNC_RUNNINGMETHOD = 2u,
-        SYNC_DONE_RUNMETHOD = 3u,
-        SYNC_FINISHED = 4u,
-        SYNC_DO_GETINSTANCE = 5u,
-        SYNC_DONE_GETINSTANCE = 6u,
-        SYNC_DO_GETTEMPLATE = 7u,
-        SYNC_DONE_GETTEMPLATE = 8u,
-        SYNC_DO_STARTUPAPL = 9u,
-        SYNC_DONE_STARTAPL = 10u,
-        SYNC_DO_GETSTACK = 11u,
-        SYNC_DONE_GETSTACK = 12u,
-        SYNC_DO_GETFIELD = 13u,
-        SYNC_DONE_GETFIELD = 14u,
-        SYNC_DO_SETFIELD = 15u,
-        SYNC_DONE_SETFIELD = 16u,
-        SYNC_DO_GETPROP = 17u,
-        SYNC_DONE_GETPROP = 18u,
-        SYNC_DO_SETPROP = 19u,
-        SYNC_DONE_SETPROP = 20u,
-        SYNC_DO_CALLMETHOD = 21u,
-        SYNC_DONE_CALLMETHOD = 22u,
-        SYNC_DO_CREATEINSTANCE = 23u,
-        SYNC_DONE_CREATEINSTANCE = 24u,
-        SYNC_DO_TOSTRING = 25u,
-        SYNC_DONE_TOSTRING = 26u,
-        SYNC_DO_DISPOSE = 27u,
-        SYNC_DONE_DISPOSE = 28u,
-        SYNC_ERROR = 29u,
-        SYNC_NORMAL = 30u,
-        SYNC_THREAD_ABORTED = 31u,
-        SYNC_REMOVE = 32u,
-        SYNC_DO_UNLOADDOMAIN = 33u,
-        SYNC_DONE_UNLOADDOMAIN = 34u,
-        SYNC_DO_ASYNCGETPROP = 35u,
-        SYNC_DONE_ASYNCGETPROP = 36u,
-        SYNC_DO_ASYNCSETPROP = 37u,
-        SYNC_DONE_ASYNCSETPROP = 38u,
-        SYNC_DO_RAISEEVENT = 39u,
-        SYNC_DONE_RAISEEVENT = 40u,
-        SYNC_DO_ACCESSTRIGGER = 41u,
-        SYNC_DONE_ACCESSTRIGGER = 42u,
-        SYNC_DO_EXITPROCESS = 43u,
-        SYNC_DONE_EXITPROCESS = 44u,
-        SYNC_DO_OLEOP = 45u,
-        SYNC_DONE_OLEOP = 46u,
-        SYNC_DO_CALLBASECONSTRUCTOR = 47u,
-        SYNC_DONE_CALLBASECONSTRUCTOR = 48u,
-        SYNC_DO_ENUMERATORCREATE = 49u,
-        SYNC_DONE_ENUMERATORCREATE = 50u,
-        SYNC_DO_ENUMERATORGETALL = 51u,
-        SYNC_DONE_ENUMERATORGETALL = 52u,
+        internal static Error doToString(Workspace workspace, object obj, Type type, LOCALP lp)
+        {
+            string s;
+
+            // Due to the fact that ToString is always callable, we don't want to throw an exception.
+            try {
+                if (type == null) {
+                    type = obj.GetType();
+                }
+
+                MethodInfo m = type.GetMethod("ToString", Type.EmptyTypes);
+
+                s = (string)m.Invoke(obj, null);
+            }
+            catch (Exception e) {
+                s = e.GetInnerException().Message;
+            }
+
+            lp.stringtopock(s);
+
+            return Error.ENONE;
+        }
+
+        internal static Error doToString(Workspace workspace, nint handle, nint type, nint plp)
+        {
+            var thandle = GCHANDLE.GetObjectAndType(handle, type);
+            var lp = new LOCALP(workspace, plp);
+
+            return doToString(workspace, thandle.o, thandle.t, lp);
+
+        }
+
+        internal static void doGetVersion(Workspace workspace, nint plp)
+        {
+            new LOCALP(workspace, plp).stringtopock(workspace.VersionString);
+        }
+
+        // router for loading assemblies occurs here
+        // with the call back to InitCoreBridge to fill in the remainder of the
+        // thunks, since we don't want to require that the CoreBridge assembly
+        // and the Host assembly be loaded and have the resolver
+        // fully accessible.
+
+        private static nint SaveDelegate(Delegate del)
+        {
+            dDelegates.Add(del);
+            return Marshal.GetFunctionPointerForDelegate(del);
+        }
+        private static List<Delegate> dDelegates;
+        private static Thunks thunks;
+        private static nint iThunks_;
+
+
+        internal static string NetVersion {
+            get {
+                return String.Format("{0}.{1}", System.Environment.Version.Major, System.Environment.Version.Minor);
+            }
+        }
+
+        // This call is invoked in the default AppContext
+        // when running NUNIT tests.
+        //
+        // This doesn't result in a full initialization,
+        // because there is no full SALT interpreter infrastructure
+        // available.
+        public static Interpreter InitForTesting(string dws)
+        {
+            Interpreter I = new Interpreter()
+            {
+                SingleThreaded = true
+            };
+
+            I.AddSetting("MAXWS", "128Mb");
+            I.DllPath = Environment.GetEnvironmentVariable("OBJDIR") + "/" + HostLoader.InterpreterName;
+            I.DeleteOnUnload = false;
+            I.InitForTesting(dws);
+            return I;
+        }
+
+        private static void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs args)
+        {
+            System.Exception e = (System.Exception)args.ExceptionObject;
+
+            // Passes the message and stack of any unhandled managed exception to the host.
+            report_fatal_exeception(e.Message, e.StackTrace);
+        }
+
         /// <summary>
-        /// An unpaired state: after it, the DO values are even (54, 56, 58, 60) until
-        /// SYNC_ADDTHREAD (62), another single, makes them odd again. Whether a value is odd
-        /// therefore says nothing about whether it is a request.
+        /// Initialize CoreBridge.dll , setting up the thunks
         /// </summary>
-        SYNC_DONE_GOTMETHOD = 53u,
-        SYNC_DO_OBJECTTOPOCK = 54u,
-        SYNC_DONE_OBJECTTOPOCK = 55u,
-        SYNC_DO_GETDESC = 56u,
-        SYNC_DONE_GETDESC = 57u,
-        SYNC_DO_GETMEMBERS = 58u,
-        SYNC_DONE_GETMEMBERS = 59u,
-        SYNC_DO_ISMEMBER = 60u,
-        SYNC_DONE_ISMEMBER = 61u,
-        SYNC_ADDTHREAD = 62u,
-        SYNC_DO_ISTYPE = 63u,
-        SYNC_DONE_ISTYPE = 64u,
-        SYNC_DO_GETCONSTRUCTORS = 65u,
-        SYNC_DONE_GETCONSTRUCTORS = 66u,
-        SYNC_DO_FINDMETHODMATCH = 67u,
-        SYNC_DONE_FINDMETHODMATCH = 68u,
-        SYNC_DO_DATABIND = 69u,
-        SYNC_DONE_DATABIND = 70u,
-        SYNC_DO_ENDTHREAD = 71u,
-        SYNC_DONE_ENDTHREAD = 72u,
-        SYNC_DO_FREEWEAKREFERENCES = 73u,
-        SYNC_DONE_FREEWEAKREFERENCES = 74u,
+        /// <returns></returns>
+        public static nint InitCoreBridge()
+        {
+            AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
+
+            return CoreBridge.GetThunks();
+        }
+
         /// <summary>
-        /// The numbering skips 76 and 77: SYNC_DONE_SYNC_0 is 75 and SYNC_DO_DATABINDNOTIFY is 78.
+        /// Reloads this assembly into the default context and runs InitCoreBridge there, so the
+        /// thunks point at code in that context.
         /// </summary>
-        SYNC_DONE_SYNC_0 = 75u,
-        SYNC_DO_DATABINDNOTIFY = 78u,
-        SYNC_DONE_DATABINDNOTIFY = 79u,
-        SYNC_DO_DWACALL = 80u,
-        SYNC_DONE_DWACALL = 81u,
+        public static nint LoadInDefaultContext()
+        {
+            nint thunks;
+
+            hostedLoadContext_ = AssemblyLoadContext.Default;
+
+            Assembly a = hostedLoadContext_.LoadFromAssemblyPath(Assembly.GetExecutingAssembly().Location);
+            Type t = a.GetType("Telsalin.CoreBridge.CoreBridge");
+
+            // Called by reflection because the type loaded into the default context is distinct
+            // from this one.
+            thunks = (nint)t.GetMethod("InitCoreBridge").Invoke(null, null);
+
+            AttemptToUnloadEmittedLibraries();
+
+            AppContext.SetSwitch("Lokad.ILPack.AssemblyGenerator.ReplaceCoreLibWithNetStandard", true);
+            return thunks;
+        }
+
+ 
+        internal static string CodeBase 
+        { 
+            get { return typeof(CoreBridge).Assembly.LocalCodeBase(); } 
+        }
+
+        internal static string Location { get { return Path.GetDirectoryName(CodeBase); } }
+        
         /// <summary>
-        /// SYNC_DO_DESTROY_INSTANCE (82) has no DONE partner; the next value, 83, is
-        /// SYNC_FREE_THIS_LIBRARY.
+        /// Built once: the table is cached in iThunks_, so later calls return the same unmanaged
+        /// block without rebuilding delegates.
         /// </summary>
-        SYNC_DO_DESTROY_INSTANCE = 82u,
-        SYNC_FREE_THIS_LIBRARY = 83u,
-        SYNC_DONE_FREE_THIS_LIBRARY = 84u,
-        SYNC_HAD_SYSERROR = 85u,
+        internal static nint GetThunks()
+        {
+            if (iThunks_ == IntPtr.Zero)
+            {
+                HostLoader.Init();
+                AssemblyResolver.Attach();
+                dDelegates = new List<Delegate>();
+                thunks.LoadAssemblies = CoreBridge.SaveDelegate(new Delegates.LoadAssemblies_delegate(Delegates.LoadAssemblies));
+                thunks.IsType = CoreBridge.SaveDelegate(new Delegates.IsType_delegate(Delegates.IsType));
+                thunks.IsMember = CoreBridge.SaveDelegate(new Delegates.IsMember_delegate(Delegates.IsMember));
+                thunks.IsNamespace = CoreBridge.SaveDelegate(new Delegates.IsNamespace_delegate(Delegates.IsNamespace));
+                thunks.GetProperty = CoreBridge.SaveDelegate(new Delegates.GetProperty_delegate(Delegates.GetProperty));
+                thunks.doToString = CoreBridge.SaveDelegate(new Delegates.doToString_delegate(Delegates.doToString));
+                thunks.ExecuteMethod = CoreBridge.SaveDelegate(new Delegates.ExecuteMethod_delegate(Delegates.ExecuteMethod));
+                thunks.GetMethodDisplayForm = CoreBridge.SaveDelegate(new Delegates.GetMethodDisplayForm_delegate(Delegates.GetMethodDisplayForm));
+                thunks.GetConstructors = CoreBridge.SaveDelegate(new Delegates.GetConstructors_delegate(Delegates.GetConstructors));
+                thunks.GetField = CoreBridge.SaveDelegate(new Delegates.GetField_delegate(Delegates.GetField));
+                thunks.GetExceptionMessage = CoreBridge.SaveDelegate(new Delegates.GetExceptionMessage_delegate(Delegates.GetExceptionMessage));
+                thunks.CallDispose = CoreBridge.SaveDelegate(new Delegates.CallDispose_delegate(Delegates.CallDispose));
+                thunks.Destroy = CoreBridge.SaveDelegate(new Delegates.Destroy_delegate(Delegates.Destroy));
+                thunks.SenseSearch = CoreBridge.SaveDelegate(new Delegates.SenseSearch_delegate(Delegates.SenseSearch));
+                thunks.GetMembers = CoreBridge.SaveDelegate(new Delegates.GetMembers_delegate(Delegates.GetMembers));
+                thunks.delObjectToPock = CoreBridge.SaveDelegate(new Delegates.delObjectToPock_delegate(Delegates.delObjectToPock));
+                thunks.delPockToType = CoreBridge.SaveDelegate(new Delegates.delPockToType_delegate(Delegates.delPockToType));
+                thunks.CreateTelsalinException = CoreBridge.SaveDelegate(new Delegates.CreateTelsalinException_delegate(Delegates.CreateTelsalinException));
+                thunks.SetProperty = CoreBridge.SaveDelegate(new Delegates.SetProperty_delegate(Delegates.SetProperty));
+                thunks.SetField = CoreBridge.SaveDelegate(new Delegates.SetField_delegate(Delegates.SetField));
+                thunks.GetNthStackSection = CoreBridge.SaveDelegate(new Delegates.GetNthStackSection_delegate(Delegates.GetNthStackSection));
+                thunks.NameIsEvent = CoreBridge.SaveDelegate(new Delegates.NameIsEvent_delegate(Delegates.NameIsEvent));
+                thunks.ReleaseSemaphore = CoreBridge.SaveDelegate(new Delegates.ReleaseSemaphore_delegate(Delegates.ReleaseSemaphore));
+                thunks.EnumeratorCreate = CoreBridge.SaveDelegate(new Delegates.EnumeratorCreate_delegate(Delegates.EnumeratorCreate));
+                thunks.EnumeratorGetNext = CoreBridge.SaveDelegate(new Delegates.EnumeratorGetNext_delegate(Delegates.EnumeratorGetNext));
+                thunks.EnumeratorGetAll = CoreBridge.SaveDelegate(new Delegates.EnumeratorGetAll_delegate(Delegates.EnumeratorGetAll));
+                thunks.SetEventHandlerWeak = CoreBridge.SaveDelegate(new Delegates.SetEventHandlerWeak_delegate(Delegates.SetEventHandlerWeak));
+                thunks.RunOperator = CoreBridge.SaveDelegate(new Delegates.RunOperator_delegate(Delegates.RunOperator));
+                thunks.GetClassTree = CoreBridge.SaveDelegate(new Delegates.GetClassTree_delegate(Delegates.GetClassTree));
+                thunks.FindNetDefaultProp = CoreBridge.SaveDelegate(new Delegates.FindNetDefaultProp_delegate(Delegates.FindNetDefaultProp));
+                thunks.NewWorkspace = CoreBridge.SaveDelegate(new Delegates.NewWorkspace_delegate(Delegates.NewWorkspace));
+                thunks.FinalizeWorkspace = CoreBridge.SaveDelegate(new Delegates.FinalizeWorkspace_delegate(Delegates.FinalizeWorkspace));
+                thunks.NewNamespace = CoreBridge.SaveDelegate(new Delegates.NewNamespace_delegate(Delegates.NewNamespace));
+                thunks.FinalizeNamespace = CoreBridge.SaveDelegate(new Delegates.FinalizeNamespace_delegate(Delegates.FinalizeNamespace));
+                thunks.DupHandle = CoreBridge.SaveDelegate(new Delegates.DupHandle_delegate(Delegates.DupHandle));
+                thunks.EmitFunction = CoreBridge.SaveDelegate(new Delegates.EmitFunction_delegate(Delegates.EmitFunction));
+                thunks.NewCoreExe = CoreBridge.SaveDelegate(new Delegates.NewCoreExe_delegate(Delegates.NewCoreExe));
+                thunks.EmitField = CoreBridge.SaveDelegate(new Delegates.EmitField_delegate(Delegates.EmitField));
+                thunks.CallBaseConstructor = CoreBridge.SaveDelegate(new Delegates.CallBaseConstructor_delegate(Delegates.CallBaseConstructor));
+                thunks.GetTypeFlags = CoreBridge.SaveDelegate(new Delegates.GetTypeFlags_delegate(Delegates.GetTypeFlags));
+                thunks.IsInterfaceMethod = CoreBridge.SaveDelegate(new Delegates.IsInterfaceMethod_delegate(Delegates.IsInterfaceMethod));
+                thunks.FindOverrideTargets = CoreBridge.SaveDelegate(new Delegates.FindOverrideTargets_delegate(Delegates.FindOverrideTargets));
+                thunks.CreateTypedDelegate = CoreBridge.SaveDelegate(new Delegates.CreateTypedDelegate_delegate(Delegates.CreateTypedDelegate));
+                thunks.GetMyType = CoreBridge.SaveDelegate(new Delegates.GetMyType_delegate(Delegates.GetMyType));
+                thunks.CreateNetThread = CoreBridge.SaveDelegate(new Delegates.CreateNetThread_delegate(Delegates.CreateNetThread));
+                thunks.FindBaseConstructorMatch = CoreBridge.SaveDelegate(new Delegates.FindBaseConstructorMatch_delegate(Delegates.FindBaseConstructorMatch));
+                thunks.FindPropMatch = CoreBridge.SaveDelegate(new Delegates.FindPropMatch_delegate(Delegates.FindPropMatch));
+                thunks.DumpObjectsToPocket = CoreBridge.SaveDelegate(new Delegates.DumpHandlesToPocket_delegate(Delegates.DumpHandlesToPocket));
+                thunks.CreateException = CoreBridge.SaveDelegate(new Delegates.CreateException_delegate(Delegates.CreateException));
+                thunks.GetTypeOf = CoreBridge.SaveDelegate(new Delegates.GetTypeOf_delegate(Delegates.GetTypeOf));
+                thunks.Cast = CoreBridge.SaveDelegate(new Delegates.Cast_delegate(Delegates.doCast));
+                thunks.OutputDebugText = CoreBridge.SaveDelegate(new Delegates.OutputDebugText_delegate(Delegates.OutputDebugText));
+                thunks.doGetVersion = CoreBridge.SaveDelegate(new Delegates.doGetVersion_delegate(Delegates.doGetVersion));
+                thunks.GetGenericParameters = CoreBridge.SaveDelegate(new Delegates.GetGenericParameters_delegate(Delegates.GetGenericParameters));
+                thunks.GetGenericArgument = CoreBridge.SaveDelegate(new Delegates.GetGenericArgument_delegate(Delegates.GetGenericArgument));
+                thunks.GetGenericParameter = CoreBridge.SaveDelegate(new Delegates.GetGenericParameter_delegate(Delegates.GetGenericParameter));
+                thunks.ConstructType = CoreBridge.SaveDelegate(new Delegates.ConstructType_delegate(Delegates.ConstructType));
+                thunks.UpdateBaseType = CoreBridge.SaveDelegate(new Delegates.UpdateBaseType_delegate(Delegates.UpdateBaseType));
+                thunks.UpdateInterfaces = CoreBridge.SaveDelegate(new Delegates.UpdateInterfaces_delegate(Delegates.UpdateInterfaces));
+                thunks.MakeGenericFunction = CoreBridge.SaveDelegate(new Delegates.MakeGenericFunction_delegate(Delegates.MakeGenericFunction));
+                thunks.GetOverloadTypes = CoreBridge.SaveDelegate(new Delegates.GetOverloadTypes_delegate(Delegates.GetOverloadTypes));
+                // Set last, after every pointer is filled, so the host sees a complete table.
+                thunks.is_valid = 1;
+
+                // The block comes from AllocHGlobal and is never freed here; it lives for the life
+                // of the process.
+                iThunks_ = Marshal.AllocHGlobal(Marshal.SizeOf<Thunks>(thunks));
+                Marshal.StructureToPtr(thunks, iThunks_, false);
+            }
+            return iThunks_;
+
+        }
     }
 }

@@ -4,12 +4,11 @@
 using System.Reflection;
 namespace Telsalin.CoreBridge
 {
-    static class AseemblyExtensions
+    static class AssemblyExtensions
     {
         public static string LocalCodeBase(this Assembly assembly)
         {
-            string result = assembly.Location;
-            return result;
+            return assembly.Location;
         }
     }
 }
