@@ -69,8 +69,7 @@ namespace Telsalin.CoreBridge
         {
             int n = 0;
             try {
-                var handle = GCHANDLE.Object(ac);
-                var assemblies = (List<Assembly>)handle;
+                var assemblies = (List<Assembly>)GCHANDLE.Object(ac);
                 // Usings arrive as one string separated by double-quote characters. An empty entry
                 // means the prefix is matched on its own.
                 var usings = qusing.Split('"');
@@ -149,8 +148,7 @@ namespace Telsalin.CoreBridge
         /// </summary>
         public static bool IsNamespace(Workspace workspace, IntPtr ac, string name)
         {
-            var handle = GCHANDLE.Object(ac);
-            var assemblies = (List<Assembly>)handle;
+            var assemblies = (List<Assembly>)GCHANDLE.Object(ac);
             var ns_name = name + ".";
             foreach (var a in assemblies) {
                 try {
@@ -206,8 +204,7 @@ namespace Telsalin.CoreBridge
 
         public static Type GetTypeOf (IntPtr ac, string name)
         {
-            var handle = GCHANDLE.Object(ac);
-            var assemblies = (List<Assembly>)handle;
+            var assemblies = (List<Assembly>)GCHANDLE.Object(ac);
             return IsType(assemblies, name);
         }
         /// <summary>
@@ -233,16 +230,14 @@ namespace Telsalin.CoreBridge
         {
             return MemberCache.Find(t, ":.ctor:",
                     (Type a, object o, string n) => {
-                        var xx = a.GetConstructors();
-                        return xx;
+                        return a.GetConstructors();
                 });
         }
         public static IntPtr GetConstructors(Workspace workspace, IntPtr type, IntPtr flags)
         {
             // The cached result is wrapped in a new GC handle for the interpreter.
             var MyType = (Type)GCHANDLE.Object(type);
-            var xx = GetConstructors(MyType);
-            return GCHANDLE.Create(xx);
+            return GCHANDLE.Create(GetConstructors(MyType));
         }
 
         /// <summary>
@@ -258,8 +253,7 @@ namespace Telsalin.CoreBridge
             } else {
                 flags |= BindingFlags.FlattenHierarchy;
             }
-            var mm = type.FindMembers(MemberTypes.Field | MemberTypes.Method | MemberTypes.Property, flags, Type.FilterName, name);
-            return mm;
+            return type.FindMembers(MemberTypes.Field | MemberTypes.Method | MemberTypes.Property, flags, Type.FilterName, name);
         }
 
         public static int IsMember(Workspace workspace, IntPtr handle, IntPtr type, string name, IntPtr p_fsyn, IntPtr p_list, int iflags)
