@@ -332,11 +332,11 @@ namespace Telsalin.CoreBridge
                     // again in each derived row.
                     var InterfaceTypes = types[i].GetInterfaces();
                     lp.mkarray(ELTYPE.APLPNTR, 1 + InterfaceTypes.Length, i);
-                    lp.objtopock(types[i], (Type)null, 0, i);
+                    lp.objtopock(types[i], null, 0, i);
                     {
                         int ix = 0;
                         foreach (var it in InterfaceTypes)
-                            lp.objtopock(it, (Type)null, ++ix, i);
+                            lp.objtopock(it, null, ++ix, i);
                     }
                 }
             }
