@@ -215,7 +215,7 @@ namespace Telsalin.CoreBridge
                     // Get any default properties (cf [System.Reflection.DefaultMemberAttribute])
                     // and register them with the constructor.
                     //  
-                    var cache = MemberCache.Find(type, obj, defaultMemberName, 0, (nt, n, no) => nt.FindMembers(MemberTypes.Property, BindingFlags.Instance | BindingFlags.Public, Type.FilterName, no));
+                    var cache = MemberCache.Find(type, obj, defaultMemberName, 0, (nt, no, n) => nt.FindMembers(MemberTypes.Property, BindingFlags.Instance | BindingFlags.Public, Type.FilterName, n));
                     Assert.IsTrue(() => cache != null);
                     if (cache != null)
                     {
