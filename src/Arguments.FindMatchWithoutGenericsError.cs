@@ -13,15 +13,14 @@ namespace Telsalin.CoreBridge
 
             if (cache.fns != null)
             {
-                method = FindMatch(cache.fns, args, types, out Error fn_err, out weight, out _);
-                err = fn_err;
+                method = FindMatch(cache.fns, args, types, out err, out weight, out _);
             }
 
             // Extension methods are consulted only when no exact instance match was found, and
             // replace it only with a strictly higher weight.
             if (weight != WEIGHT.EXACT && cache.extension_fns != null)
             {
-                MethodBaseCache extension_method = FindMatch(cache.extension_fns, args, types, out Error extension_err, out extension_weight, out _);
+                MethodBaseCache extension_method = FindMatch(cache.extension_fns, args, types, out _, out extension_weight, out _);
                 if (extension_weight > weight)
                     method = extension_method;
             }

@@ -87,8 +87,7 @@ namespace Telsalin.CoreBridge
                 {
                     MethodInfo TFN = (MethodInfo)m.fn;
                     TFN = TFN.MakeGenericMethod(genericTypes);
-                    MethodCache tmp = MethodCache.new_cache(new MemberInfo[] { TFN }, m.methodFlags, MemberCache.GetMemberResultType);
-                    nfn = tmp.fns[0];
+                    nfn = MethodCache.new_cache(new MemberInfo[] { TFN }, m.methodFlags, MemberCache.GetMemberResultType).fns[0];
                 }
                 catch (Exception) { }
                 // nfn now holds the method we want.
@@ -166,8 +165,7 @@ namespace Telsalin.CoreBridge
         }
         internal static MethodBaseCache FindMatch(MethodCache methods, LOCALP args, out Error err)
         {
-            int tmp_err; WEIGHT tmp_weight;
-            return FindMatch(methods, args, null, out err, out tmp_weight, out tmp_err);
+            return FindMatch(methods, args, null, out err, out _, out _);
         }
         /// <summary>
         /// Extension methods are searched only when no instance overload was exact, and they win
