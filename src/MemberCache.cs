@@ -381,12 +381,12 @@ namespace Telsalin.CoreBridge
             try
             {
                 Type[] types = GetTypeArray(args.types);
-                Type[] cast_weights = GetTypeArray(args.casts);
+                Type[] casts = GetTypeArray(args.casts);
                 overload = A.FindMatch(cache, arg, types, out err);
                 // find the right method signature, maybe it's a property or a setter
                 if (err == Error.ENONE)
                 {
-                    Args = Arguments.Convert(overload, cast_weights, args.id, arg, out ByRefs);
+                    Args = Arguments.Convert(overload, casts, args.id, arg, out ByRefs);
                 }
             }
             catch (Exception ex)

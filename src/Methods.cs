@@ -473,10 +473,10 @@ namespace Telsalin.CoreBridge
             ByRefs = null;
             try
             {
-                var types1 = GetTypeArray(args.types);
+                var types = GetTypeArray(args.types);
                 var casts = GetTypeArray(args.casts);
                 // A failed match leaves Args and ByRefs null and stores generics_error in args.
-                overload = Arguments.FindMatch(cache, locp, types1, out e, out int generics_error);
+                overload = Arguments.FindMatch(cache, locp, types, out e, out int generics_error);
                 if (e == Error.ENONE)
                 {
                     Args = Arguments.Convert(overload, casts, args.id, locp, out ByRefs);

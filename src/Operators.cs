@@ -77,10 +77,10 @@ namespace Telsalin.CoreBridge
                     {
                         // p_args contains argument pocket mappings.  Arguments.Convert
                         // performs the actual conversion to the reflection object array.
-                        var rgs = Arguments.Convert(method, null, null, p_args, out ByRef[] _);
+                        var Args = Arguments.Convert(method, null, null, p_args, out ByRef[] _);
                         // The method is invoked with a null target, so only a static operator can
                         // run here.
-                        rslt = method.fn.Invoke(null, rgs);
+                        rslt = method.fn.Invoke(null, Args);
                     }
                 }
             }

@@ -122,16 +122,16 @@ namespace Telsalin.CoreBridge
         {
             var ot = GCHANDLE.GetObjectAndType(handle, type);
             var flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy;
-            var classes2 = default(MemberTypes);
-            if (0 != (classes & 8)) classes2 |= MemberTypes.Method;
-            if (0 != (classes & 4)) classes2 |= MemberTypes.Field | MemberTypes.Property;
-            if (0 != (classes & 256)) classes2 |= MemberTypes.Event;
+            var mtypes = default(MemberTypes);
+            if (0 != (classes & 8)) mtypes |= MemberTypes.Method;
+            if (0 != (classes & 4)) mtypes |= MemberTypes.Field | MemberTypes.Property;
+            if (0 != (classes & 256)) mtypes |= MemberTypes.Event;
             if (null != ot.Item1)
                 flags |= BindingFlags.Instance;
             if (0 != NonPublic)
                 flags |= BindingFlags.NonPublic;
             var res = ot.Item2
-                .FindMembers(classes2, flags, Type.FilterName, sp + "*")
+                .FindMembers(mtypes, flags, Type.FilterName, sp + "*")
                 .Where(m => IsValidMember(m, sp))
                 .Select(m => m.Name)
                 .Distinct()
