@@ -20,7 +20,7 @@ namespace Telsalin.CoreBridge
             if (event_cache != null)
             {
                 Delegate tDelegate = null;
-                EventInfo ei = event_cache.events;
+                EventInfo ei = event_cache.event_info;
 
                 if (Fn != null)
                 {

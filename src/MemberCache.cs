@@ -32,7 +32,7 @@ namespace Telsalin.CoreBridge
 
         internal FieldInfo field;
 
-        internal EventInfo events;
+        internal EventInfo event_info;
 
         internal MemberTypes MemberType;
         internal int MemberClass;
@@ -118,7 +118,7 @@ namespace Telsalin.CoreBridge
         internal static MemberCache MemberCacheForEvent(MemberInfo[] members)
         {
             MemberCache cache = new(members);
-            cache.events = (EventInfo)members[0];
+            cache.event_info = (EventInfo)members[0];
             // No MemberSyntax is set, so it stays at the enum default.
             cache.MemberClass = 8;
             return cache;

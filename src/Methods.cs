@@ -85,7 +85,7 @@ namespace Telsalin.CoreBridge
 
     /// <summary>
     /// Describes one named member of one type after lookup; which of fns, extension_fns, getters
-    /// and setters, field or events is filled depends on the factory that built it, and MemberType
+    /// and setters, field or event_info is filled depends on the factory that built it, and MemberType
     /// records the member kind.
     /// </summary>
     internal class MemberCache
@@ -105,7 +105,7 @@ namespace Telsalin.CoreBridge
         internal MethodCache getters;
         internal MethodCache setters;
         internal FieldInfo field;
-        internal EventInfo events;
+        internal EventInfo event_info;
         internal MemberTypes MemberType;
         internal int MemberClass;
         internal fSYN MemberSyntax;
@@ -187,7 +187,7 @@ namespace Telsalin.CoreBridge
         {
             var rslt = new MemberCache(members);
             var m = members[0];
-            rslt.events = (EventInfo)m;
+            rslt.event_info = (EventInfo)m;
             rslt.MemberClass = 8;
             return rslt;
         }

@@ -302,7 +302,7 @@ namespace Telsalin.CoreBridge
                         t.FindMembers(MemberTypes.Event, BindingFlags.Instance | BindingFlags.Public, Type.FilterName, n)
                 );
             }
-            return (null != mm && null != mm.events ? 1 : 0);
+            return (null != mm && null != mm.event_info ? 1 : 0);
         }
 
        internal static int GetClassTree (Workspace workspace, IntPtr obj, IntPtr type, IntPtr plp)
