@@ -448,13 +448,11 @@ namespace Telsalin.CoreBridge
             catch (Exception ex)
             {
                 var x = Exceptions.Utils.GetReturnableException(ex);
-                Error e = x.Item1;
-                Exception exception = x.Item2;
 
-                err = e;        // set as as the appropriate error
+                err = x.Item1;        // set as as the appropriate error
                 // On failure the result slot carries the exception itself, and ExecuteMethod casts
                 // it back when the error is EEXCEPTION.
-                result = exception; // return exception object as result
+                result = x.Item2; // return exception object as result
             }
             return err; // return code is error
         }
@@ -541,8 +539,7 @@ namespace Telsalin.CoreBridge
             MethodInfo[] ops = GetConversionOps("op_Explicit", t, target);
             if (ops.Length != 0)
             {
-                MemberInfo[] ofns = ops;
-                impl = MemberCache.MemberCacheForMethods(ofns, false);
+                impl = MemberCache.MemberCacheForMethods(ops, false);
             }
             return impl;
         }
@@ -551,13 +548,11 @@ namespace Telsalin.CoreBridge
         {
             // Target equals source, so only op_Implicit operators returning t itself are
             // collected.
-            Type target = t;
             MemberCache impl = null;
-            MethodInfo[] ops = GetConversionOps("op_Implicit", t, target);
+            MethodInfo[] ops = GetConversionOps("op_Implicit", t, t);
             if (ops.Length != 0)
             {
-                MemberInfo[] ofns = ops;
-                impl = MemberCache.MemberCacheForMethods(ofns, false);
+                impl = MemberCache.MemberCacheForMethods(ops, false);
             }
             return impl;
         }

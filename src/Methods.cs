@@ -638,8 +638,7 @@ namespace Telsalin.CoreBridge
             var explicits = GetConversionOps("op_Explicit", t, target);
             if (explicits.Length != 0)
             {
-                var a = explicits.Cast<MemberInfo>().ToArray();
-                rslt = MemberCache.MemberCacheForMethods(a, MethodFlags.SYNC_METHOD_DEFAULT);
+                rslt = MemberCache.MemberCacheForMethods(explicits, MethodFlags.SYNC_METHOD_DEFAULT);
             }
             return rslt;
         }
@@ -651,8 +650,7 @@ namespace Telsalin.CoreBridge
             var implicits = GetConversionOps("op_Implicit", t, t);
             if (implicits.Length != 0)
             {
-                var a = implicits.Cast<MemberInfo>().ToArray();
-                rslt = MemberCache.MemberCacheForMethods(a, MethodFlags.SYNC_METHOD_DEFAULT);
+                rslt = MemberCache.MemberCacheForMethods(implicits, MethodFlags.SYNC_METHOD_DEFAULT);
             }
             return rslt;
         }
