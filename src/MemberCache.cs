@@ -32,7 +32,7 @@ namespace Telsalin.CoreBridge
 
         internal FieldInfo field;
 
-        internal EventInfo events;
+        internal EventInfo event_info;
 
         internal MemberTypes MemberType;
         internal int MemberClass;
@@ -118,7 +118,7 @@ namespace Telsalin.CoreBridge
         internal static MemberCache MemberCacheForEvent(MemberInfo[] members)
         {
             MemberCache cache = new(members);
-            cache.events = (EventInfo)members[0];
+            cache.event_info = (EventInfo)members[0];
             // No MemberSyntax is set, so it stays at the enum default.
             cache.MemberClass = 8;
             return cache;
@@ -381,12 +381,12 @@ namespace Telsalin.CoreBridge
             try
             {
                 Type[] types = GetTypeArray(args.types);
-                Type[] cast_weights = GetTypeArray(args.casts);
+                Type[] casts = GetTypeArray(args.casts);
                 overload = A.FindMatch(cache, arg, types, out err);
                 // find the right method signature, maybe it's a property or a setter
                 if (err == Error.ENONE)
                 {
-                    Args = Arguments.Convert(overload, cast_weights, args.id, arg, out ByRefs);
+                    Args = Arguments.Convert(overload, casts, args.id, arg, out ByRefs);
                 }
             }
             catch (Exception ex)
@@ -448,13 +448,11 @@ namespace Telsalin.CoreBridge
             catch (Exception ex)
             {
                 var x = Exceptions.Utils.GetReturnableException(ex);
-                Error e = x.Item1;
-                Exception exception = x.Item2;
 
-                err = e;        // set as as the appropriate error
+                err = x.Item1;        // set as as the appropriate error
                 // On failure the result slot carries the exception itself, and ExecuteMethod casts
                 // it back when the error is EEXCEPTION.
-                result = exception; // return exception object as result
+                result = x.Item2; // return exception object as result
             }
             return err; // return code is error
         }
@@ -541,8 +539,7 @@ namespace Telsalin.CoreBridge
             MethodInfo[] ops = GetConversionOps("op_Explicit", t, target);
             if (ops.Length != 0)
             {
-                MemberInfo[] ofns = ops;
-                impl = MemberCache.MemberCacheForMethods(ofns, false);
+                impl = MemberCache.MemberCacheForMethods(ops, false);
             }
             return impl;
         }
@@ -551,13 +548,11 @@ namespace Telsalin.CoreBridge
         {
             // Target equals source, so only op_Implicit operators returning t itself are
             // collected.
-            Type target = t;
             MemberCache impl = null;
-            MethodInfo[] ops = GetConversionOps("op_Implicit", t, target);
+            MethodInfo[] ops = GetConversionOps("op_Implicit", t, t);
             if (ops.Length != 0)
             {
-                MemberInfo[] ofns = ops;
-                impl = MemberCache.MemberCacheForMethods(ofns, false);
+                impl = MemberCache.MemberCacheForMethods(ops, false);
             }
             return impl;
         }

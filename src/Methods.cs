@@ -85,7 +85,7 @@ namespace Telsalin.CoreBridge
 
     /// <summary>
     /// Describes one named member of one type after lookup; which of fns, extension_fns, getters
-    /// and setters, field or events is filled depends on the factory that built it, and MemberType
+    /// and setters, field or event_info is filled depends on the factory that built it, and MemberType
     /// records the member kind.
     /// </summary>
     internal class MemberCache
@@ -105,7 +105,7 @@ namespace Telsalin.CoreBridge
         internal MethodCache getters;
         internal MethodCache setters;
         internal FieldInfo field;
-        internal EventInfo events;
+        internal EventInfo event_info;
         internal MemberTypes MemberType;
         internal int MemberClass;
         internal fSYN MemberSyntax;
@@ -187,7 +187,7 @@ namespace Telsalin.CoreBridge
         {
             var rslt = new MemberCache(members);
             var m = members[0];
-            rslt.events = (EventInfo)m;
+            rslt.event_info = (EventInfo)m;
             rslt.MemberClass = 8;
             return rslt;
         }
@@ -473,10 +473,10 @@ namespace Telsalin.CoreBridge
             ByRefs = null;
             try
             {
-                var types1 = GetTypeArray(args.types);
+                var types = GetTypeArray(args.types);
                 var casts = GetTypeArray(args.casts);
                 // A failed match leaves Args and ByRefs null and stores generics_error in args.
-                overload = Arguments.FindMatch(cache, locp, types1, out e, out int generics_error);
+                overload = Arguments.FindMatch(cache, locp, types, out e, out int generics_error);
                 if (e == Error.ENONE)
                 {
                     Args = Arguments.Convert(overload, casts, args.id, locp, out ByRefs);
@@ -638,8 +638,7 @@ namespace Telsalin.CoreBridge
             var explicits = GetConversionOps("op_Explicit", t, target);
             if (explicits.Length != 0)
             {
-                var a = explicits.Cast<MemberInfo>().ToArray();
-                rslt = MemberCache.MemberCacheForMethods(a, MethodFlags.SYNC_METHOD_DEFAULT);
+                rslt = MemberCache.MemberCacheForMethods(explicits, MethodFlags.SYNC_METHOD_DEFAULT);
             }
             return rslt;
         }
@@ -651,8 +650,7 @@ namespace Telsalin.CoreBridge
             var implicits = GetConversionOps("op_Implicit", t, t);
             if (implicits.Length != 0)
             {
-                var a = implicits.Cast<MemberInfo>().ToArray();
-                rslt = MemberCache.MemberCacheForMethods(a, MethodFlags.SYNC_METHOD_DEFAULT);
+                rslt = MemberCache.MemberCacheForMethods(implicits, MethodFlags.SYNC_METHOD_DEFAULT);
             }
             return rslt;
         }

@@ -69,8 +69,7 @@ namespace Telsalin.CoreBridge
         {
             int n = 0;
             try {
-                var handle = GCHANDLE.Object(ac);
-                var assemblies = (List<Assembly>)handle;
+                var assemblies = (List<Assembly>)GCHANDLE.Object(ac);
                 // Usings arrive as one string separated by double-quote characters. An empty entry
                 // means the prefix is matched on its own.
                 var usings = qusing.Split('"');
@@ -123,16 +122,16 @@ namespace Telsalin.CoreBridge
         {
             var ot = GCHANDLE.GetObjectAndType(handle, type);
             var flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy;
-            var classes2 = default(MemberTypes);
-            if (0 != (classes & 8)) classes2 |= MemberTypes.Method;
-            if (0 != (classes & 4)) classes2 |= MemberTypes.Field | MemberTypes.Property;
-            if (0 != (classes & 256)) classes2 |= MemberTypes.Event;
+            var mtypes = default(MemberTypes);
+            if (0 != (classes & 8)) mtypes |= MemberTypes.Method;
+            if (0 != (classes & 4)) mtypes |= MemberTypes.Field | MemberTypes.Property;
+            if (0 != (classes & 256)) mtypes |= MemberTypes.Event;
             if (null != ot.Item1)
                 flags |= BindingFlags.Instance;
             if (0 != NonPublic)
                 flags |= BindingFlags.NonPublic;
             var res = ot.Item2
-                .FindMembers(classes2, flags, Type.FilterName, sp + "*")
+                .FindMembers(mtypes, flags, Type.FilterName, sp + "*")
                 .Where(m => IsValidMember(m, sp))
                 .Select(m => m.Name)
                 .Distinct()
@@ -149,8 +148,7 @@ namespace Telsalin.CoreBridge
         /// </summary>
         public static bool IsNamespace(Workspace workspace, IntPtr ac, string name)
         {
-            var handle = GCHANDLE.Object(ac);
-            var assemblies = (List<Assembly>)handle;
+            var assemblies = (List<Assembly>)GCHANDLE.Object(ac);
             var ns_name = name + ".";
             foreach (var a in assemblies) {
                 try {
@@ -206,8 +204,7 @@ namespace Telsalin.CoreBridge
 
         public static Type GetTypeOf (IntPtr ac, string name)
         {
-            var handle = GCHANDLE.Object(ac);
-            var assemblies = (List<Assembly>)handle;
+            var assemblies = (List<Assembly>)GCHANDLE.Object(ac);
             return IsType(assemblies, name);
         }
         /// <summary>
@@ -233,16 +230,14 @@ namespace Telsalin.CoreBridge
         {
             return MemberCache.Find(t, ":.ctor:",
                     (Type a, object o, string n) => {
-                        var xx = a.GetConstructors();
-                        return xx;
+                        return a.GetConstructors();
                 });
         }
         public static IntPtr GetConstructors(Workspace workspace, IntPtr type, IntPtr flags)
         {
             // The cached result is wrapped in a new GC handle for the interpreter.
             var MyType = (Type)GCHANDLE.Object(type);
-            var xx = GetConstructors(MyType);
-            return GCHANDLE.Create(xx);
+            return GCHANDLE.Create(GetConstructors(MyType));
         }
 
         /// <summary>
@@ -258,8 +253,7 @@ namespace Telsalin.CoreBridge
             } else {
                 flags |= BindingFlags.FlattenHierarchy;
             }
-            var mm = type.FindMembers(MemberTypes.Field | MemberTypes.Method | MemberTypes.Property, flags, Type.FilterName, name);
-            return mm;
+            return type.FindMembers(MemberTypes.Field | MemberTypes.Method | MemberTypes.Property, flags, Type.FilterName, name);
         }
 
         public static int IsMember(Workspace workspace, IntPtr handle, IntPtr type, string name, IntPtr p_fsyn, IntPtr p_list, int iflags)
@@ -308,7 +302,7 @@ namespace Telsalin.CoreBridge
                         t.FindMembers(MemberTypes.Event, BindingFlags.Instance | BindingFlags.Public, Type.FilterName, n)
                 );
             }
-            return (null != mm && null != mm.events ? 1 : 0);
+            return (null != mm && null != mm.event_info ? 1 : 0);
         }
 
        internal static int GetClassTree (Workspace workspace, IntPtr obj, IntPtr type, IntPtr plp)
@@ -338,11 +332,11 @@ namespace Telsalin.CoreBridge
                     // again in each derived row.
                     var InterfaceTypes = types[i].GetInterfaces();
                     lp.mkarray(ELTYPE.APLPNTR, 1 + InterfaceTypes.Length, i);
-                    lp.objtopock(types[i], (Type)null, 0, i);
+                    lp.objtopock(types[i], null, 0, i);
                     {
                         int ix = 0;
                         foreach (var it in InterfaceTypes)
-                            lp.objtopock(it, (Type)null, ++ix, i);
+                            lp.objtopock(it, null, ++ix, i);
                     }
                 }
             }
