@@ -319,7 +319,7 @@ namespace Telsalin.CoreBridge.Export
                 IL.Emit(OpCodes.Stfld, nsBuilder.disposedBuilder_);
             }
 
-            void InjectSupressFinalize(NamespaceBuilder nsBuilder, ILGenerator IL)
+            void InjectSuppressFinalize(NamespaceBuilder nsBuilder, ILGenerator IL)
             {
                 IL.Emit(OpCodes.Ldarg_0);
                 IL.Emit(OpCodes.Call, typeof(System.GC).GetMethod("SuppressFinalize"));
@@ -331,7 +331,7 @@ namespace Telsalin.CoreBridge.Export
                 // released and marked disposed, and finally finalization is suppressed.
                 InjectBaseDisposeCall(nsBuilder, IL);
                 InjectInstanceDisposeCall(nsBuilder, IL);
-                InjectSupressFinalize(nsBuilder, IL);
+                InjectSuppressFinalize(nsBuilder, IL);
             }
 
             /// <summary>

@@ -505,7 +505,7 @@ namespace Telsalin.CoreBridge.Export
         IL.Emit(OpCodes.Stfld, nsBuilder.disposedBuilder_);
       }
 
-      void InjectSupressFinalize (NamespaceBuilder nsBuilder, ILGenerator IL)
+      void InjectSuppressFinalize (NamespaceBuilder nsBuilder, ILGenerator IL)
       {
         IL.Emit(OpCodes.Ldarg_0);
         IL.Emit(OpCodes.Call, typeof(System.GC).GetMethod("SuppressFinalize"));
@@ -520,7 +520,7 @@ namespace Telsalin.CoreBridge.Export
       {
         InjectBaseDisposeCall (nsBuilder, IL);
         InjectInstanceDisposeCall (nsBuilder, IL);
-        InjectSupressFinalize (nsBuilder, IL);
+        InjectSuppressFinalize (nsBuilder, IL);
       }
 
       /// <summary>

@@ -441,7 +441,7 @@ internal class NamespaceBuilder
     }
   }
 
-  void InjectSupressFinalize (ILGenerator IL)
+  void InjectSuppressFinalize (ILGenerator IL)
   {
     IL.Emit (OpCodes.Ldarg_0);
     IL.Emit (OpCodes.Call, typeof(GC).GetMethod ("SuppressFinalize"));
@@ -454,7 +454,7 @@ internal class NamespaceBuilder
   {
     InjectBaseDisposeCall (IL);
     InjectInstanceDisposeCall (IL);
-    InjectSupressFinalize (IL);
+    InjectSuppressFinalize (IL);
   }
 
   MethodAttributes InterfaceAttributes ()

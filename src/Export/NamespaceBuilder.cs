@@ -668,7 +668,7 @@ namespace Telsalin.CoreBridge.Export
       }
     }
 
-    private void InjectSupressFinalize(ILGenerator IL)
+    private void InjectSuppressFinalize(ILGenerator IL)
     {
       IL.Emit(OpCodes.Ldarg_0);
       // Dispose has already released the interpreter object, so the finalizer doesn't need to run
@@ -682,7 +682,7 @@ namespace Telsalin.CoreBridge.Export
       // finalization is suppressed last.
       InjectBaseDisposeCall(IL);
       InjectInstanceDisposeCall(IL);
-      InjectSupressFinalize(IL);
+      InjectSuppressFinalize(IL);
     }
     private MethodAttributes InterfaceAttributes()
     {
