@@ -458,18 +458,18 @@ namespace Telsalin.CoreBridge.Export
       /// </summary>
       MethodInfo base_dispose(NamespaceBuilder nsBuilder)
       {
-        MethodInfo obak = null;
+        MethodInfo disposer = null;
 
         if (typeof(IDisposable).IsAssignableFrom(nsBuilder.typeBuilder_.BaseType))
         {
           try
           {
-            obak = nsBuilder.typeBuilder_.BaseType.GetInterfaceMap(typeof(IDisposable)).TargetMethods[0];
+            disposer = nsBuilder.typeBuilder_.BaseType.GetInterfaceMap(typeof(IDisposable)).TargetMethods[0];
           }
           catch (System.Exception) {}
         }
 
-        return obak;
+        return disposer;
       }
       bool base_disposes(NamespaceBuilder nsBuilder) => null != base_dispose(nsBuilder);
 
@@ -671,28 +671,28 @@ namespace Telsalin.CoreBridge.Export
       internal ILGenerator DefineConstructors (NamespaceBuilder nsBuilder, Type[] ArgTypes, bool and_interpreter)
       {
         ILGenerator IL = null;
-        int G0 = ArgTypes.Length;
+        int argnum = ArgTypes.Length;
         if (and_interpreter)
         {
-          Type[] ArgTypesWithInterpreter = new Type[G0 + 1];
+          Type[] ArgTypesWithInterpreter = new Type[argnum + 1];
           ArgTypes.CopyTo(ArgTypesWithInterpreter, 0);
-          ArgTypesWithInterpreter[G0] = typeof(Interpreter);
+          ArgTypesWithInterpreter[argnum] = typeof(Interpreter);
 
           ConstructorBuilder CPublic = DefineSingleConstructor (nsBuilder, ArgTypes, and_interpreter: false);
-          ConstructorBuilder CProtected = DefineSingleConstructor (nsBuilder, ArgTypesWithInterpreter, and_interpreter: true);
+          ConstructorBuilder CWithInterpreter = DefineSingleConstructor (nsBuilder, ArgTypesWithInterpreter, and_interpreter: true);
 
 
           IL = CPublic.GetILGenerator();
           IL.Emit(OpCodes.Ldarg, 0);
-          for (int i = 0; i < G0; i++) IL.Emit(OpCodes.Ldarg, i + 1);
+          for (int i = 0; i < argnum; i++) IL.Emit(OpCodes.Ldarg, i + 1);
           IL.Emit(OpCodes.Ldnull);
-          IL.Emit(OpCodes.Call, CProtected);
+          IL.Emit(OpCodes.Call, CWithInterpreter);
           IL.Emit(OpCodes.Ret);
 
-          IL = CProtected.GetILGenerator();
+          IL = CWithInterpreter.GetILGenerator();
           if (!nsBuilder.is_value_type_)
             EmitBaseConstructor(nsBuilder.typeBuilder_, IL);
-          EmitConstructorBody (nsBuilder, IL, G0 + 1);
+          EmitConstructorBody (nsBuilder, IL, argnum + 1);
         }
         else
         {
@@ -1046,7 +1046,7 @@ namespace Telsalin.CoreBridge.Export
                 IL.Emit(OpCodes.Ldc_I4, Parameters_.Length);
                 IL.Emit(OpCodes.Ldc_I4, Parameters_.Length);
                 IL.Emit(OpCodes.Newarr, typeof(Object));
-                int ilOffset = 0;
+                int nextByRefLocal = 0;
                 for (int i = 0; i < Parameters_.Length; i++)
                 {
                   IL.Emit(OpCodes.Dup);
@@ -1072,10 +1072,10 @@ namespace Telsalin.CoreBridge.Export
                     IL.Emit(OpCodes.Ldtoken, ArgTypes[i].GetElementType());
                     IL.Emit(OpCodes.Call, mGetTypeFromHandle);
                     IL.Emit(OpCodes.Newobj, ctorByRef);
-                    // ilOffset advances only for by-reference parameters, matching the order the
+                    // nextByRefLocal advances only for by-reference parameters, matching the order the
                     // locals were declared.
-                    IL.Emit(OpCodes.Stloc, ilOffset);
-                    IL.Emit(OpCodes.Ldloc, ilOffset++);
+                    IL.Emit(OpCodes.Stloc, nextByRefLocal);
+                    IL.Emit(OpCodes.Ldloc, nextByRefLocal++);
                   }
                   IL.Emit(OpCodes.Stelem_Ref);
                 }
@@ -1125,8 +1125,8 @@ namespace Telsalin.CoreBridge.Export
               IL.Emit(OpCodes.Unbox_Any, ResultType);
             }
 
-            // callflags_status counts the ByRef locals in the same order they were filled.
-            int callflags_status = 0;
+            // byRefLocal counts the ByRef locals in the same order they were filled.
+            int byRefLocal = 0;
 
             for (int i = 0; i < Parameters_.Length; i++)
             {
@@ -1138,7 +1138,7 @@ namespace Telsalin.CoreBridge.Export
                 if (ArgTypes[i].IsByRef)
                 {
                   IL.Emit(OpCodes.Ldarg, i + self);
-                  IL.Emit(OpCodes.Ldloc, callflags_status);
+                  IL.Emit(OpCodes.Ldloc, byRefLocal);
                   IL.Emit(OpCodes.Call, getValue);
                   if (ArgTypes[i].GetElementType().IsValueType)
                   {
@@ -1149,7 +1149,7 @@ namespace Telsalin.CoreBridge.Export
                   else
                     IL.Emit(OpCodes.Stind_Ref);
                 }
-                callflags_status++;
+                byRefLocal++;
               }
             }
 
