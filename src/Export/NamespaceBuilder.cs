@@ -525,21 +525,21 @@ namespace Telsalin.CoreBridge.Export
 
       if (pass == 2)
       {
-        Label bad = IL.DefineLabel();
+        Label has_interpreter = IL.DefineLabel();
         Label done = IL.DefineLabel();
 
         // if Ldarg_1 [interpreter index] is null, static ignored
         IL.Emit(OpCodes.Ldarg, interpreter_arg_index);
         IL.Emit(OpCodes.Ldnull);
         IL.Emit(OpCodes.Cgt_Un, 0);
-        IL.Emit(OpCodes.Brtrue_S, bad);
+        IL.Emit(OpCodes.Brtrue_S, has_interpreter);
 
         {
           // STFLD into the static field..
           IL.Emit(OpCodes.Stfld, staticToTelsalinField_);
           IL.Emit(OpCodes.Br_S, done);
 
-          IL.MarkLabel(bad);
+          IL.MarkLabel(has_interpreter);
 
           // STFLD into the instance field
           IL.Emit(OpCodes.Stfld, instanceToTelsalinField_);
@@ -559,7 +559,7 @@ namespace Telsalin.CoreBridge.Export
     internal void EmitToTelsalinFieldGetter(ILGenerator IL, bool static_member)
     {
       // checks that if the instance pointer isn't set, then it will always read the static pointer
-      Label bad = IL.DefineLabel();
+      Label has_instance_toTelsalin = IL.DefineLabel();
       Label done = IL.DefineLabel();
 
       /* If this is for a static context, we can happily return this,
@@ -580,11 +580,11 @@ namespace Telsalin.CoreBridge.Export
       IL.Emit(OpCodes.Ldfld, instanceToTelsalinField_);
       IL.Emit(OpCodes.Ldnull);
       IL.Emit(OpCodes.Cgt_Un, 0);
-      IL.Emit(OpCodes.Brtrue_S, bad);
+      IL.Emit(OpCodes.Brtrue_S, has_instance_toTelsalin);
       IL.Emit(OpCodes.Ldarg_0);
       IL.Emit(OpCodes.Ldfld, staticToTelsalinField_);
       IL.Emit(OpCodes.Br_S, done);
-      IL.MarkLabel(bad);
+      IL.MarkLabel(has_instance_toTelsalin);
       IL.Emit(OpCodes.Ldarg_0);
       IL.Emit(OpCodes.Ldfld, instanceToTelsalinField_);
 
