@@ -78,8 +78,7 @@ namespace Telsalin.CoreBridge.Export
 
           ArgFlags flags = (ArgFlags)lns.ValueAt(index);
 
-          var Pocket = lns.PocketAt(1 + index * NPTRS);
-          string TypeName = (string)Pocket;
+          string TypeName = (string)lns.PocketAt(1 + index * NPTRS);
 
           (TypeName_, Type_) = overload.ResolveType (TypeName);
 
@@ -137,9 +136,7 @@ namespace Telsalin.CoreBridge.Export
       Name_ = name;
       namespace_ = parentnamespace;
 
-      POCKET localpocket = new LOCALP(namespace_.workspace_, info).p;
-
-      LNS lns = new LNS(localpocket);
+      LNS lns = new LNS(new LOCALP(namespace_.workspace_, info).p);
 
       Using_ = Using;
       Assemblies_ = Assemblies;
@@ -367,8 +364,7 @@ namespace Telsalin.CoreBridge.Export
         POCKET generic_p = PocketAt(3);
         if (generic_p != null)
         {
-          long count = generic_p.bound;
-          genericParameterNames_ = new string[count];
+          genericParameterNames_ = new string[generic_p.bound];
           for (int i = 0; i < generic_p.bound; i++)
           {
             genericParameterNames_[i] = generic_p.GetString(i);

@@ -459,8 +459,7 @@ internal class NamespaceBuilder
 
   MethodAttributes InterfaceAttributes ()
   {
-    var ret = MethodAttributes.PrivateScope;
-    return ret;
+    return MethodAttributes.PrivateScope;
   }
 
   /// <summary>

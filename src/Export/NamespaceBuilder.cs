@@ -687,8 +687,7 @@ namespace Telsalin.CoreBridge.Export
     private MethodAttributes InterfaceAttributes()
     {
       // PrivateScope is zero, so ORing this in leaves any flag set unchanged.
-      MethodAttributes interfaceAttributes = MethodAttributes.PrivateScope;
-      return interfaceAttributes;
+      return MethodAttributes.PrivateScope;
     }
 
     /// <summary>

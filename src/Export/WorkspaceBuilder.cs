@@ -146,14 +146,12 @@ namespace Telsalin.CoreBridge.Export
 		{
 			var
 				iostream = File.Open(wsid, FileMode.Open, FileAccess.Read);
-			long
-				length_ = iostream.Length;
 			int
-				length = (int)length_;
+				length = (int)iostream.Length;
 			byte[]
 				workspace = new byte[length];
 
-			iostream.Read(workspace, (int)0, (int)length);
+			iostream.Read(workspace, 0, length);
 			iostream.Close();
 
 			AddWorkspaceAttribute(assemblyBuilder_, workspace);
@@ -332,11 +330,9 @@ namespace Telsalin.CoreBridge.Export
 		{
 			WorkspaceBuilder wsb = new WorkspaceBuilder(workspace, um_args, ptrs);
 
-			Error ret = Error.ENONE;
-
 			// N.B. if that didn't work, wsb objects gets collected.
 
-			return (int)ret;
+			return (int)Error.ENONE;
 		}
 
 		/// <summary>
