@@ -861,8 +861,8 @@ namespace Telsalin.CoreBridge.Export
                             if (Parameters_[param].by_ref_ || ArgTypes[param].IsByRef)
                                 IL.DeclareLocal(byReferenceType);
 
-                        int localvar1;
-                        int localvar2;
+                        int argIndex;
+                        int byRefLocal;
 
                         switch (Parameters_.Length)
                         {
@@ -925,26 +925,26 @@ namespace Telsalin.CoreBridge.Export
                                 IL.Emit(OpCodes.Ldc_I4, Parameters_.Length);
                                 IL.Emit(OpCodes.Newarr, typeof(object));
 
-                                localvar1 = 0;
-                                localvar2 = 0;    // keep track of which one we're storing in a
-                                for (; localvar1 < Parameters_.Length; ++localvar1)
+                                argIndex = 0;
+                                byRefLocal = 0;    // keep track of which one we're storing in a
+                                for (; argIndex < Parameters_.Length; ++argIndex)
                                 {
                                     IL.Emit(OpCodes.Dup);
-                                    IL.Emit(OpCodes.Ldc_I4, localvar1);
+                                    IL.Emit(OpCodes.Ldc_I4, argIndex);
                                     // Argument indexes are shifted by dispBase: 1 skips 'this' for
                                     // instance methods, 0 for static ones. For example, the third
                                     // parameter of an instance method is ldarg 3.
-                                    IL.Emit(OpCodes.Ldarg, localvar1 + dispBase);
-                                    if (ArgTypes[localvar1].IsValueType)
+                                    IL.Emit(OpCodes.Ldarg, argIndex + dispBase);
+                                    if (ArgTypes[argIndex].IsValueType)
                                     {
-                                        IL.Emit(OpCodes.Box, ArgTypes[localvar1]);
+                                        IL.Emit(OpCodes.Box, ArgTypes[argIndex]);
                                     }
-                                    else if (ArgTypes[localvar1].IsByRef)
+                                    else if (ArgTypes[argIndex].IsByRef)
                                     {
-                                        if (ArgTypes[localvar1].GetElementType().IsValueType)
+                                        if (ArgTypes[argIndex].GetElementType().IsValueType)
                                         {
-                                            IL.Emit(OpCodes.Ldobj, ArgTypes[localvar1].GetElementType());
-                                            IL.Emit(OpCodes.Box, ArgTypes[localvar1].GetElementType());
+                                            IL.Emit(OpCodes.Ldobj, ArgTypes[argIndex].GetElementType());
+                                            IL.Emit(OpCodes.Box, ArgTypes[argIndex].GetElementType());
                                         }
                                         else
                                         {
@@ -952,18 +952,18 @@ namespace Telsalin.CoreBridge.Export
                                         }
                                     }
 
-                                    if (ArgTypes[localvar1].IsByRef)
+                                    if (ArgTypes[argIndex].IsByRef)
                                     {
-                                        IL.Emit(OpCodes.Ldtoken, ArgTypes[localvar1].GetElementType());
+                                        IL.Emit(OpCodes.Ldtoken, ArgTypes[argIndex].GetElementType());
                                         IL.Emit(OpCodes.Call, toType_GetType);
                                         IL.Emit(OpCodes.Newobj, byReferenceConstructor);
                                         // The wrapper is kept in the next by-ref local and also
                                         // left on the stack for Stelem_Ref. For example, with
                                         // parameters (int, ref int, ref string) the two wrappers
                                         // go to locals 0 and 1.
-                                        IL.Emit(OpCodes.Stloc, localvar2);
-                                        IL.Emit(OpCodes.Ldloc, localvar2);
-                                        ++localvar2;
+                                        IL.Emit(OpCodes.Stloc, byRefLocal);
+                                        IL.Emit(OpCodes.Ldloc, byRefLocal);
+                                        ++byRefLocal;
                                     }
 
                                     IL.Emit(OpCodes.Stelem_Ref);
@@ -1030,28 +1030,28 @@ namespace Telsalin.CoreBridge.Export
                             }
                         }
 
-                        localvar1 = 0;
+                        argIndex = 0;
                         // Locals were declared in parameter order, one per by-ref parameter, so a
                         // separate counter indexes them. It advances for every by-ref parameter,
                         // including those flagged by_ref_ without a by-reference type, which keeps
                         // it in step with the declarations.
-                        localvar2 = 0;      // byRef counter
+                        byRefLocal = 0;      // byRef counter
 
                         // and finally set byRef arguments
-                        for (; localvar1 < Parameters_.Length; ++localvar1)
+                        for (; argIndex < Parameters_.Length; ++argIndex)
                         {
                             // Only parameters whose CLR type is by-reference can be written back.
                             // A parameter flagged by_ref_ with a plain type still owns a local
                             // slot, so it is counted but not stored.
-                            if (Parameters_[localvar1].by_ref_ || ArgTypes[localvar1].IsByRef)
+                            if (Parameters_[argIndex].by_ref_ || ArgTypes[argIndex].IsByRef)
                             {
-                                if (ArgTypes[localvar1].IsByRef)
+                                if (ArgTypes[argIndex].IsByRef)
                                 {
                                     // Stack order matters here: destination address (the
                                     // argument), then the ByRef value. Stind_Ref and Cpblk both
                                     // expect the destination first.
-                                    IL.Emit(OpCodes.Ldarg, localvar1 + dispBase);
-                                    IL.Emit(OpCodes.Ldloc, localvar2);
+                                    IL.Emit(OpCodes.Ldarg, argIndex + dispBase);
+                                    IL.Emit(OpCodes.Ldloc, byRefLocal);
                                     IL.Emit(
                                       OpCodes.Call,
                                       byReferenceGetValueMethod
@@ -1061,10 +1061,10 @@ namespace Telsalin.CoreBridge.Export
                                     // address and Sizeof bytes are block-copied into the caller's
                                     // slot. For example, an int element copies 4 bytes from the
                                     // boxed result into the argument address.
-                                    if (ArgTypes[localvar1].GetElementType().IsValueType)
+                                    if (ArgTypes[argIndex].GetElementType().IsValueType)
                                     {
-                                        IL.Emit(OpCodes.Unbox, ArgTypes[localvar1].GetElementType());
-                                        IL.Emit(OpCodes.Sizeof, ArgTypes[localvar1].GetElementType());
+                                        IL.Emit(OpCodes.Unbox, ArgTypes[argIndex].GetElementType());
+                                        IL.Emit(OpCodes.Sizeof, ArgTypes[argIndex].GetElementType());
                                         IL.Emit(OpCodes.Cpblk);
                                     }
                                     else
@@ -1073,7 +1073,7 @@ namespace Telsalin.CoreBridge.Export
                                     }
                                 }
 
-                                ++localvar2;
+                                ++byRefLocal;
                             }
                         }
 
