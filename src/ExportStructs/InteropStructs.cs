@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using CallFlags = Telsalin.CoreBridge.ExportStructs.CALLFLAGS;
 
 namespace Telsalin.CoreBridge.ExportStructs
 {
@@ -216,7 +215,7 @@ namespace Telsalin.CoreBridge.ExportStructs
 		}
 	}
 	/// <summary>
-	/// Host function descriptor. The flags use CallFlags directly as the marshalled type, so that
+	/// Host function descriptor. The flags use CALLFLAGS directly as the marshalled type, so that
 	/// enum's underlying type has to match the host's field width.
 	/// </summary>
 	class FUNCTIONINFO
@@ -240,9 +239,9 @@ namespace Telsalin.CoreBridge.ExportStructs
 		[DllImport("Host", CharSet = CharSet.Unicode)]
 		static extern nint FUNCTIONINFO_get_args(nint ptr);
 		[DllImport("Host", CharSet = CharSet.Unicode)]
-		static extern CallFlags FUNCTIONINFO_get_flags(nint ptr);
+		static extern CALLFLAGS FUNCTIONINFO_get_flags(nint ptr);
 		[DllImport("Host", CharSet = CharSet.Unicode)]
-		static extern void FUNCTIONINFO_set_flags(nint ptr, CallFlags value);
+		static extern void FUNCTIONINFO_set_flags(nint ptr, CALLFLAGS value);
 		private nint _ptr;
 		private bool _allocated;
 		internal FUNCTIONINFO(nint ptr) {
@@ -277,7 +276,7 @@ namespace Telsalin.CoreBridge.ExportStructs
 		/// converted to managed values.
 		/// </summary>
 		internal LOCALP args(Workspace workspace) { return new LOCALP(workspace, FUNCTIONINFO_get_args(_ptr)); }
-		internal CallFlags flags{
+		internal CALLFLAGS flags{
 			get { return FUNCTIONINFO_get_flags(_ptr); }
 			set { FUNCTIONINFO_set_flags(_ptr, value); }
 		}
@@ -307,9 +306,9 @@ namespace Telsalin.CoreBridge.ExportStructs
 		[DllImport("Host", CharSet = CharSet.Unicode)]
 		static extern nint NETFIELDINFO_get_value(nint ptr);
 		[DllImport("Host", CharSet = CharSet.Unicode)]
-		static extern CallFlags NETFIELDINFO_get_flags(nint ptr);
+		static extern CALLFLAGS NETFIELDINFO_get_flags(nint ptr);
 		[DllImport("Host", CharSet = CharSet.Unicode)]
-		static extern void NETFIELDINFO_set_flags(nint ptr, CallFlags value);
+		static extern void NETFIELDINFO_set_flags(nint ptr, CALLFLAGS value);
 		private nint _ptr;
 		private bool _allocated;
 		internal NETFIELDINFO(nint ptr) {
@@ -338,7 +337,7 @@ namespace Telsalin.CoreBridge.ExportStructs
 		internal LOCALP type(Workspace workspace) { return new LOCALP(workspace, NETFIELDINFO_get_type(_ptr)); }
 		internal LOCALP trigger(Workspace workspace) { return new LOCALP(workspace, NETFIELDINFO_get_trigger(_ptr)); }
 		internal LOCALP value(Workspace workspace) { return new LOCALP(workspace, NETFIELDINFO_get_value(_ptr)); }
-		internal CallFlags flags{
+		internal CALLFLAGS flags{
 			get { return NETFIELDINFO_get_flags(_ptr); }
 			set { NETFIELDINFO_set_flags(_ptr, value); }
 		}
