@@ -38,7 +38,7 @@ namespace Telsalin.CoreBridge.Export
      {
        // System.Reflection.Emit.Save() wont work in .NET Core
        // https://github.com/dotnet/corefx/issues/12782
-       // we use Lokad.ILpac to save instead
+       // we use Lokad.ILPack to save instead
        var lokad_assy = CoreBridge.LoadFrom(Path.Join(CoreBridge.Location, "Lokad.ILPack.dll"));
        var ilpack = lokad_assy.GetType("Lokad.ILPack.AssemblyGenerator");
        var agen = Activator.CreateInstance(ilpack);
