@@ -78,8 +78,7 @@ namespace Telsalin.CoreBridge.Export
 
           ArgFlags flags = (ArgFlags)lns.ValueAt(index);
 
-          var Pocket = lns.PocketAt(1 + index * NPTRS);
-          string TypeName = (string)Pocket;
+          string TypeName = (string)lns.PocketAt(1 + index * NPTRS);
 
           (TypeName_, Type_) = overload.ResolveType (TypeName);
 
@@ -137,9 +136,7 @@ namespace Telsalin.CoreBridge.Export
       Name_ = name;
       namespace_ = parentnamespace;
 
-      POCKET localpocket = new LOCALP(namespace_.workspace_, info).p;
-
-      LNS lns = new LNS(localpocket);
+      LNS lns = new LNS(new LOCALP(namespace_.workspace_, info).p);
 
       Using_ = Using;
       Assemblies_ = Assemblies;
@@ -367,8 +364,7 @@ namespace Telsalin.CoreBridge.Export
         POCKET generic_p = PocketAt(3);
         if (generic_p != null)
         {
-          long count = generic_p.bound;
-          genericParameterNames_ = new string[count];
+          genericParameterNames_ = new string[generic_p.bound];
           for (int i = 0; i < generic_p.bound; i++)
           {
             genericParameterNames_[i] = generic_p.GetString(i);
@@ -458,18 +454,18 @@ namespace Telsalin.CoreBridge.Export
       /// </summary>
       MethodInfo base_dispose(NamespaceBuilder nsBuilder)
       {
-        MethodInfo obak = null;
+        MethodInfo disposer = null;
 
         if (typeof(IDisposable).IsAssignableFrom(nsBuilder.typeBuilder_.BaseType))
         {
           try
           {
-            obak = nsBuilder.typeBuilder_.BaseType.GetInterfaceMap(typeof(IDisposable)).TargetMethods[0];
+            disposer = nsBuilder.typeBuilder_.BaseType.GetInterfaceMap(typeof(IDisposable)).TargetMethods[0];
           }
           catch (System.Exception) {}
         }
 
-        return obak;
+        return disposer;
       }
       bool base_disposes(NamespaceBuilder nsBuilder) => null != base_dispose(nsBuilder);
 
@@ -505,7 +501,7 @@ namespace Telsalin.CoreBridge.Export
         IL.Emit(OpCodes.Stfld, nsBuilder.disposedBuilder_);
       }
 
-      void InjectSupressFinalize (NamespaceBuilder nsBuilder, ILGenerator IL)
+      void InjectSuppressFinalize (NamespaceBuilder nsBuilder, ILGenerator IL)
       {
         IL.Emit(OpCodes.Ldarg_0);
         IL.Emit(OpCodes.Call, typeof(System.GC).GetMethod("SuppressFinalize"));
@@ -520,7 +516,7 @@ namespace Telsalin.CoreBridge.Export
       {
         InjectBaseDisposeCall (nsBuilder, IL);
         InjectInstanceDisposeCall (nsBuilder, IL);
-        InjectSupressFinalize (nsBuilder, IL);
+        InjectSuppressFinalize (nsBuilder, IL);
       }
 
       /// <summary>
@@ -671,28 +667,28 @@ namespace Telsalin.CoreBridge.Export
       internal ILGenerator DefineConstructors (NamespaceBuilder nsBuilder, Type[] ArgTypes, bool and_interpreter)
       {
         ILGenerator IL = null;
-        int G0 = ArgTypes.Length;
+        int argnum = ArgTypes.Length;
         if (and_interpreter)
         {
-          Type[] ArgTypesWithInterpreter = new Type[G0 + 1];
+          Type[] ArgTypesWithInterpreter = new Type[argnum + 1];
           ArgTypes.CopyTo(ArgTypesWithInterpreter, 0);
-          ArgTypesWithInterpreter[G0] = typeof(Interpreter);
+          ArgTypesWithInterpreter[argnum] = typeof(Interpreter);
 
           ConstructorBuilder CPublic = DefineSingleConstructor (nsBuilder, ArgTypes, and_interpreter: false);
-          ConstructorBuilder CProtected = DefineSingleConstructor (nsBuilder, ArgTypesWithInterpreter, and_interpreter: true);
+          ConstructorBuilder CWithInterpreter = DefineSingleConstructor (nsBuilder, ArgTypesWithInterpreter, and_interpreter: true);
 
 
           IL = CPublic.GetILGenerator();
           IL.Emit(OpCodes.Ldarg, 0);
-          for (int i = 0; i < G0; i++) IL.Emit(OpCodes.Ldarg, i + 1);
+          for (int i = 0; i < argnum; i++) IL.Emit(OpCodes.Ldarg, i + 1);
           IL.Emit(OpCodes.Ldnull);
-          IL.Emit(OpCodes.Call, CProtected);
+          IL.Emit(OpCodes.Call, CWithInterpreter);
           IL.Emit(OpCodes.Ret);
 
-          IL = CProtected.GetILGenerator();
+          IL = CWithInterpreter.GetILGenerator();
           if (!nsBuilder.is_value_type_)
             EmitBaseConstructor(nsBuilder.typeBuilder_, IL);
-          EmitConstructorBody (nsBuilder, IL, G0 + 1);
+          EmitConstructorBody (nsBuilder, IL, argnum + 1);
         }
         else
         {
@@ -1046,7 +1042,7 @@ namespace Telsalin.CoreBridge.Export
                 IL.Emit(OpCodes.Ldc_I4, Parameters_.Length);
                 IL.Emit(OpCodes.Ldc_I4, Parameters_.Length);
                 IL.Emit(OpCodes.Newarr, typeof(Object));
-                int ilOffset = 0;
+                int nextByRefLocal = 0;
                 for (int i = 0; i < Parameters_.Length; i++)
                 {
                   IL.Emit(OpCodes.Dup);
@@ -1072,10 +1068,10 @@ namespace Telsalin.CoreBridge.Export
                     IL.Emit(OpCodes.Ldtoken, ArgTypes[i].GetElementType());
                     IL.Emit(OpCodes.Call, mGetTypeFromHandle);
                     IL.Emit(OpCodes.Newobj, ctorByRef);
-                    // ilOffset advances only for by-reference parameters, matching the order the
+                    // nextByRefLocal advances only for by-reference parameters, matching the order the
                     // locals were declared.
-                    IL.Emit(OpCodes.Stloc, ilOffset);
-                    IL.Emit(OpCodes.Ldloc, ilOffset++);
+                    IL.Emit(OpCodes.Stloc, nextByRefLocal);
+                    IL.Emit(OpCodes.Ldloc, nextByRefLocal++);
                   }
                   IL.Emit(OpCodes.Stelem_Ref);
                 }
@@ -1125,8 +1121,8 @@ namespace Telsalin.CoreBridge.Export
               IL.Emit(OpCodes.Unbox_Any, ResultType);
             }
 
-            // callflags_status counts the ByRef locals in the same order they were filled.
-            int callflags_status = 0;
+            // byRefLocal counts the ByRef locals in the same order they were filled.
+            int byRefLocal = 0;
 
             for (int i = 0; i < Parameters_.Length; i++)
             {
@@ -1138,7 +1134,7 @@ namespace Telsalin.CoreBridge.Export
                 if (ArgTypes[i].IsByRef)
                 {
                   IL.Emit(OpCodes.Ldarg, i + self);
-                  IL.Emit(OpCodes.Ldloc, callflags_status);
+                  IL.Emit(OpCodes.Ldloc, byRefLocal);
                   IL.Emit(OpCodes.Call, getValue);
                   if (ArgTypes[i].GetElementType().IsValueType)
                   {
@@ -1149,7 +1145,7 @@ namespace Telsalin.CoreBridge.Export
                   else
                     IL.Emit(OpCodes.Stind_Ref);
                 }
-                callflags_status++;
+                byRefLocal++;
               }
             }
 

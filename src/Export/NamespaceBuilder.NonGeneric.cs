@@ -441,7 +441,7 @@ internal class NamespaceBuilder
     }
   }
 
-  void InjectSupressFinalize (ILGenerator IL)
+  void InjectSuppressFinalize (ILGenerator IL)
   {
     IL.Emit (OpCodes.Ldarg_0);
     IL.Emit (OpCodes.Call, typeof(GC).GetMethod ("SuppressFinalize"));
@@ -454,13 +454,12 @@ internal class NamespaceBuilder
   {
     InjectBaseDisposeCall (IL);
     InjectInstanceDisposeCall (IL);
-    InjectSupressFinalize (IL);
+    InjectSuppressFinalize (IL);
   }
 
   MethodAttributes InterfaceAttributes ()
   {
-    var ret = MethodAttributes.PrivateScope;
-    return ret;
+    return MethodAttributes.PrivateScope;
   }
 
   /// <summary>
