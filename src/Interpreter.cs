@@ -341,16 +341,16 @@ namespace Telsalin.CoreBridge
         /// </summary>
         internal static string FindInterpreter(Assembly launcher)
         {
-            string path_to_interpeter;
+            string path_to_interpreter;
             if (launcher != null)
             {
-                path_to_interpeter = interpreter_path(launcher.LocalCodeBase());
-                if (File.Exists(path_to_interpeter))
-                    return path_to_interpeter;
+                path_to_interpreter = interpreter_path(launcher.LocalCodeBase());
+                if (File.Exists(path_to_interpreter))
+                    return path_to_interpreter;
             }
-            path_to_interpeter = interpreter_path(CoreBridge.CodeBase);
-            if (File.Exists(path_to_interpeter))
-                return path_to_interpeter;
+            path_to_interpreter = interpreter_path(CoreBridge.CodeBase);
+            if (File.Exists(path_to_interpreter))
+                return path_to_interpreter;
             else
                 return null;
         }

@@ -31,11 +31,11 @@ namespace Telsalin.CoreBridge
         /// element type 2.
         /// </summary>
         private const UInt64 MASK_TYPE = 0xF;
-        private const int OFSET_TYPE = 0;
+        private const int OFFSET_TYPE = 0;
         private const UInt64 MASK_RANK = 0xF0;
-        private const int OFSET_RANK = 4;
+        private const int OFFSET_RANK = 4;
         private const UInt64 MASK_ETYP = 0xF00;
-        private const int OFSET_ETYP = 8;
+        private const int OFFSET_ETYP = 8;
 
         internal IntPtr ptr_;
         internal Workspace workspace_;
@@ -56,7 +56,7 @@ namespace Telsalin.CoreBridge
 
         public bool isfunction => (type == TYPE.TYPEDEFUNCT) || (type == TYPE.TYPESTACK);
 
-        public TYPE type => (TYPE)(bits_of(zones, MASK_TYPE, OFSET_TYPE));
+        public TYPE type => (TYPE)(bits_of(zones, MASK_TYPE, OFFSET_TYPE));
 
         public int rank
         {
@@ -65,7 +65,7 @@ namespace Telsalin.CoreBridge
                 // Rank, element type, shape and data exist only for array pockets, so each
                 // accessor asserts isarray first.
                 Assert.IsTrue(() => isarray);
-                return bits_of(zones, MASK_RANK, OFSET_RANK);
+                return bits_of(zones, MASK_RANK, OFFSET_RANK);
             }
         }
         public ELTYPE eltype
@@ -73,7 +73,7 @@ namespace Telsalin.CoreBridge
             get
             {
                 Assert.IsTrue(() => isarray);
-                return (ELTYPE)bits_of(zones, MASK_ETYP, OFSET_ETYP);
+                return (ELTYPE)bits_of(zones, MASK_ETYP, OFFSET_ETYP);
             }
         }
         public Int64[] shape
@@ -225,12 +225,12 @@ namespace Telsalin.CoreBridge
 
                 // Each element's header is decoded here directly instead of wrapping it in a
                 // POCKET.
-                TYPE c_t = (TYPE)bits_of(zones, MASK_TYPE, OFSET_TYPE);
+                TYPE c_t = (TYPE)bits_of(zones, MASK_TYPE, OFFSET_TYPE);
                 if (c_t != TYPE.TYPESIMPLE)
                 {
                     return false;
                 }
-                ELTYPE c_e = (ELTYPE)bits_of(zones, MASK_ETYP, OFSET_ETYP);
+                ELTYPE c_e = (ELTYPE)bits_of(zones, MASK_ETYP, OFFSET_ETYP);
                 if (c_e != ELTYPE.APLWCHAR8 && c_e != ELTYPE.APLWCHAR16 && c_e != ELTYPE.APLWCHAR32)
                 {
                     return false;

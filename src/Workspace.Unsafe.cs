@@ -78,7 +78,7 @@ namespace Telsalin.CoreBridge
         static extern void docoalesce(nint sdyalog, nint val);
 
         [DllImport("Host", CharSet = CharSet.Unicode)]
-        static extern int do_copy_out(nint sdyalog, IntPtr p, IntPtr dst, ELTYPE elype);
+        static extern int do_copy_out(nint sdyalog, IntPtr p, IntPtr dst, ELTYPE eltype);
 
         [DllImport("Host", CharSet = CharSet.Unicode)]
         static extern int doStringToDecf(nint sdyalog, IntPtr p, int index, IntPtr utf8);

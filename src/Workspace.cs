@@ -69,7 +69,7 @@ namespace Telsalin.CoreBridge
         private static extern void docoalesce(IntPtr sdyalog, IntPtr val);
 
         [DllImport("Host", CharSet = CharSet.Unicode)]
-        private static extern int do_copy_out(IntPtr sdyalog, IntPtr p, IntPtr dst, ELTYPE elype);
+        private static extern int do_copy_out(IntPtr sdyalog, IntPtr p, IntPtr dst, ELTYPE eltype);
         [DllImport("Host", CharSet = CharSet.Unicode)]
         private static extern int doStringToDecf(IntPtr sdyalog, IntPtr p, int index, IntPtr utf8);
         [DllImport("Host", CharSet = CharSet.Unicode)]
