@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using Telsalin.CoreBridge.Exceptions;
 using Telsalin.CoreBridge.SyncStructs;
 using Telsalin.CoreBridge.MethodStructs;
-using AddressesType = global::System.IntPtr;
 
 namespace Telsalin.CoreBridge
 {
@@ -335,7 +334,7 @@ namespace Telsalin.CoreBridge
 	/// Wraps the interpreter's map, builds its worker thread and stores the thread on the map; any exception is
 	/// turned into an Error for the caller instead of propagating.
 	/// </summary>
-	internal static Error CreateNetThread(Workspace workspace, AddressesType vp)
+	internal static Error CreateNetThread(Workspace workspace, IntPtr vp)
 	{
 	    Error err=Error.ENONE;
 	    try
