@@ -77,9 +77,9 @@ namespace Telsalin.CoreBridge
 					post.done=(int)1;
 					post.err=args.error;
 
-					// Error 90 marks an exception thrown by the invoked member; the result then
+					// EEXCEPTION marks an exception thrown by the invoked member; the result then
 					// holds that exception so it can be passed back instead of a value.
-					if(post.err==90)
+					if(post.err==(int)Error.EEXCEPTION)
 						post.ex=(Exception)irslt; 
 
 					map.Restart(SyncState.SYNC_DONE_CALLMETHOD);
@@ -103,7 +103,7 @@ namespace Telsalin.CoreBridge
 					post.done=(int)1;
 					post.err=args.error;
 
-					if(post.err==90)
+					if(post.err==(int)Error.EEXCEPTION)
 						post.ex=(Exception)irslt; 
 
 					map.Restart(SyncState.SYNC_DONE_CALLBASECONSTRUCTOR);
@@ -160,7 +160,7 @@ namespace Telsalin.CoreBridge
 					post.done=(int)1;
 					post.err=args.error;
 
-					if(post.err==90)
+					if(post.err==(int)Error.EEXCEPTION)
 						post.ex=(Exception)args.rslt; 
 
 					// Both async get and async set acknowledge with the get-done state.

@@ -209,10 +209,10 @@ namespace Telsalin.CoreBridge
             {
                 switch (map.error)
                 {
-                case -1:
+                case (int)SyncError.SYNC_ERROR_METHODNOTFOUND:
                     throw new MissingMethodException("Method not found " + Name);
 
-                case -2:
+                case (int)SyncError.SYNC_ERROR_OBJECTNOTFOUND:
                     if (map.RsltType != null )
                         throw new Exception("Attempt to use object out of scope");
                     break;

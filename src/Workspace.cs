@@ -181,13 +181,13 @@ namespace Telsalin.CoreBridge
             {
                 switch (map.error)
                 {
-                    case -2:
+                    case (int)SyncError.SYNC_ERROR_OBJECTNOTFOUND:
                         if (map.RsltType != null)
                         {
                             e = new Exception("Attempt to use object out of scope");
                         }
                         break;
-                    case -1:
+                    case (int)SyncError.SYNC_ERROR_METHODNOTFOUND:
                         e = new MissingMethodException("Method not found " + Name);
                         break;
                     default:
