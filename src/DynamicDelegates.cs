@@ -369,7 +369,7 @@ namespace Telsalin.CoreBridge
 
             if (p.p.GetFunctionInfo(out string FnName, out int inst, out int cls))
             {
-                result = CreateNamedDelegate(workspace, inst, cls, (Type)type, FnName, false /* weak */);
+                result = CreateNamedDelegate(workspace, inst, cls, type, FnName, false /* weak */);
             }
 
             // The result is written back into p after the release.

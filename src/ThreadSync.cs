@@ -74,7 +74,7 @@ namespace Telsalin.CoreBridge
 						args.id,iargs,byrefs,args.baseref!=0,out irslt); 
 					args.irslt=irslt;
 
-					post.done=(int)1;
+					post.done=1;
 					post.err=args.error;
 
 					// EEXCEPTION marks an exception thrown by the invoked member; the result then
@@ -100,7 +100,7 @@ namespace Telsalin.CoreBridge
 						args.id,iargs,null,false,out irslt); 
 					args.irslt=irslt;
 
-					post.done=(int)1;
+					post.done=1;
 					post.err=args.error;
 
 					if(post.err==(int)Error.EEXCEPTION)
@@ -157,7 +157,7 @@ namespace Telsalin.CoreBridge
 						MethodStructs.AccessPropertyArgs(post.param_ptr);
 
 					args.error =(int)Properties.InvokePropMatch(workspace,args);
-					post.done=(int)1;
+					post.done=1;
 					post.err=args.error;
 
 					if(post.err==(int)Error.EEXCEPTION)
@@ -193,7 +193,7 @@ namespace Telsalin.CoreBridge
 					Error err;
 					args.rslt = Telsalin.CoreBridge.Enumerators.GetAll(workspace,args.enumerator,out err);
 					post.err=(int)err;
-					post.done=(int)1;
+					post.done=1;
 					map.Restart(SyncState.SYNC_DONE_ENUMERATORGETALL);
 					break;
 				}

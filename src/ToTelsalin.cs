@@ -237,7 +237,7 @@ namespace Telsalin.CoreBridge
 		CoreBridge.InitCoreBridge();
 
 		Interpreter interpreter=new Interpreter();
-		interpreter.Flags=((EngineFlags)((uint)flags));
+		interpreter.Flags=(EngineFlags)flags;
 		interpreter.AutoOff=true;
 
 		interpreter.SingleThreaded=true;

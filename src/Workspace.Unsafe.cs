@@ -350,7 +350,7 @@ namespace Telsalin.CoreBridge
         public void setDecimal(IntPtr p, int index, decimal d)
         {
             IntPtr buf = Marshal.StringToCoTaskMemUTF8(
-                d.ToString((IFormatProvider)CultureInfo.CreateSpecificCulture("en-GB")));
+                d.ToString(CultureInfo.CreateSpecificCulture("en-GB")));
             doStringToDecf(sdyalog, p, index, buf);
             Marshal.FreeCoTaskMem(buf);
         }
