@@ -39,9 +39,7 @@ namespace Telsalin.CoreBridge
 
         internal static T? ToType<T>(nint handle)
         {
-            object obj = GCHANDLE.Object(handle);
-
-            return (T?) obj;
+            return (T?) GCHANDLE.Object(handle);
         }
 
         internal static nint ToHandle<T>(T obj)

@@ -34,8 +34,7 @@ namespace Telsalin.CoreBridge
         public IntPtr ValueAt(Int32 index)
         {
             // Must be a simple pocket (not an array pocket) - can be a pocket of anything
-            var ptr = p.ptr_.ReadIntPtr(POCKET_OFFSET + PCOUNT + index);
-            return ptr;
+            return p.ptr_.ReadIntPtr(POCKET_OFFSET + PCOUNT + index);
         }
         public POCKET PocketAt(Int32 index)
         {

@@ -71,8 +71,7 @@ namespace Telsalin.CoreBridge
         {
             var psp = this.workspace.get_pp(this.lp, index, index.Length);
             Assert.IsTrue(() => { return psp.NonZero(); });
-            var ptr = psp.ReadIntPtr(0);
-            return POCKET.New(this.workspace, ptr);
+            return POCKET.New(this.workspace, psp.ReadIntPtr(0));
         }
         internal POCKET get_p_at() { return this.get_p_at(LOCALP.null_index); }
         internal POCKET get_p_at(Int64 i) { return this.get_p_at(new int[] { (Int32)i }); }

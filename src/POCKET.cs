@@ -133,8 +133,7 @@ namespace Telsalin.CoreBridge
         {
             Assert.IsTrue(() => isobject);
             var handle = workspace_.doGetObject(ptr_);
-            Object rslt = GCHANDLE.Object(handle);
-            return rslt;
+            return GCHANDLE.Object(handle);
         }
 
         /// <summary>
@@ -498,14 +497,12 @@ namespace Telsalin.CoreBridge
             {
                 p.stringtopock(s, index++);
             }
-            POCKET rslt;
 
             // If nothing was written, the empty result gets the empty-vector constant as its
             // prototype.
             if (index == 0)
                 p.constanttopock(POCKET_CONSTANTS.NC_CZILDE, 0);
-            rslt = p.returnDispose();
-            return rslt;
+            return p.returnDispose();
         }
         internal static POCKET mkstringarray(Workspace workspace, Array strings)
         {
@@ -516,12 +513,10 @@ namespace Telsalin.CoreBridge
             {
                 p.stringtopock(s, index++);
             }
-            POCKET rslt;
 
             if (index == 0)
                 p.constanttopock(POCKET_CONSTANTS.NC_CZILDE, 0);
-            rslt = p.returnDispose();
-            return rslt;
+            return p.returnDispose();
         }
         internal static POCKET Constant(Workspace workspace, POCKET_CONSTANTS which)
         {
@@ -542,8 +537,7 @@ namespace Telsalin.CoreBridge
                 IntPtr handle = GCHANDLE.Create(obj);
                 IntPtr type = GCHANDLE.Create(as_type);
 
-                var ws_rslt = workspace.getnamespace(handle, type);
-                rslt = New(workspace, ws_rslt);
+                rslt = New(workspace, workspace.getnamespace(handle, type));
             }
             return rslt;
         }

@@ -203,8 +203,7 @@ namespace Telsalin.CoreBridge
     }
     internal void set_PropName(string s)
     {
-      IntPtr ptr = Interop.wchar_t.FromString(s);
-      ThreadMapSetPROP(_ptr, ptr);
+      ThreadMapSetPROP(_ptr, Interop.wchar_t.FromString(s));
 
     }
     internal int retn
@@ -289,9 +288,7 @@ namespace Telsalin.CoreBridge
     {
       get
       {
-        IntPtr ptr = ThreadMapGetRSLT(_ptr);
-
-        return (GCHANDLE.Object(ptr));
+        return GCHANDLE.Object(ThreadMapGetRSLT(_ptr));
 
       }
     }

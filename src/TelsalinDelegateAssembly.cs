@@ -39,9 +39,7 @@ namespace Telsalin.CoreBridge
             an.Name = name_root+name;
 
             // RunAndCollect lets the assembly be unloaded once nothing refers to it.
-            AssemblyBuilder ab = AssemblyBuilder.DefineDynamicAssembly(an, AssemblyBuilderAccess.RunAndCollect);
-
-            return ab;
+            return AssemblyBuilder.DefineDynamicAssembly(an, AssemblyBuilderAccess.RunAndCollect);
         }
 
     }

@@ -34,8 +34,7 @@ namespace Telsalin.CoreBridge
 	/// </summary>
 	~ToTelsalin() 
 	{
-            var ptr=weaks_;
-            ptr?.Destroy(interpreter_.sdyalog_);
+            weaks_?.Destroy(interpreter_.sdyalog_);
         }
 
         internal ToTelsalin(Interpreter interpreter,System.IntPtr ptrs,int idx_class,bool debug,WeakReferences weaks)
@@ -94,8 +93,7 @@ namespace Telsalin.CoreBridge
 			Type RsltType,
 			bool disposed)
     {
-	int idx=target;
-	return interpreter_.workspace_.SyncCall(idx,
+	return interpreter_.workspace_.SyncCall(target,
 		idx_class_,
 		Name,
 		PropName,
@@ -168,15 +166,13 @@ namespace Telsalin.CoreBridge
 
     public bool InstanceDispose(int idx,bool disposing,bool disposed)
     {
-	bool cleaned_up=disposed;
 	interpreter_.InternalRemoveInstance();
-	return cleaned_up;
+	return disposed;
     }
 
     public ToTelsalinInstance CreateInstance(object target)
     {
-	var instance=new ToTelsalinInstance(interpreter_,target,idx_class_);
-	return instance;
+	return new ToTelsalinInstance(interpreter_,target,idx_class_);
     }
     public int InstanceCreate(object target,string init)
     {

@@ -193,8 +193,7 @@ namespace Telsalin.CoreBridge
         /// </summary>
         internal ThreadMap AddRequest(SyncState state, ThreadMap map)
         {
-            var ptr = doAddRequest(sdyalog, state, map.get_ptr());
-            return new ThreadMap(this, ptr, map._fn);
+            return new ThreadMap(this, doAddRequest(sdyalog, state, map.get_ptr()), map._fn);
 
         }
 
@@ -238,8 +237,7 @@ namespace Telsalin.CoreBridge
         /// </summary>
         internal object CallNow(ThreadMap map)
         {
-            var ptr = doCallNow(sdyalog, map.get_ptr());
-            return GCHANDLE.Destroy(ptr);
+            return GCHANDLE.Destroy(doCallNow(sdyalog, map.get_ptr()));
         }
 
         /// <summary>
@@ -370,8 +368,7 @@ namespace Telsalin.CoreBridge
             // is read afterwards.
             gc.Free();
             var s = Encoding.UTF8.GetString(buf, 0, size);
-            var d = decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.CreateSpecificCulture("en-GB"));
-            return d;
+            return decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.CreateSpecificCulture("en-GB"));
         }
         internal IntPtr getnamespace(IntPtr handle, IntPtr type)
         {
@@ -398,8 +395,7 @@ namespace Telsalin.CoreBridge
 
         public nint scalnum(Int32 val)
         {
-            var ptr = doscalnum(sdyalog, val);
-            return ptr;
+            return doscalnum(sdyalog, val);
         }
 
         public void SaveEventDictionary(Int32 idx, nint handle)
@@ -468,8 +464,7 @@ namespace Telsalin.CoreBridge
 
         internal IntPtr doGetSavedInterface(IntPtr ns, IntPtr addr)
         {
-            var ret = doGetSavedInterface(sdyalog, ns, addr);
-            return ret;
+            return doGetSavedInterface(sdyalog, ns, addr);
         }
 
         /// <summary>
@@ -513,8 +508,7 @@ namespace Telsalin.CoreBridge
         /// </summary>
         internal Int32 RunLX(string[] args)
         {
-            var rtn = doRunLX(sdyalog, args, args.Length);
-            return rtn;
+            return doRunLX(sdyalog, args, args.Length);
         }
 
         /// <summary>

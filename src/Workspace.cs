@@ -164,8 +164,7 @@ namespace Telsalin.CoreBridge
         // That need not unbox it's return-value.
         internal ThreadMap AddRequest(SyncState state, ThreadMap map)
         {
-            var p2 = doAddRequest(this.sdyalog, state, map.get_ptr());
-            return new ThreadMap(this, p2, map._fn);
+            return new ThreadMap(this, doAddRequest(this.sdyalog, state, map.get_ptr()), map._fn);
         }
 
         // Process return-codes form a syncronous call (or blocking!).
@@ -221,8 +220,7 @@ namespace Telsalin.CoreBridge
 
         internal object CallNow(ThreadMap map)
         {
-            var r = doCallNow(this.sdyalog, map.get_ptr());
-            return GCHANDLE.Destroy(r);
+            return GCHANDLE.Destroy(doCallNow(this.sdyalog, map.get_ptr()));
         }
 
         // Perform a syncronous call. This will block the calling thread until the operation
@@ -366,9 +364,7 @@ namespace Telsalin.CoreBridge
             var s = System.Text.Encoding.UTF8.GetString(a, 0, utf8_count);
             // The same culture as setDecimal is used, so a value written and read back parses the
             // same way; group separators are not allowed.
-            var r = Decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB"));
-
-            return r;
+            return Decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB"));
         }
 
         internal IntPtr getnamespace(IntPtr handle, IntPtr type)
@@ -471,8 +467,7 @@ namespace Telsalin.CoreBridge
 
         internal IntPtr doGetSavedInterface(IntPtr ns, IntPtr addr)
         {
-            var ret = doGetSavedInterface(sdyalog, ns, addr);
-            return ret;
+            return doGetSavedInterface(sdyalog, ns, addr);
         }
 
         // Create a pock to an instance. target is a object
@@ -566,8 +561,7 @@ namespace Telsalin.CoreBridge
 
         internal TypeBuilder FindTypeBuilder(int idx, string name)
         {
-            var p = doFindTypeBuilder(this.sdyalog, idx, name);
-            return GCHANDLE.Object<TypeBuilder>(p);
+            return GCHANDLE.Object<TypeBuilder>(doFindTypeBuilder(this.sdyalog, idx, name));
         }
 
         // Output a error-message back to APL
