@@ -207,9 +207,9 @@ namespace Telsalin.CoreBridge
             // later CheckSyserror call throws until a new Workspace is made.
             if (map.syserror != 0)
             {
-                var X = new TelsalinSyserrorException(map.syserror);
-                this.SyserrorException = X;
-                e = X;
+                var syserr = new TelsalinSyserrorException(map.syserror);
+                this.SyserrorException = syserr;
+                e = syserr;
                 this.syserror_ = map.syserror;
             }
 
@@ -494,13 +494,13 @@ namespace Telsalin.CoreBridge
 
         internal Int32 LoadWorkspace(TelsalinLoad load)
         {
-            IntPtr thunks = load.ptr;
+            IntPtr template = load.ptr;
             CheckSyserror();
             // This can always be called, returning an object-index if
             // the requested version matches =]
             var map2 = AddRequest(SyncState.SYNC_DO_GETTEMPLATE,
                                     new ThreadMap(this, null, null,
-                                    thunks, 0, 0, false, null, null, null, null, 0));
+                                    template, 0, 0, false, null, null, null, null, 0));
 
 
             // Blocks until the template request is done; the class index comes from the load
