@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using Telsalin.CoreBridge.Exceptions;
 using Telsalin.CoreBridge.SyncStructs;
 using Telsalin.CoreBridge.MethodStructs;
-using AddressesType = global::System.IntPtr;
 
 namespace Telsalin.CoreBridge
 {
@@ -75,12 +74,12 @@ namespace Telsalin.CoreBridge
 						args.id,iargs,byrefs,args.baseref!=0,out irslt); 
 					args.irslt=irslt;
 
-					post.done=(int)1;
+					post.done=1;
 					post.err=args.error;
 
-					// Error 90 marks an exception thrown by the invoked member; the result then
+					// EEXCEPTION marks an exception thrown by the invoked member; the result then
 					// holds that exception so it can be passed back instead of a value.
-					if(post.err==90)
+					if(post.err==(int)Error.EEXCEPTION)
 						post.ex=(Exception)irslt; 
 
 					map.Restart(SyncState.SYNC_DONE_CALLMETHOD);
@@ -101,10 +100,10 @@ namespace Telsalin.CoreBridge
 						args.id,iargs,null,false,out irslt); 
 					args.irslt=irslt;
 
-					post.done=(int)1;
+					post.done=1;
 					post.err=args.error;
 
-					if(post.err==90)
+					if(post.err==(int)Error.EEXCEPTION)
 						post.ex=(Exception)irslt; 
 
 					map.Restart(SyncState.SYNC_DONE_CALLBASECONSTRUCTOR);
@@ -158,10 +157,10 @@ namespace Telsalin.CoreBridge
 						MethodStructs.AccessPropertyArgs(post.param_ptr);
 
 					args.error =(int)Properties.InvokePropMatch(workspace,args);
-					post.done=(int)1;
+					post.done=1;
 					post.err=args.error;
 
-					if(post.err==90)
+					if(post.err==(int)Error.EEXCEPTION)
 						post.ex=(Exception)args.rslt; 
 
 					// Both async get and async set acknowledge with the get-done state.
@@ -194,7 +193,7 @@ namespace Telsalin.CoreBridge
 					Error err;
 					args.rslt = Telsalin.CoreBridge.Enumerators.GetAll(workspace,args.enumerator,out err);
 					post.err=(int)err;
-					post.done=(int)1;
+					post.done=1;
 					map.Restart(SyncState.SYNC_DONE_ENUMERATORGETALL);
 					break;
 				}
@@ -335,7 +334,7 @@ namespace Telsalin.CoreBridge
 	/// Wraps the interpreter's map, builds its worker thread and stores the thread on the map; any exception is
 	/// turned into an Error for the caller instead of propagating.
 	/// </summary>
-	internal static Error CreateNetThread(Workspace workspace, AddressesType vp)
+	internal static Error CreateNetThread(Workspace workspace, IntPtr vp)
 	{
 	    Error err=Error.ENONE;
 	    try

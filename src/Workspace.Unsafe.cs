@@ -78,7 +78,7 @@ namespace Telsalin.CoreBridge
         static extern void docoalesce(nint sdyalog, nint val);
 
         [DllImport("Host", CharSet = CharSet.Unicode)]
-        static extern int do_copy_out(nint sdyalog, IntPtr p, IntPtr dst, ELTYPE elype);
+        static extern int do_copy_out(nint sdyalog, IntPtr p, IntPtr dst, ELTYPE eltype);
 
         [DllImport("Host", CharSet = CharSet.Unicode)]
         static extern int doStringToDecf(nint sdyalog, IntPtr p, int index, IntPtr utf8);
@@ -193,8 +193,7 @@ namespace Telsalin.CoreBridge
         /// </summary>
         internal ThreadMap AddRequest(SyncState state, ThreadMap map)
         {
-            var ptr = doAddRequest(sdyalog, state, map.get_ptr());
-            return new ThreadMap(this, ptr, map._fn);
+            return new ThreadMap(this, doAddRequest(sdyalog, state, map.get_ptr()), map._fn);
 
         }
 
@@ -209,10 +208,10 @@ namespace Telsalin.CoreBridge
             {
                 switch (map.error)
                 {
-                case -1:
+                case (int)SyncError.SYNC_ERROR_METHODNOTFOUND:
                     throw new MissingMethodException("Method not found " + Name);
 
-                case -2:
+                case (int)SyncError.SYNC_ERROR_OBJECTNOTFOUND:
                     if (map.RsltType != null )
                         throw new Exception("Attempt to use object out of scope");
                     break;
@@ -238,8 +237,7 @@ namespace Telsalin.CoreBridge
         /// </summary>
         internal object CallNow(ThreadMap map)
         {
-            var ptr = doCallNow(sdyalog, map.get_ptr());
-            return GCHANDLE.Destroy(ptr);
+            return GCHANDLE.Destroy(doCallNow(sdyalog, map.get_ptr()));
         }
 
         /// <summary>
@@ -350,7 +348,7 @@ namespace Telsalin.CoreBridge
         public void setDecimal(IntPtr p, int index, decimal d)
         {
             IntPtr buf = Marshal.StringToCoTaskMemUTF8(
-                d.ToString((IFormatProvider)CultureInfo.CreateSpecificCulture("en-GB")));
+                d.ToString(CultureInfo.CreateSpecificCulture("en-GB")));
             doStringToDecf(sdyalog, p, index, buf);
             Marshal.FreeCoTaskMem(buf);
         }
@@ -370,8 +368,7 @@ namespace Telsalin.CoreBridge
             // is read afterwards.
             gc.Free();
             var s = Encoding.UTF8.GetString(buf, 0, size);
-            var d = decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.CreateSpecificCulture("en-GB"));
-            return d;
+            return decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.CreateSpecificCulture("en-GB"));
         }
         internal IntPtr getnamespace(IntPtr handle, IntPtr type)
         {
@@ -398,8 +395,7 @@ namespace Telsalin.CoreBridge
 
         public nint scalnum(Int32 val)
         {
-            var ptr = doscalnum(sdyalog, val);
-            return ptr;
+            return doscalnum(sdyalog, val);
         }
 
         public void SaveEventDictionary(Int32 idx, nint handle)
@@ -468,8 +464,7 @@ namespace Telsalin.CoreBridge
 
         internal IntPtr doGetSavedInterface(IntPtr ns, IntPtr addr)
         {
-            var ret = doGetSavedInterface(sdyalog, ns, addr);
-            return ret;
+            return doGetSavedInterface(sdyalog, ns, addr);
         }
 
         /// <summary>
@@ -513,8 +508,7 @@ namespace Telsalin.CoreBridge
         /// </summary>
         internal Int32 RunLX(string[] args)
         {
-            var rtn = doRunLX(sdyalog, args, args.Length);
-            return rtn;
+            return doRunLX(sdyalog, args, args.Length);
         }
 
         /// <summary>

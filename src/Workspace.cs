@@ -69,7 +69,7 @@ namespace Telsalin.CoreBridge
         private static extern void docoalesce(IntPtr sdyalog, IntPtr val);
 
         [DllImport("Host", CharSet = CharSet.Unicode)]
-        private static extern int do_copy_out(IntPtr sdyalog, IntPtr p, IntPtr dst, ELTYPE elype);
+        private static extern int do_copy_out(IntPtr sdyalog, IntPtr p, IntPtr dst, ELTYPE eltype);
         [DllImport("Host", CharSet = CharSet.Unicode)]
         private static extern int doStringToDecf(IntPtr sdyalog, IntPtr p, int index, IntPtr utf8);
         [DllImport("Host", CharSet = CharSet.Unicode)]
@@ -164,8 +164,7 @@ namespace Telsalin.CoreBridge
         // That need not unbox it's return-value.
         internal ThreadMap AddRequest(SyncState state, ThreadMap map)
         {
-            var p2 = doAddRequest(this.sdyalog, state, map.get_ptr());
-            return new ThreadMap(this, p2, map._fn);
+            return new ThreadMap(this, doAddRequest(this.sdyalog, state, map.get_ptr()), map._fn);
         }
 
         // Process return-codes form a syncronous call (or blocking!).
@@ -181,13 +180,13 @@ namespace Telsalin.CoreBridge
             {
                 switch (map.error)
                 {
-                    case -2:
+                    case (int)SyncError.SYNC_ERROR_OBJECTNOTFOUND:
                         if (map.RsltType != null)
                         {
                             e = new Exception("Attempt to use object out of scope");
                         }
                         break;
-                    case -1:
+                    case (int)SyncError.SYNC_ERROR_METHODNOTFOUND:
                         e = new MissingMethodException("Method not found " + Name);
                         break;
                     default:
@@ -208,9 +207,9 @@ namespace Telsalin.CoreBridge
             // later CheckSyserror call throws until a new Workspace is made.
             if (map.syserror != 0)
             {
-                var X = new TelsalinSyserrorException(map.syserror);
-                this.SyserrorException = X;
-                e = X;
+                var syserr = new TelsalinSyserrorException(map.syserror);
+                this.SyserrorException = syserr;
+                e = syserr;
                 this.syserror_ = map.syserror;
             }
 
@@ -221,8 +220,7 @@ namespace Telsalin.CoreBridge
 
         internal object CallNow(ThreadMap map)
         {
-            var r = doCallNow(this.sdyalog, map.get_ptr());
-            return GCHANDLE.Destroy(r);
+            return GCHANDLE.Destroy(doCallNow(this.sdyalog, map.get_ptr()));
         }
 
         // Perform a syncronous call. This will block the calling thread until the operation
@@ -366,9 +364,7 @@ namespace Telsalin.CoreBridge
             var s = System.Text.Encoding.UTF8.GetString(a, 0, utf8_count);
             // The same culture as setDecimal is used, so a value written and read back parses the
             // same way; group separators are not allowed.
-            var r = Decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB"));
-
-            return r;
+            return Decimal.Parse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB"));
         }
 
         internal IntPtr getnamespace(IntPtr handle, IntPtr type)
@@ -471,8 +467,7 @@ namespace Telsalin.CoreBridge
 
         internal IntPtr doGetSavedInterface(IntPtr ns, IntPtr addr)
         {
-            var ret = doGetSavedInterface(sdyalog, ns, addr);
-            return ret;
+            return doGetSavedInterface(sdyalog, ns, addr);
         }
 
         // Create a pock to an instance. target is a object
@@ -499,13 +494,13 @@ namespace Telsalin.CoreBridge
 
         internal Int32 LoadWorkspace(TelsalinLoad load)
         {
-            IntPtr thunks = load.ptr;
+            IntPtr template = load.ptr;
             CheckSyserror();
             // This can always be called, returning an object-index if
             // the requested version matches =]
             var map2 = AddRequest(SyncState.SYNC_DO_GETTEMPLATE,
                                     new ThreadMap(this, null, null,
-                                    thunks, 0, 0, false, null, null, null, null, 0));
+                                    template, 0, 0, false, null, null, null, null, 0));
 
 
             // Blocks until the template request is done; the class index comes from the load
@@ -566,8 +561,7 @@ namespace Telsalin.CoreBridge
 
         internal TypeBuilder FindTypeBuilder(int idx, string name)
         {
-            var p = doFindTypeBuilder(this.sdyalog, idx, name);
-            return GCHANDLE.Object<TypeBuilder>(p);
+            return GCHANDLE.Object<TypeBuilder>(doFindTypeBuilder(this.sdyalog, idx, name));
         }
 
         // Output a error-message back to APL
